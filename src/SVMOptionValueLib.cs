@@ -1,0 +1,8 @@
+namespace VISDKWrapper
+{
+	public struct SVMOptionValueLib
+	{
+		public string key;
+		public string value;
+	}
+}
