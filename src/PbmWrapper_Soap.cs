@@ -4,6 +4,7 @@ using System.ServiceModel;
 using System.ServiceModel.Security;
 using System.ServiceModel.Channels;
 using CVVSWrapperLibManaged;
+using PBMService;
 
 namespace VISDKWrapper
 {

@@ -6,8 +6,6 @@ using System.Web;
 using Vim25Api;
 using CVVSWrapperLibManaged;
 
-using CVIMate;
-using CVimProxy.Utils;
 
 namespace VISDKWrapper
 {

@@ -3,6 +3,7 @@ using System.Web;
 using System.Web.Script.Serialization;
 using System.Net;
 using RestSharp;
+using RestSharp.Authenticators;
 using CVVSWrapperLibManaged;
 
 namespace VISDKWrapper

@@ -1,4 +1,3 @@
-using PBMService;
 using System.ServiceModel;
 using System.Net.Security;
 

@@ -1,4 +1,3 @@
-using PBMService;
 using System.Collections.Generic;
 using System.ServiceModel;
 using System.Net.Security;

@@ -8,7 +8,6 @@ using System.Xml.Serialization;
 
 using CVVSWrapperLibManaged;
 using RestSharp;
-using PBMService;
 using System.ServiceModel;
 
 

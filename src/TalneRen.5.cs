@@ -10,9 +10,6 @@ using Vim25Api;
 namespace VISDKWrapper
 {
     // TalneRen Interface
-    [
-        Guid("9ce33c3f-6259-4f7d-8372-10d2fc2d8b00")
-    ]
     public partial class TalneRen
     {
         public int DownloadDatastoreFileFromHost(string esxHostName, string strFileName, 

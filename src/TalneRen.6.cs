@@ -166,7 +166,7 @@ namespace VISDKWrapper
           if (dsName != lastDSName)
           {
             lastDSName = dsName;
-            dsHostMorefToUse = vmUtils.GetDatastoreMoref(lastDSName);
+            dsHostMorefToUse = vmUtils.GetDatastoreMoref(lastDSName, "", null);
             if (dsHostMorefToUse == null)
             {
               logger.Error(METHOD_NAME, "Datastore moref cannot be found for ds={0} vm={1}",
@@ -939,7 +939,7 @@ namespace VISDKWrapper
             return 1;
         }
         // Check if the user is permitted to add custom fields to this object
-        if (!CheckPrivilegesOnObject(customFiledsManagerMoref, "Global.ManageCustomFields"))
+        if (!CheckPrivilegesOnObject(customFiledsManagerMoref, new string[] { "Global.ManageCustomFields" }))
         {
           return 0;
         }

@@ -8,8 +8,7 @@ using System.Web.UI;
 using System.Net.NetworkInformation;
 using System.ServiceModel;
 
-using VmwareCert.FilesystemUtil;
-using Vim25Api = VmwareCert.Vim25Api;
+using Vim25Api;
 using CVVSWrapperLibManaged;
 
 namespace VISDKWrapper

@@ -6,7 +6,6 @@ namespace VISDKWrapper
     using System.Collections.Generic;
     using System.Net.Sockets;
     using Vim25Api;
-    using PBMService;
     using System.IO;
     using CVVSWrapperLibManaged;
     using System.Web.Services;

@@ -3,7 +3,7 @@ using System.Runtime.InteropServices;
 using System.ServiceModel;
 using System.Collections.Generic;
 using System.Security.Cryptography.X509Certificates;
-using VISDKWrapper.Vim25Api;
+using Vim25Api;
 using CVVSWrapperLibManaged;
 
 
@@ -15,6 +15,15 @@ namespace VISDKWrapper
 	public partial class TalneRen
 	{
 		
+		/// <summary>
+		/// Results of the Datastore mount and unmount work: CV_FAIL is 0, CV_OK is 1.
+		/// </summary>
+		public enum CVStatus
+		{
+			CV_FAIL = 0,
+			CV_OK = 1
+		};
+
 		public SvcConnection _connection;
 		private	Datastore	datastore = null;
 		private	Guest		guest = null;

@@ -87,6 +87,120 @@ namespace VISDKWrapper
     };
 
     /// <summary>
+    /// Results of the VMUtils calls that VMInventory checks: 1 for success, 0 for failure.
+    /// </summary>
+    public static class SvcErrorLib
+    {
+        public const int SERVICE_ERROR = 0;
+        public const int SERVICE_NO_ERROR = 1;
+    };
+
+    /// <summary>
+    /// Bits of SInventoryInfoLib.flags for a VM node; EInventoryInfoFlags shares the same field.
+    /// </summary>
+    public enum EVMInfoFlags
+    {
+        Template = 0x1,
+        PoweredOn = 0x2
+    };
+
+    public enum EInventoryInfoFlags
+    {
+        InMaintenanceMode = 0x4
+    };
+
+    /// <summary>
+    /// Fault tolerance role of a VM (ftInfo.role): 1 is the primary, 2 the secondary.
+    /// </summary>
+    public enum EFaultToleranceRole
+    {
+        Primary = 1,
+        Secondary = 2
+    };
+
+    /// <summary>
+    /// Inventory bits of the nBasicPropFlags space (VMInfoPropFlags.S_VM_PROP), on bits no other flag uses.
+    /// </summary>
+    public enum EInventoryPropertiesLib : ulong
+    {
+        BASIC_PROP_IPFILTER_UPPER_DSNAME = 0x0000000800000000UL,
+        BASIC_PROP_PORT_KEYS = 0x0000200000000000UL
+    };
+
+    /// <summary>
+    /// VM property bits of the nBasicPropFlags space (VMInfoPropFlags.S_VM_PROP).
+    /// </summary>
+    public enum EVMInfoBasicPropFlagsLib : ulong
+    {
+        eVMInfoBasic_SnapShortInfo = VMInfoPropFlags.S_VM_PROP.VM_PROP_VM_SNAPSHOT_LIST,
+        eVMInfoBasic_Disks = VMInfoPropFlags.S_VM_PROP.VM_PROP_VM_DISK_LIST,
+        eVMInfoBasic_Extended_Data = VMInfoPropFlags.S_VM_PROP.VM_PROP_VM_DISK_LIST_ADVANCED,
+        eVMInfoBasic_VMMoRef = VMInfoPropFlags.S_VM_PROP.VM_PROP_CLUSTER_VM_LIST,
+        eVMInfoBasic_Host_Info = VMInfoPropFlags.S_VM_PROP.VM_PROP_CLUSTER_HOST_LIST
+    };
+
+    /// <summary>
+    /// SVMInfoLib.poweredState holds (int)VirtualMachinePowerState.
+    /// </summary>
+    public static class EVMPowerStatusLib
+    {
+        public const int VM_Powered_On = (int)VirtualMachinePowerState.poweredOn;
+    };
+
+    /// <summary>
+    /// SVMInfoLib.faultToleranceState holds (int)VirtualMachineFaultToleranceState.
+    /// </summary>
+    public static class FaultToleranceState
+    {
+        public const int notConfigured = (int)VirtualMachineFaultToleranceState.notConfigured;
+    };
+
+    /// <summary>
+    /// Managed object types, used by name as a moref type.
+    /// </summary>
+    public enum EMObjTypeV1
+    {
+        VirtualMachine,
+        VirtualMachineSnapshot
+    };
+
+    public enum Tribool
+    {
+        False = 0,
+        True = 1
+    };
+
+    public static class VixConstants
+    {
+        public const int VIX_FALSE = 0;
+        public const int VIX_TRUE = 1;
+        public const int VIX_SUCCESS = 1;
+    };
+
+    public static class VimConstants_All
+    {
+        public const int FAILURE = 0;
+        public const int SUCCESS = 1;
+
+        /// <summary>
+        /// Bits of the nBasicPropFlags space (VMInfoPropFlags.S_VM_PROP).
+        /// </summary>
+        public enum DataFlags : ulong
+        {
+            VM_INFO_BASIC_DATA = VMInfoPropFlags.S_VM_PROP.VM_PROP_VM_HOST_INFO,
+            VM_INFO_GUEST_INFO = VMInfoPropFlags.S_VM_PROP.VM_PROP_VM_GUEST_INFO,
+            VM_INFO_BASIC_PATH_INFO = VMInfoPropFlags.S_VM_PROP.VM_PROP_VM_CFG_FILE,
+            VM_INFO_NETWORK = VMInfoPropFlags.S_VM_PROP.VM_PROP_VM_NW_LIST,
+            VM_INFO_BASIC_DATA_POWERSTATETIME = VMInfoPropFlags.S_VM_PROP.VM_PROP_VM_POWER_OFF_TIME,
+            VM_INFO_BASIC_OWNERS = VMInfoPropFlags.S_VM_PROP.VM_PROP_VM_OWNER_INFO,
+            VM_INFO_BASIC_ATTRIBUTES = VMInfoPropFlags.S_VM_PROP.VM_PROP_VM_ATTRIBUTES,
+            VM_INFO_NETWORK_FULL = VMInfoPropFlags.S_VM_PROP.VM_PROP_HOST_NW_LIST,
+            DATASTORE_INFO_ADAPTER = VMInfoPropFlags.S_VM_PROP.VM_PROP_HOST_ADAP_INFO,
+            VM_INFO_BASIC_FULL_LIST = VMInfoPropFlags.S_VM_PROP.VM_PROP_HOST_VM_LIST
+        };
+    };
+
+    /// <summary>
     /// Plain data structs with value semantics; copies share their List fields. Every List field is
     /// null until a caller sets it.
     /// </summary>

@@ -5,7 +5,6 @@ namespace VISDKWrapper
 	using Vim25Api;
 	using System.IO;
     using VISDKWrapper;
-    using RalroNix;
     using global::VISDKWrapper;
 
     public partial class VMOperations

@@ -4,7 +4,7 @@ namespace VISDKWrapper
     using System;
     using System.Threading;
     using System.Web.Services.Protocols;
-    using static Vim25Api;
+    using Vim25Api;
 
     public partial class VMOperations
     {

@@ -1,7 +1,7 @@
 using System;
 using System.Linq;
 using System.Threading;
-using VISDKWrapper.Vim25Api;
+using Vim25Api;
 using CVVSWrapperLibManaged;
 using System.Net;
 using System.Diagnostics;

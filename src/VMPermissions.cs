@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using CVBasicLibManaged;
 using CVVSWrapperLibManaged;
 using System.Reflection;
 using System.Web.Services;

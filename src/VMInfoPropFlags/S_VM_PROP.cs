@@ -1,5 +1,4 @@
 using System;
-using PBMService;
 using System.ServiceModel;
 using System.Net.Security;
 

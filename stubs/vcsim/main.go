@@ -1,0 +1,43 @@
+// The stand-in vCenter for VISDKWrapper's tests and example: govmomi's simulator with the vCenter model,
+// TLS on, the storage-policy (/pbm) and REST (/rest) endpoints registered. A vCenter is a server that
+// commands other machines, so it is not rebuilt; this is a plain stand-in that lets the library's code run.
+package main
+
+import (
+	"crypto/tls"
+	"flag"
+	"fmt"
+	"log"
+	"net/url"
+	"os"
+	"os/signal"
+	"syscall"
+
+	_ "github.com/vmware/govmomi/pbm/simulator"
+	"github.com/vmware/govmomi/simulator"
+	_ "github.com/vmware/govmomi/vapi/simulator"
+)
+
+func main() {
+	listen := flag.String("l", "127.0.0.1:443", "address to listen on")
+	flag.Parse()
+
+	model := simulator.VPX()
+	if err := model.Create(); err != nil {
+		log.Fatal(err)
+	}
+	model.Service.TLS = new(tls.Config)
+	model.Service.RegisterEndpoints = true
+	// A login of its own, so that a wrong password is refused as vCenter refuses it.
+	model.Service.Listen = &url.URL{Host: *listen, User: url.UserPassword("user", "pass")}
+
+	server := model.Service.NewServer()
+	server.Config.Handler = internalContent(server.Config.Handler)
+	fmt.Println(server.URL.String())
+
+	stop := make(chan os.Signal, 1)
+	signal.Notify(stop, syscall.SIGINT, syscall.SIGTERM)
+	<-stop
+	server.Close()
+	model.Remove()
+}

@@ -1,0 +1,55 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using Xunit;
+
+namespace VISDKWrapper.Tests
+{
+    /// <summary>
+    /// Starts the stand-in vCenter (stubs/vcsim, built by tests/run) for the tests of the collection and
+    /// stops it after them. Its first output line is its URL with the login in it.
+    /// </summary>
+    public class StandIn : IDisposable
+    {
+        private readonly Process m_process;
+
+        public string Url { get; }
+        public string User { get; }
+        public string Password { get; }
+
+        public StandIn()
+        {
+            string binary = Environment.GetEnvironmentVariable("VCSIM") ??
+                Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs/vcsim/vcsim");
+            m_process = Process.Start(new ProcessStartInfo(binary)
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+            });
+            Uri uri = new Uri(m_process.StandardOutput.ReadLine());
+            string[] login = Uri.UnescapeDataString(uri.UserInfo).Split(':');
+            User = login[0];
+            Password = login[1];
+            Url = uri.GetLeftPart(UriPartial.Path).Replace(uri.UserInfo + "@", "");
+        }
+
+        public TalneRen Connect()
+        {
+            TalneRen wrapper = new TalneRen();
+            wrapper.SetVMFocus_tester("tests", "VISDKWrapperTests", 1, false);
+            Assert.Equal(1, wrapper.Connect(Url, User, Password));
+            return wrapper;
+        }
+
+        public void Dispose()
+        {
+            m_process.Kill();
+            m_process.WaitForExit();
+        }
+    }
+
+    [CollectionDefinition("vCenter")]
+    public class StandInCollection : ICollectionFixture<StandIn>
+    {
+    }
+}
