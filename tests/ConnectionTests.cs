@@ -4,8 +4,7 @@ using Xunit;
 
 namespace VISDKWrapper.Tests
 {
-    [Collection("vCenter")]
-    public class ConnectionTests
+    public class ConnectionTests : IClassFixture<StandIn>
     {
         private readonly StandIn m_vc;
 
@@ -36,6 +35,36 @@ namespace VISDKWrapper.Tests
             SvcConnection connection = new SvcConnection("ServiceInstance", new EvDebugWrapperNative("tests", "VISDKWrapperTests", 1));
             Assert.False(connection.Connect(m_vc.Url, m_vc.User, "wrong"));
             Assert.NotEmpty(connection.LastErrorString);
+        }
+    
+        [Fact]
+        public void TalneRenConnectsAndASecondOneLoadsItsSession()
+        {
+            TalneRen wrapper = m_vc.Connect();
+            Assert.Equal(1, wrapper.CheckConnection());
+            Assert.True(wrapper.IsVCenterConnection());
+            Assert.NotEmpty(wrapper.GetSessionKey());
+            Assert.True(wrapper.GetConnectionVersion() > 0);
+            Assert.True(wrapper.GetConnectionApiVersion() > 0);
+            string server, user, password;
+            wrapper.GetCredentials(out server, out user, out password);
+            Assert.Equal(new[] { "127.0.0.1", m_vc.User, m_vc.Password }, new[] { server, user, password });
+
+            TalneRen second = new TalneRen();
+            second.SetVMFocus_tester("tests", "VISDKWrapperTests", 1, false);
+            Assert.Equal(1, second.LoadSession(m_vc.Url, wrapper.GetSessionCookie()));
+            Assert.Equal(wrapper.GetSessionKey(), second.GetSessionKey());
+
+            Assert.Equal(1, wrapper.Disconnect());
+        }
+
+        [Fact]
+        public void TalneRenRefusesAWrongPassword()
+        {
+            TalneRen wrapper = new TalneRen();
+            wrapper.SetVMFocus_tester("tests", "VISDKWrapperTests", 1, false);
+            Assert.Equal(0, wrapper.Connect(m_vc.Url, m_vc.User, "wrong"));
+            Assert.NotEmpty(wrapper.GetLastErrorString());
         }
     }
 }

@@ -6,8 +6,9 @@ using Xunit;
 namespace VISDKWrapper.Tests
 {
     /// <summary>
-    /// Starts the stand-in vCenter (stubs/vcsim, built by tests/run) for the tests of the collection and
-    /// stops it after them. Its first output line is its URL with the login in it.
+    /// Starts a fresh stand-in vCenter (stubs/vcsim, built by tests/run) for the tests of a class and stops
+    /// it after them. It listens on VCSIM_LISTEN, else on 127.0.0.1:443. Its first output line is its URL
+    /// with the login in it.
     /// </summary>
     public class StandIn : IDisposable
     {
@@ -17,11 +18,16 @@ namespace VISDKWrapper.Tests
         public string User { get; }
         public string Password { get; }
 
-        public StandIn()
+        public StandIn() : this(new string[0])
+        {
+        }
+
+        protected StandIn(params string[] flags)
         {
             string binary = Environment.GetEnvironmentVariable("VCSIM") ??
                 Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs/vcsim/vcsim");
-            m_process = Process.Start(new ProcessStartInfo(binary)
+            string listen = Environment.GetEnvironmentVariable("VCSIM_LISTEN") ?? "127.0.0.1:443";
+            m_process = Process.Start(new ProcessStartInfo(binary, "-l " + listen + " " + String.Join(" ", flags))
             {
                 UseShellExecute = false,
                 RedirectStandardOutput = true,
@@ -46,10 +52,5 @@ namespace VISDKWrapper.Tests
             m_process.Kill();
             m_process.WaitForExit();
         }
-    }
-
-    [CollectionDefinition("vCenter")]
-    public class StandInCollection : ICollectionFixture<StandIn>
-    {
     }
 }

@@ -17,6 +17,10 @@ type internalServiceInstanceContent struct {
 	NfcService types.ManagedObjectReference `xml:"nfcService"`
 }
 
+func init() {
+	handlers = append(handlers, internalContent)
+}
+
 func internalContent(next http.Handler) http.Handler {
 	return http.HandlerFunc(func(w http.ResponseWriter, r *http.Request) {
 		if r.Method == http.MethodPost && r.URL.Path == "/sdk" {
