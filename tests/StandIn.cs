@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Collections.Generic;
 using System.IO;
 using Xunit;
 
@@ -13,6 +14,7 @@ namespace VISDKWrapper.Tests
     public class StandIn : IDisposable
     {
         private readonly Process m_process;
+        private readonly List<TalneRen> m_connected = new List<TalneRen>();
 
         public string Url { get; }
         public string User { get; }
@@ -25,7 +27,7 @@ namespace VISDKWrapper.Tests
         protected StandIn(params string[] flags)
         {
             string binary = Environment.GetEnvironmentVariable("VCSIM") ??
-                Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs/vcsim/vcsim");
+                Path.Combine(Path.GetDirectoryName(typeof(StandIn).Assembly.Location), "../../../../stubs/vcsim/vcsim");
             string listen = Environment.GetEnvironmentVariable("VCSIM_LISTEN") ?? "127.0.0.1:443";
             m_process = Process.Start(new ProcessStartInfo(binary, "-l " + listen + " " + String.Join(" ", flags))
             {
@@ -44,11 +46,18 @@ namespace VISDKWrapper.Tests
             TalneRen wrapper = new TalneRen();
             wrapper.SetVMFocus_tester("tests", "VISDKWrapperTests", 1, false);
             Assert.Equal(1, wrapper.Connect(Url, User, Password));
+            m_connected.Add(wrapper);
             return wrapper;
         }
 
+        /// <summary>
+        /// Disconnects what Connect handed out while the stand-in still answers (TalneRen's finalizer would
+        /// otherwise call it after it is gone), then stops it.
+        /// </summary>
         public void Dispose()
         {
+            foreach (TalneRen wrapper in m_connected)
+                wrapper.Disconnect();
             m_process.Kill();
             m_process.WaitForExit();
         }
