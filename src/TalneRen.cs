@@ -85,7 +85,10 @@ namespace VISDKWrapper
 			int rc = 0;
 			try{
 				if(logger != null)
+				{
 					logger.SetLogParameters(maxLogFiles, maxLogFilesDefault, logFileSize, logFileSizeDefault);
+					rc = 1;
+				}
 			}
 			catch( Exception ex ) {
 				String msg = "SetLogParameters Failed"+ex.GetType() + ex.ToString();
@@ -96,7 +99,11 @@ namespace VISDKWrapper
 		
 		public void ConfigLogging( string logFilePath, string strAppName, string commServer,string version, int logLevel, int maxLogFiles, int logFileSize, bool isShared)
 		{
-			
+			if(logger != null)
+			{
+				logger.SetLogFile(logFilePath, logLevel);
+				logger.SetLogParameters(maxLogFiles, 5, logFileSize, 10);
+			}
 		}
 
 		public TalneRen() { }
@@ -443,8 +450,8 @@ namespace VISDKWrapper
 				if(taskInfo.state == TaskInfoState.success)
 				{
 					// Only a successful task yields a result reference. For VM-creating tasks this
-					// is the new VM.
-					resultMoref = (ManagedObjectReference)taskInfo.result;
+					// is the new VM; a result of another type gives none.
+					resultMoref = taskInfo.result as ManagedObjectReference;
 				}
 				return true;
 			}

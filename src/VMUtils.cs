@@ -1779,7 +1779,8 @@ namespace VISDKWrapper
         }
         /// <summary>
         /// Polls the task until it reaches success or error, then blocks on property updates
-        /// between polls. It returns the final TaskInfo, or null with errorMsg set. errorMsg keeps
+        /// between polls. It returns the final TaskInfo (after a bounded wait, the task as it then
+        /// is), or null with errorMsg set. errorMsg keeps
         /// the first failure text, so a later generic timeout message does not overwrite a more
         /// specific exception message.
         /// </summary>
@@ -1872,6 +1873,8 @@ namespace VISDKWrapper
                     {
                         if (timeout == -1)
                             logger.Error(strMethodName, "Exceeded Maximum Wait for Task Attemtps for task {0}", taskMoRef.Value);
+                        else if (taskInfo != null)
+                            return taskInfo;    // a bounded wait gives the task still queued or running
                         if (string.IsNullOrEmpty(errorMsg))
                             errorMsg = "Timeout waiting for task";
                         return null;
