@@ -232,7 +232,7 @@ namespace VISDKWrapper
                 // A disk key has the form "<vmMoref>:<diskKey>", e.g. "vm-42:2000".
                 serverObjectRef.key = string.Format("{0}:{1}", vmMorefValue, diskKey);
                 serverObjectRef.serverUuid = vcUuid;
-                serverObjectRef.objectType = "virtualDisk";
+                serverObjectRef.objectType = "virtualDiskId";
 
                 PbmProfileId[] associatedProfiles = m_service.PbmQueryAssociatedProfile(m_serviceContent.profileManager,
                                                                                         serverObjectRef);

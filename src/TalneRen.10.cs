@@ -49,10 +49,9 @@ namespace VISDKWrapper
                 logger.error("Couldn't fetch config of VM {0} ", vmGuid);
                 return false;
             }
-            // Stays true only while every disk already carries the wanted policy; any disk that
-            // needs a change clears it, so an empty change list with this flag false is a failure,
-            // not a no-op.
-            Boolean hasVirtualDisk = true;
+            // Set once a disk is seen, so an empty change list with this flag false means the VM
+            // has no disk to attach the policy to.
+            Boolean hasVirtualDisk = false;
 
             List<VirtualDeviceConfigSpec> result = new List<VirtualDeviceConfigSpec>();
             foreach (VirtualDevice vD in vmConfigInfo.hardware.device)
@@ -60,6 +59,7 @@ namespace VISDKWrapper
                 if (vD is VirtualDisk)
                 {
                     VirtualDisk _disk = vD as VirtualDisk;
+                    hasVirtualDisk = true;
                     bool shouldCorrectStoragePolicy = true;
                     // Looks up the policy now on this disk, keyed by server instance, VM moref
                     // value and disk key.
@@ -80,7 +80,6 @@ namespace VISDKWrapper
                     }
                     if(shouldCorrectStoragePolicy)
                     {
-                        hasVirtualDisk = false;
                         VirtualMachineDefinedProfileSpec defPrSpec = new VirtualMachineDefinedProfileSpec();
                         defPrSpec.profileId = strStoragePolicyId;
 
@@ -96,8 +95,8 @@ namespace VISDKWrapper
                     }
                 }
             }
-            // No changes needed: true if every disk already had the policy, false if the loop
-            // never saw a disk to change.
+            // No changes needed: true if every disk already had the policy, false if the VM has
+            // no disk.
             if (result.Count == 0)
             {
                 if (hasVirtualDisk)

@@ -567,8 +567,8 @@ namespace VISDKWrapper
                         c_pbmPermissionsValid = true;
                     }
                 }
-                if (checkForUpdatePermission == true && c_pbmUpdatePermission == true && c_pbmViewPermission == true)    // Check for Update implies permissions to view profiles are available. 
-                    return true;
+                if (checkForUpdatePermission == true)    // Check for Update implies permissions to view profiles are available. 
+                    return c_pbmUpdatePermission == true && c_pbmViewPermission == true;
 
                 if (c_pbmViewPermission == true)
                     return true;

@@ -1264,6 +1264,14 @@ namespace Vim25Api
     {
     }
 
+    public class VirtualCdromRemoteAtapiBackingInfo : VirtualDeviceRemoteDeviceBackingInfo
+    {
+    }
+
+    public class VirtualCdromRemotePassthroughBackingInfo : VirtualDeviceRemoteDeviceBackingInfo
+    {
+    }
+
     public class VirtualController : VirtualDevice
     {
         public int busNumber;
@@ -1284,6 +1292,10 @@ namespace Vim25Api
     }
 
     public class VirtualDeviceBackingInfo
+    {
+    }
+
+    public class VirtualDeviceBusSlotInfo
     {
     }
 
@@ -1316,6 +1328,22 @@ namespace Vim25Api
     {
         public string fileName;
         public ManagedObjectReference datastore;
+    }
+
+    public class VirtualDevicePciBusSlotInfo : VirtualDeviceBusSlotInfo
+    {
+    }
+
+    public class VirtualDevicePipeBackingInfo : VirtualDeviceBackingInfo
+    {
+    }
+
+    public class VirtualDeviceRemoteDeviceBackingInfo : VirtualDeviceBackingInfo
+    {
+    }
+
+    public class VirtualDeviceURIBackingInfo : VirtualDeviceBackingInfo
+    {
     }
 
     public class VirtualDisk : VirtualDevice
@@ -1415,6 +1443,18 @@ namespace Vim25Api
         public string opaqueNetworkType;
     }
 
+    public class VirtualFloppy : VirtualDevice
+    {
+    }
+
+    public class VirtualFloppyDeviceBackingInfo : VirtualDeviceDeviceBackingInfo
+    {
+    }
+
+    public class VirtualFloppyImageBackingInfo : VirtualDeviceFileBackingInfo
+    {
+    }
+
     public class VirtualHardware
     {
         [XmlElement("device")]
@@ -1429,6 +1469,10 @@ namespace Vim25Api
     }
 
     public class VirtualIDEController : VirtualController
+    {
+    }
+
+    public class VirtualKeyboard : VirtualDevice
     {
     }
 
@@ -1713,12 +1757,36 @@ namespace Vim25Api
     {
     }
 
+    public class VirtualMachineVMCIDevice : VirtualDevice
+    {
+    }
+
     public class VirtualMachineVideoCard : VirtualDevice
     {
         public long videoRamSizeInKB;
     }
 
+    public class VirtualNVMEController : VirtualController
+    {
+    }
+
+    public class VirtualPCIController : VirtualController
+    {
+    }
+
     public class VirtualPCNet32 : VirtualEthernetCard
+    {
+    }
+
+    public class VirtualPS2Controller : VirtualController
+    {
+    }
+
+    public class VirtualPointingDevice : VirtualDevice
+    {
+    }
+
+    public class VirtualPointingDeviceDeviceBackingInfo : VirtualDeviceDeviceBackingInfo
     {
     }
 
@@ -1736,7 +1804,27 @@ namespace Vim25Api
     {
     }
 
+    public class VirtualSIOController : VirtualController
+    {
+    }
+
+    public class VirtualSerialPort : VirtualDevice
+    {
+    }
+
+    public class VirtualUSBController : VirtualController
+    {
+    }
+
+    public class VirtualUSBXHCIController : VirtualController
+    {
+    }
+
     public class VirtualVmxnet : VirtualEthernetCard
+    {
+    }
+
+    public class VirtualVmxnet2 : VirtualVmxnet
     {
     }
 

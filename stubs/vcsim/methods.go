@@ -56,6 +56,11 @@ func fault(msg string, f types.BaseMethodFault) soap.HasFault {
 }
 
 func writeResponse(w http.ResponseWriter, res soap.HasFault) {
+	writeResponseIn(w, res, "urn:vim25")
+}
+
+// writeResponseIn writes a method's answer with its response element in the namespace ns.
+func writeResponseIn(w http.ResponseWriter, res soap.HasFault, ns string) {
 	var out bytes.Buffer
 	fmt.Fprint(&out, xml.Header, `<soapenv:Envelope xmlns:soapenv="http://schemas.xmlsoap.org/soap/envelope/" `+
 		`xmlns:xsd="http://www.w3.org/2001/XMLSchema" xmlns:xsi="http://www.w3.org/2001/XMLSchema-instance"><soapenv:Body>`)
@@ -73,7 +78,7 @@ func writeResponse(w http.ResponseWriter, res soap.HasFault) {
 	} else {
 		w.WriteHeader(http.StatusOK)
 		val := reflect.ValueOf(res).Elem().FieldByName("Res")
-		_ = e.EncodeElement(val.Interface(), xml.StartElement{Name: xml.Name{Space: "urn:vim25", Local: val.Elem().Type().Name()}})
+		_ = e.EncodeElement(val.Interface(), xml.StartElement{Name: xml.Name{Space: ns, Local: val.Elem().Type().Name()}})
 		_ = e.Flush()
 	}
 	fmt.Fprint(&out, `</soapenv:Body></soapenv:Envelope>`)

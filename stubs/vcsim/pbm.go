@@ -1,0 +1,205 @@
+package main
+
+// The storage-policy service (/pbm) as vCenter's: the session is taken from the vcSessionCookie SOAP header
+// (the simulator reads only the HTTP cookie); the profiles that reconfigure specs attach to a VM's home and
+// disks are recorded and answered by PbmQueryAssociatedProfile and PbmQueryAssociatedEntity;
+// PbmFetchCapabilityMetadata describes the capabilities that the service's profiles use; PbmCheckCompatibility
+// places an existing profile on the asked datastores.
+
+import (
+	"bytes"
+	"fmt"
+	"io/ioutil"
+	"net/http"
+	"reflect"
+	"regexp"
+	"strings"
+	"sync"
+
+	pbmmethods "github.com/vmware/govmomi/pbm/methods"
+	pbmsim "github.com/vmware/govmomi/pbm/simulator"
+	pbmtypes "github.com/vmware/govmomi/pbm/types"
+	"github.com/vmware/govmomi/simulator"
+	"github.com/vmware/govmomi/vim25/soap"
+	"github.com/vmware/govmomi/vim25/types"
+)
+
+var (
+	sessionCookieHeader = regexp.MustCompile(`<(?:\w+:)?vcSessionCookie[^>]*>([^<]+)<`)
+	// pbmAssociations maps "objectType:key" (virtualMachine:vm-42, virtualDiskId:vm-42:2000) to a profile id.
+	pbmAssociations = map[string]string{}
+	pbmLock         sync.Mutex
+	pbmMethods      = map[string]func(req interface{}) soap.HasFault{
+		"PbmFetchCapabilityMetadata": pbmFetchCapabilityMetadata,
+		"PbmQueryAssociatedProfile":  pbmQueryAssociatedProfile,
+		"PbmQueryAssociatedEntity":   pbmQueryAssociatedEntity,
+		"PbmCheckCompatibility":      pbmCheckCompatibility,
+	}
+)
+
+func init() {
+	handlers = append(handlers, recordProfiles, pbmService)
+}
+
+func pbmTypeFunc(name string) (reflect.Type, bool) {
+	return types.TypeFunc()("pbm:" + name)
+}
+
+func pbmService(next http.Handler) http.Handler {
+	return http.HandlerFunc(func(w http.ResponseWriter, r *http.Request) {
+		if r.Method != http.MethodPost || r.URL.Path != "/pbm" {
+			next.ServeHTTP(w, r)
+			return
+		}
+		body, _ := ioutil.ReadAll(r.Body)
+		r.Body = ioutil.NopCloser(bytes.NewReader(body))
+		if m := sessionCookieHeader.FindSubmatch(body); m != nil {
+			if _, err := r.Cookie(soap.SessionCookieName); err != nil {
+				r.AddCookie(&http.Cookie{Name: soap.SessionCookieName, Value: string(m[1])})
+			}
+		}
+		method, err := simulator.UnmarshalBody(pbmTypeFunc, body)
+		if err != nil || pbmMethods[method.Name] == nil {
+			next.ServeHTTP(w, r)
+			return
+		}
+		pbmLock.Lock()
+		res := pbmMethods[method.Name](method.Body)
+		pbmLock.Unlock()
+		writeResponseIn(w, res, "urn:pbm")
+	})
+}
+
+// recordProfiles notes the profiles that a ReconfigVM_Task attaches, then lets the simulator reconfigure.
+func recordProfiles(next http.Handler) http.Handler {
+	return http.HandlerFunc(func(w http.ResponseWriter, r *http.Request) {
+		if r.Method == http.MethodPost && r.URL.Path == "/sdk" {
+			body, _ := ioutil.ReadAll(r.Body)
+			r.Body = ioutil.NopCloser(bytes.NewReader(body))
+			if bytes.Contains(body, []byte("ReconfigVM_Task")) {
+				if method, err := simulator.UnmarshalBody(types.TypeFunc(), body); err == nil && method.Name == "ReconfigVM_Task" {
+					spec := method.Body.(*types.ReconfigVM_Task).Spec
+					vm := method.This.Value
+					pbmLock.Lock()
+					associate("virtualMachine:"+vm, spec.VmProfile)
+					for _, change := range spec.DeviceChange {
+						c := change.GetVirtualDeviceConfigSpec()
+						if disk, ok := c.Device.(*types.VirtualDisk); ok && disk.Key >= 0 {
+							key := fmt.Sprintf("virtualDiskId:%s:%d", vm, disk.Key)
+							if c.Operation == types.VirtualDeviceConfigSpecOperationRemove {
+								delete(pbmAssociations, key)
+							} else {
+								associate(key, c.Profile)
+							}
+						}
+					}
+					pbmLock.Unlock()
+				}
+			}
+		}
+		next.ServeHTTP(w, r)
+	})
+}
+
+func associate(key string, specs []types.BaseVirtualMachineProfileSpec) {
+	for _, spec := range specs {
+		switch p := spec.(type) {
+		case *types.VirtualMachineDefinedProfileSpec:
+			pbmAssociations[key] = p.ProfileId
+		case *types.VirtualMachineEmptyProfileSpec:
+			delete(pbmAssociations, key)
+		}
+	}
+}
+
+func profileContent(ids []pbmtypes.PbmProfileId) ([]pbmtypes.BasePbmProfile, *soap.Fault) {
+	res := new(pbmsim.ProfileManager).PbmRetrieveContent(&pbmtypes.PbmRetrieveContent{ProfileIds: ids}).(*pbmmethods.PbmRetrieveContentBody)
+	if res.Fault_ != nil {
+		return nil, res.Fault_
+	}
+	return res.Res.Returnval, nil
+}
+
+func pbmFetchCapabilityMetadata(req interface{}) soap.HasFault {
+	r := req.(*pbmtypes.PbmFetchCapabilityMetadata)
+	resource := pbmtypes.PbmProfileResourceType{ResourceType: string(pbmtypes.PbmProfileResourceTypeEnumSTORAGE)}
+	if r.ResourceType != nil {
+		resource = *r.ResourceType
+	}
+	query := new(pbmsim.ProfileManager).PbmQueryProfile(&pbmtypes.PbmQueryProfile{ResourceType: resource}).(*pbmmethods.PbmQueryProfileBody)
+	body := &pbmmethods.PbmFetchCapabilityMetadataBody{Res: new(pbmtypes.PbmFetchCapabilityMetadataResponse)}
+	profiles, _ := profileContent(query.Res.Returnval)
+	categories := map[string]int{}
+	seen := map[string]bool{}
+	for _, p := range profiles {
+		cp, ok := p.(*pbmtypes.PbmCapabilityProfile)
+		if !ok {
+			continue
+		}
+		sub, ok := cp.Constraints.(*pbmtypes.PbmCapabilitySubProfileConstraints)
+		if !ok {
+			continue
+		}
+		for _, profile := range sub.SubProfiles {
+			for _, capability := range profile.Capability {
+				id := capability.Id.Namespace + "." + capability.Id.Id
+				if seen[id] {
+					continue
+				}
+				seen[id] = true
+				metadata := pbmtypes.PbmCapabilityMetadata{Id: capability.Id,
+					Summary: pbmtypes.PbmExtendedElementDescription{Label: capability.Id.Id, Key: capability.Id.Id}}
+				for _, constraint := range capability.Constraint {
+					for _, property := range constraint.PropertyInstance {
+						metadata.PropertyMetadata = append(metadata.PropertyMetadata, pbmtypes.PbmCapabilityPropertyMetadata{
+							Id: property.Id, Summary: pbmtypes.PbmExtendedElementDescription{Label: property.Id, Key: property.Id},
+							DefaultValue: property.Value})
+					}
+				}
+				i, ok := categories[capability.Id.Namespace]
+				if !ok {
+					i = len(body.Res.Returnval)
+					categories[capability.Id.Namespace] = i
+					body.Res.Returnval = append(body.Res.Returnval, pbmtypes.PbmCapabilityMetadataPerCategory{SubCategory: capability.Id.Namespace})
+				}
+				body.Res.Returnval[i].CapabilityMetadata = append(body.Res.Returnval[i].CapabilityMetadata, metadata)
+			}
+		}
+	}
+	return body
+}
+
+func pbmQueryAssociatedProfile(req interface{}) soap.HasFault {
+	entity := req.(*pbmtypes.PbmQueryAssociatedProfile).Entity
+	body := &pbmmethods.PbmQueryAssociatedProfileBody{Res: new(pbmtypes.PbmQueryAssociatedProfileResponse)}
+	if id, ok := pbmAssociations[entity.ObjectType+":"+entity.Key]; ok {
+		body.Res.Returnval = []pbmtypes.PbmProfileId{{UniqueId: id}}
+	}
+	return body
+}
+
+func pbmQueryAssociatedEntity(req interface{}) soap.HasFault {
+	r := req.(*pbmtypes.PbmQueryAssociatedEntity)
+	body := &pbmmethods.PbmQueryAssociatedEntityBody{Res: new(pbmtypes.PbmQueryAssociatedEntityResponse)}
+	for key, id := range pbmAssociations {
+		kind := key[:strings.IndexByte(key, ':')]
+		if id == r.Profile.UniqueId && (r.EntityType == "" || r.EntityType == kind) {
+			body.Res.Returnval = append(body.Res.Returnval, pbmtypes.PbmServerObjectRef{ObjectType: kind, Key: key[len(kind)+1:]})
+		}
+	}
+	return body
+}
+
+func pbmCheckCompatibility(req interface{}) soap.HasFault {
+	r := req.(*pbmtypes.PbmCheckCompatibility)
+	if _, f := profileContent([]pbmtypes.PbmProfileId{r.Profile}); f != nil {
+		return &pbmmethods.PbmCheckCompatibilityBody{Fault_: f}
+	}
+	body := &pbmmethods.PbmCheckCompatibilityBody{Res: new(pbmtypes.PbmCheckCompatibilityResponse)}
+	for _, hub := range r.HubsToSearch {
+		if simulator.Map.Get(types.ManagedObjectReference{Type: hub.HubType, Value: hub.HubId}) != nil {
+			body.Res.Returnval = append(body.Res.Returnval, pbmtypes.PbmPlacementCompatibilityResult{Hub: hub})
+		}
+	}
+	return body
+}
