@@ -120,6 +120,31 @@ func profileContent(ids []pbmtypes.PbmProfileId) ([]pbmtypes.BasePbmProfile, *so
 	return res.Res.Returnval, nil
 }
 
+// capabilities lists the capabilities that a profile's rules use.
+func capabilities(p pbmtypes.BasePbmProfile) []pbmtypes.PbmCapabilityInstance {
+	var list []pbmtypes.PbmCapabilityInstance
+	if cp, ok := p.(*pbmtypes.PbmCapabilityProfile); ok {
+		if sub, ok := cp.Constraints.(*pbmtypes.PbmCapabilitySubProfileConstraints); ok {
+			for _, profile := range sub.SubProfiles {
+				list = append(list, profile.Capability...)
+			}
+		}
+	}
+	return list
+}
+
+func profileHasCapability(id string, capability string) bool {
+	profiles, _ := profileContent([]pbmtypes.PbmProfileId{{UniqueId: id}})
+	for _, p := range profiles {
+		for _, c := range capabilities(p) {
+			if c.Id.Id == capability {
+				return true
+			}
+		}
+	}
+	return false
+}
+
 func pbmFetchCapabilityMetadata(req interface{}) soap.HasFault {
 	r := req.(*pbmtypes.PbmFetchCapabilityMetadata)
 	resource := pbmtypes.PbmProfileResourceType{ResourceType: string(pbmtypes.PbmProfileResourceTypeEnumSTORAGE)}
@@ -129,42 +154,43 @@ func pbmFetchCapabilityMetadata(req interface{}) soap.HasFault {
 	query := new(pbmsim.ProfileManager).PbmQueryProfile(&pbmtypes.PbmQueryProfile{ResourceType: resource}).(*pbmmethods.PbmQueryProfileBody)
 	body := &pbmmethods.PbmFetchCapabilityMetadataBody{Res: new(pbmtypes.PbmFetchCapabilityMetadataResponse)}
 	profiles, _ := profileContent(query.Res.Returnval)
+	var offered []pbmtypes.PbmCapabilityInstance
+	for _, p := range profiles {
+		offered = append(offered, capabilities(p)...)
+	}
+	// An installed IO filter offers a capability named as the filter, in the data service namespace.
+	for _, filters := range ioFilters {
+		for _, filter := range filters {
+			offered = append(offered, pbmtypes.PbmCapabilityInstance{
+				Id: pbmtypes.PbmCapabilityMetadataUniqueId{Namespace: "com.vmware.storageprofile.dataservice", Id: filter.Name},
+				Constraint: []pbmtypes.PbmCapabilityConstraintInstance{{PropertyInstance: []pbmtypes.PbmCapabilityPropertyInstance{
+					{Id: filter.Name, Value: true}}}}})
+		}
+	}
 	categories := map[string]int{}
 	seen := map[string]bool{}
-	for _, p := range profiles {
-		cp, ok := p.(*pbmtypes.PbmCapabilityProfile)
-		if !ok {
+	for _, capability := range offered {
+		id := capability.Id.Namespace + "." + capability.Id.Id
+		if seen[id] {
 			continue
 		}
-		sub, ok := cp.Constraints.(*pbmtypes.PbmCapabilitySubProfileConstraints)
-		if !ok {
-			continue
-		}
-		for _, profile := range sub.SubProfiles {
-			for _, capability := range profile.Capability {
-				id := capability.Id.Namespace + "." + capability.Id.Id
-				if seen[id] {
-					continue
-				}
-				seen[id] = true
-				metadata := pbmtypes.PbmCapabilityMetadata{Id: capability.Id,
-					Summary: pbmtypes.PbmExtendedElementDescription{Label: capability.Id.Id, Key: capability.Id.Id}}
-				for _, constraint := range capability.Constraint {
-					for _, property := range constraint.PropertyInstance {
-						metadata.PropertyMetadata = append(metadata.PropertyMetadata, pbmtypes.PbmCapabilityPropertyMetadata{
-							Id: property.Id, Summary: pbmtypes.PbmExtendedElementDescription{Label: property.Id, Key: property.Id},
-							DefaultValue: property.Value})
-					}
-				}
-				i, ok := categories[capability.Id.Namespace]
-				if !ok {
-					i = len(body.Res.Returnval)
-					categories[capability.Id.Namespace] = i
-					body.Res.Returnval = append(body.Res.Returnval, pbmtypes.PbmCapabilityMetadataPerCategory{SubCategory: capability.Id.Namespace})
-				}
-				body.Res.Returnval[i].CapabilityMetadata = append(body.Res.Returnval[i].CapabilityMetadata, metadata)
+		seen[id] = true
+		metadata := pbmtypes.PbmCapabilityMetadata{Id: capability.Id,
+			Summary: pbmtypes.PbmExtendedElementDescription{Label: capability.Id.Id, Key: capability.Id.Id}}
+		for _, constraint := range capability.Constraint {
+			for _, property := range constraint.PropertyInstance {
+				metadata.PropertyMetadata = append(metadata.PropertyMetadata, pbmtypes.PbmCapabilityPropertyMetadata{
+					Id: property.Id, Summary: pbmtypes.PbmExtendedElementDescription{Label: property.Id, Key: property.Id},
+					DefaultValue: property.Value})
 			}
 		}
+		i, ok := categories[capability.Id.Namespace]
+		if !ok {
+			i = len(body.Res.Returnval)
+			categories[capability.Id.Namespace] = i
+			body.Res.Returnval = append(body.Res.Returnval, pbmtypes.PbmCapabilityMetadataPerCategory{SubCategory: capability.Id.Namespace})
+		}
+		body.Res.Returnval[i].CapabilityMetadata = append(body.Res.Returnval[i].CapabilityMetadata, metadata)
 	}
 	return body
 }
