@@ -738,6 +738,9 @@ namespace VISDKWrapper
 
           // Find this file in fileListFromDSBrowser
           var fileFromDeviceQuery = fileListFromDSBrowser.Find(SVMFileLib => SVMFileLib.strName == vmFile.strName);
+          // A file missing from the listing (empty name) keeps what the layout says.
+          if (String.IsNullOrEmpty(fileFromDeviceQuery.strName))
+            fileFromDeviceQuery = vmFile;
 
           // Update modified time
           vmFile.modifiedTime = fileFromDeviceQuery.modifiedTime;

@@ -342,8 +342,8 @@ namespace VISDKWrapper {
             layout = (VirtualMachineFileLayout)_GetPropFromMoref(vmMoref, "layout");
             VirtualMachineFileLayoutSnapshotLayout[] snaplayout = null;
 
-            // get all the snapshot layout
-            snaplayout = layout.snapshot;
+            // get all the snapshot layout (none when the VM has no snapshot)
+            snaplayout = layout.snapshot ?? new VirtualMachineFileLayoutSnapshotLayout[0];
 
             foreach (var snapsht in snaplayout)
             {

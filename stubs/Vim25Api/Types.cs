@@ -300,6 +300,10 @@ namespace Vim25Api
         public DateTime modification;
     }
 
+    public class FileLocked : FileFault
+    {
+    }
+
     public class FileQueryFlags
     {
         public bool modification;
@@ -1287,6 +1291,10 @@ namespace Vim25Api
     {
     }
 
+    public class VirtualDeviceBusSlotInfo
+    {
+    }
+
     public class VirtualDeviceConfigSpec
     {
         public VirtualDeviceConfigSpecOperation operation;
@@ -1316,6 +1324,10 @@ namespace Vim25Api
     {
         public string fileName;
         public ManagedObjectReference datastore;
+    }
+
+    public class VirtualDevicePciBusSlotInfo : VirtualDeviceBusSlotInfo
+    {
     }
 
     public class VirtualDisk : VirtualDevice
@@ -1429,6 +1441,10 @@ namespace Vim25Api
     }
 
     public class VirtualIDEController : VirtualController
+    {
+    }
+
+    public class VirtualKeyboard : VirtualDevice
     {
     }
 
@@ -1713,12 +1729,32 @@ namespace Vim25Api
     {
     }
 
+    public class VirtualMachineVMCIDevice : VirtualDevice
+    {
+    }
+
     public class VirtualMachineVideoCard : VirtualDevice
     {
         public long videoRamSizeInKB;
     }
 
+    public class VirtualPCIController : VirtualController
+    {
+    }
+
     public class VirtualPCNet32 : VirtualEthernetCard
+    {
+    }
+
+    public class VirtualPS2Controller : VirtualController
+    {
+    }
+
+    public class VirtualPointingDevice : VirtualDevice
+    {
+    }
+
+    public class VirtualPointingDeviceDeviceBackingInfo : VirtualDeviceDeviceBackingInfo
     {
     }
 
@@ -1733,6 +1769,10 @@ namespace Vim25Api
     }
 
     public class VirtualSCSIPassthrough : VirtualDevice
+    {
+    }
+
+    public class VirtualSIOController : VirtualController
     {
     }
 

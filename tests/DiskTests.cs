@@ -1,0 +1,151 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using CVVSWrapperLibManaged;
+using Vim25Api;
+using Xunit;
+
+namespace VISDKWrapper.Tests
+{
+    public class DiskTests : IClassFixture<StandIn>, IDisposable
+    {
+        private const string VM = "DC0_H0_VM1";
+        private readonly StandIn m_vc;
+        private readonly TalneRen m_ti;
+
+        public DiskTests(StandIn vc)
+        {
+            m_vc = vc;
+            m_ti = vc.Connect();
+        }
+
+        public void Dispose()
+        {
+            m_ti.Disconnect();
+        }
+
+        private ManagedObjectReference Moref(string vm)
+        {
+            return m_ti.GetVMInfoForVM(vm, "", "", 0, 0).moRef;
+        }
+
+        private VirtualDevice[] Devices(string vm)
+        {
+            return ((VirtualMachineConfigInfo)m_ti._GetPropFromMoref(Moref(vm), "config")).hardware.device;
+        }
+
+        private VirtualDisk Disk(string vm, string file)
+        {
+            return Devices(vm).OfType<VirtualDisk>().FirstOrDefault(d => ((VirtualDeviceFileBackingInfo)d.backing).fileName == file);
+        }
+
+        // The stand-in's datastore LocalDS_0 is a folder on this machine.
+        private string Local(string file)
+        {
+            string url = m_ti.GetDSInfoForDS("LocalDS_0", "", "", 0, 0).strDatastorePath;
+            return Path.Combine(url, file.Substring(file.IndexOf(']') + 2));
+        }
+
+        [Fact]
+        public void DiskIsAddedGivenANewUuidSizedAndRemoved()
+        {
+            const string file = "[LocalDS_0] DC0_H0_VM1/extra.vmdk";
+            Assert.Equal(1, m_ti.AddDiskToVM(VM, "", file, 2 * 1024 * 1024, true, false, false, false, false));
+            VirtualDisk disk = Disk(VM, file);
+            Assert.Equal(2048, disk.capacityInKB);
+            Assert.True(File.Exists(Local(file)));
+
+            string uuid = ((VirtualDiskFlatVer2BackingInfo)disk.backing).uuid;
+            Assert.Equal(1, m_ti.ChangeDiskUUID(VM, "", file));
+            Assert.NotEqual(uuid, ((VirtualDiskFlatVer2BackingInfo)Disk(VM, file).backing).uuid);
+
+            Assert.Equal(1, m_ti.RemoveDiskFromVM(VM, "", file, true));
+            Assert.Null(Disk(VM, file));
+            Assert.False(File.Exists(Local(file)));
+        }
+
+        [Fact]
+        public void ExistingDiskIsAttachedAndSized()
+        {
+            const string file = "[LocalDS_0] DC0_H0_VM1/data.vmdk";
+            File.WriteAllBytes(Local(file), new byte[0]);
+            File.WriteAllBytes(Local(file).Replace(".vmdk", "-flat.vmdk"), new byte[12345]);
+            Assert.Equal(1, m_ti.AddDiskToVM(VM, "", file, 1024 * 1024, true, false, true, false, false));
+            VirtualMachineFileLayoutEx layout = (VirtualMachineFileLayoutEx)m_ti._GetPropFromMoref(Moref(VM), "layoutEx");
+            SDiskLib disk = new SDiskLib { strFileName = file, nDeviceKey = Disk(VM, file).key };
+            Assert.Equal(12345, m_ti.GetVMDiskCurrSize(disk, layout.disk, layout.file.ToDictionary(f => f.key)));
+            Assert.Equal(1, m_ti.RemoveDiskFromVM(VM, "", file, false));
+            Assert.True(File.Exists(Local(file)));
+        }
+
+        [Fact]
+        public void MissingDisksAndVMsAreRefused()
+        {
+            Assert.Equal(0, m_ti.RemoveDiskFromVM(VM, "", "[LocalDS_0] DC0_H0_VM1/none.vmdk", false));
+            Assert.Equal(0, m_ti.ChangeDiskUUID(VM, "", "[LocalDS_0] DC0_H0_VM1/none.vmdk"));
+            Assert.Equal(0, m_ti.AddDiskToVM("NoSuchVM", "", "[LocalDS_0] x/x.vmdk", 1024, true, false, false, false, false));
+            Assert.Equal(0, m_ti.DeleteVMDiskFiles("NoSuchVM", ""));
+            Assert.False(m_ti.RemoveISOFromVM(VM, "", "[LocalDS_0] none.iso", true));
+            Assert.Equal(0, m_ti.GetDiskSizeFromList("x", null, null));
+        }
+
+        [Fact]
+        public void IsoIsRemovedFromTheCdrom()
+        {
+            const string iso = "[LocalDS_0] DC0_H0_VM1/boot.iso";
+            SvcConnection connection = new SvcConnection("ServiceInstance", new EvDebugWrapperNative("tests", "VISDKWrapperTests", 1));
+            Assert.True(connection.Connect(m_vc.Url, m_vc.User, m_vc.Password));
+            VirtualCdrom cdrom = Devices(VM).OfType<VirtualCdrom>().First();
+            cdrom.backing = new VirtualCdromIsoBackingInfo { fileName = iso };
+            connection.Service.ReconfigVM_Task(Moref(VM), new VirtualMachineConfigSpec { deviceChange = new[] { new VirtualDeviceConfigSpec
+                { operation = VirtualDeviceConfigSpecOperation.edit, operationSpecified = true, device = cdrom } } });
+            connection.Disconnect();
+            Assert.IsType<VirtualCdromIsoBackingInfo>(Devices(VM).OfType<VirtualCdrom>().First().backing);
+
+            Assert.True(m_ti.RemoveISOFromVM(VM, "", iso, false));
+            Assert.IsType<VirtualCdromAtapiBackingInfo>(Devices(VM).OfType<VirtualCdrom>().First().backing);
+        }
+
+        [Fact]
+        public void DisksLockedByAnotherVMNeedConsolidationUntilDetached()
+        {
+            const string vm = "DC0_C0_RP0_VM1", disk = "[LocalDS_0] DC0_C0_RP0_VM1/disk1.vmdk";
+            string snap = "";
+            bool retry;
+            Assert.True(m_ti.ConsolidateVMDisks(vm, "", out retry));
+            Assert.Equal(1, m_ti.AddDiskToVM(VM, "", disk, 1024 * 1024, true, false, true, false, false));
+            Assert.Equal(1, m_ti.CreateBackupSnapshot(vm, "", false, false, ref snap));
+            Assert.Equal(1, m_ti.RemoveSnapshot(vm, "", snap));
+            Assert.True(m_ti.CheckVMConsolidateStatus(vm, ""));
+
+            Assert.False(m_ti.ConsolidateVMDisks(vm, "", out retry));
+            Assert.Contains("[" + disk + "] is attached to virtual machine [" + VM + "]", m_ti.GetLastErrorString());
+            Assert.True(retry);
+            Assert.Equal(1, m_ti.RemoveDiskFromVM(VM, "", disk, false));
+            Assert.True(m_ti.ConsolidateVMDisks(vm, "", out retry));
+            Assert.False(m_ti.CheckVMConsolidateStatus(vm, ""));
+        }
+
+        [Fact]
+        public void DiskFilesAreDeletedAndAVMIsStubbed()
+        {
+            const string vm = "DC0_C0_RP0_VM0";
+            string file = "[LocalDS_0] " + vm + "/disk1.vmdk";
+            string guid = m_ti.GetVMInfoForVM(vm, "", "", 0, 0).strBiosUuid;
+            Assert.True(File.Exists(Local(file)));
+            Assert.Equal(0, m_ti.DeleteVMDiskFiles(vm, "not-its-guid"));
+            Assert.True(File.Exists(Local(file)));
+            Assert.Equal(1, m_ti.DeleteVMDiskFiles(vm, guid));
+            Assert.False(File.Exists(Local(file)));
+
+            StubVMCtxLib ctx = new StubVMCtxLib { strVMName = "DC0_H0_VM0", strHostName = "DC0_H0", strDatacenterName = "DC0" };
+            ctx.strVMGuid = m_ti.GetVMInfoForVM(ctx.strVMName, "", "", 0, 0).strBiosUuid;
+            Assert.True(m_ti.StubVM(ref ctx));
+            Assert.Equal(ctx.nTotalDisks, ctx.nDisksDeleted);
+            Assert.False(ctx.bPartialSuccess);
+            Assert.Empty(Devices(ctx.strVMName).OfType<VirtualDisk>());
+            Assert.False(File.Exists(Local("[LocalDS_0] DC0_H0_VM0/disk1.vmdk")));
+        }
+    }
+}
