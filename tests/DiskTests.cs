@@ -47,6 +47,16 @@ namespace VISDKWrapper.Tests
             return Path.Combine(url, file.Substring(file.IndexOf(']') + 2));
         }
 
+        // The guest writes to its disk: bytes at an offset of the disk's extent on the datastore.
+        private void Write(string disk, long offset, int length)
+        {
+            using (FileStream extent = File.OpenWrite(Local(disk).Replace(".vmdk", "-flat.vmdk")))
+            {
+                extent.Seek(offset, SeekOrigin.Begin);
+                extent.Write(Enumerable.Repeat((byte)0xAB, length).ToArray(), 0, length);
+            }
+        }
+
         [Fact]
         public void DiskIsAddedGivenANewUuidSizedAndRemoved()
         {
@@ -125,6 +135,36 @@ namespace VISDKWrapper.Tests
             Assert.Equal(1, m_ti.RemoveDiskFromVM(VM, "", disk, false));
             Assert.True(m_ti.ConsolidateVMDisks(vm, "", out retry));
             Assert.False(m_ti.CheckVMConsolidateStatus(vm, ""));
+        }
+
+        [Fact]
+        public void ChangedAreasBetweenSnapshotsAreThoseWritten()
+        {
+            const string vm = "DC0_C0_RP0_VM1", disk = "[LocalDS_0] DC0_C0_RP0_VM1/disk1.vmdk";
+            Assert.Equal(1, m_ti.ConfigureChangeTracking(vm, "", false));
+            Assert.Equal(1, m_ti.SetChangeTrackingEnabled(vm, ""));
+            Write(disk, 128 * 1024, 100);
+            string first = "", second = "";
+            Assert.Equal(1, m_ti.CreateBackupSnapshot(vm, "", false, false, ref first));
+            Assert.Equal(0, m_ti.SetChangeTrackingEnabled(vm, ""));
+            string changeId = m_ti.GetChangeIdForDisk(vm, "", disk, first);
+            Assert.NotEmpty(changeId);
+            SDiskChangeInfoLib areas = m_ti.QueryChangedDiskAreas(vm, "", disk, "", 0, first);
+            Assert.Equal(new[] { new SDiskChangeExtentLib { llStart = 128 * 1024, llLength = 64 * 1024 } }, areas.changedAreaList);
+
+            Write(disk, 512 * 1024, 10);
+            Write(disk, 600 * 1024, 10);
+            Assert.Equal(1, m_ti.CreateBackupSnapshot(vm, "", false, false, ref second));
+            Assert.NotEqual(changeId, m_ti.GetChangeIdForDisk(vm, "", disk, second));
+            areas = m_ti.QueryChangedDiskAreas(vm, "", disk, changeId, 0, second);
+            Assert.Equal(new[] { new SDiskChangeExtentLib { llStart = 512 * 1024, llLength = 128 * 1024 } }, areas.changedAreaList);
+            Assert.Equal(1024 * 1024, areas.llLength);
+            Assert.Empty(m_ti.QueryChangedDiskAreas(vm, "", "[LocalDS_0] none.vmdk", changeId, 0, second).changedAreaList);
+            Assert.Equal("", m_ti.GetChangeIdForDisk(vm, "", "[LocalDS_0] none.vmdk", second));
+
+            Assert.Equal(1, m_ti.RemoveSnapshots(vm, ""));
+            Assert.Equal(1, m_ti.SetChangeTrackingDisabled(vm, ""));
+            Assert.False(((VirtualMachineConfigInfo)m_ti._GetPropFromMoref(Moref(vm), "config")).changeTrackingEnabled);
         }
 
         [Fact]
