@@ -455,8 +455,7 @@ namespace VISDKWrapper {
                     DiskManagerLeaseInfo = GetHostDiskManagerLeaseInfo(bMultiExtent, DiskManagerMoref, snapshotMoref, strDiskPath);
                     // Every call here is paired with the StopDiskLeaseRenewTimer in the finally
                     // block, so the shared timer keeps running while at least one lease is open.
-                    // It is started before the null check, so the finally block's decrement always
-                    // has a matching increment.
+                    // The finally block stops it only when a disk manager was found, as here.
                     StartDiskLeaseRenewTimer();
                     if (DiskManagerLeaseInfo != null)
                     {
@@ -689,7 +688,8 @@ namespace VISDKWrapper {
                         _connection.Service.ReleaseLease(DiskManagerLeaseInfo.lease);
                     }
                 }
-                StopDiskLeaseRenewTimer();
+                if (DiskManagerMoref != null)
+                    StopDiskLeaseRenewTimer();
             }
             return nResult;
         }

@@ -168,6 +168,36 @@ namespace VISDKWrapper.Tests
         }
 
         [Fact]
+        public void SnapshotDiskBlocksAreMappedThroughTheDiskManagerLease()
+        {
+            const string disk = "[LocalDS_0] DC0_H0_VM1/disk1.vmdk", extent = "[LocalDS_0] DC0_H0_VM1/disk1-flat.vmdk";
+            Write(disk, 64 * 1024, 100);
+            Write(disk, 320 * 1024, 100);
+            string snap = "";
+            Assert.Equal(1, m_ti.CreateBackupSnapshot(VM, "", false, false, ref snap));
+            SDiskTotalBlockInfoLib blocks = new SDiskTotalBlockInfoLib();
+            List<SVMOptionValueLib> attributes = null;
+            Assert.Equal(1, m_ti.GetDiskBlockInfoList(VM, "", snap, disk, false, ref blocks, ref attributes));
+            Assert.Equal(1024 * 1024, blocks.totalsize);
+            Assert.Equal(new[] { 64 * 1024L, 320 * 1024L }, blocks.TotalMapAreaList.Single(m => m.element == extent).MapAreaList.Select(e => e.physicalStart));
+            Assert.Equal(1024 * 1024, blocks.TotalMapAreaList.SelectMany(m => m.MapAreaList).Sum(e => e.length));
+            Assert.Contains(attributes, a => a.key == "ddb.thinProvisioned" && a.value == "1");
+
+            ManagedObjectReference snapMoref = new ManagedObjectReference { type = "VirtualMachineSnapshot", Value = snap };
+            HostDiskManagerLeaseInfo lease = m_ti.GetHostDiskManagerLeaseInfo(true, m_ti._connection.InternalContent.diskManager, snapMoref, disk);
+            ManagedObjectReference leaseMoref = lease.lease;
+            HostDiskBlockInfo region = lease.blockInfo;
+            Assert.True(m_ti.LeaseMapDiskRegion(256 * 1024, 768 * 1024, ref leaseMoref, ref region));
+            Assert.Equal(256 * 1024, region.mapStart);
+            Assert.Equal(320 * 1024, region.map.Single(m => m.element == extent).extent.Single().logicalStart);
+
+            Assert.Null(m_ti.GetHostDiskManagerLeaseInfo(true, m_ti._connection.InternalContent.diskManager, snapMoref, "[LocalDS_0] none.vmdk"));
+            Assert.Equal(0, m_ti.GetDiskBlockInfoList(VM, "", "snapshot-999", disk, false, ref blocks, ref attributes));
+            Assert.Empty(blocks.TotalMapAreaList);
+            Assert.Equal(1, m_ti.RemoveSnapshot(VM, "", snap));
+        }
+
+        [Fact]
         public void DiskFilesAreDeletedAndAVMIsStubbed()
         {
             const string vm = "DC0_C0_RP0_VM0";

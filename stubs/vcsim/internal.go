@@ -14,7 +14,8 @@ import (
 )
 
 type internalServiceInstanceContent struct {
-	NfcService types.ManagedObjectReference `xml:"nfcService"`
+	NfcService  types.ManagedObjectReference `xml:"nfcService"`
+	DiskManager types.ManagedObjectReference `xml:"diskManager"`
 }
 
 func init() {
@@ -28,7 +29,8 @@ func internalContent(next http.Handler) http.Handler {
 			r.Body = ioutil.NopCloser(bytes.NewReader(body))
 			if bytes.Contains(body, []byte("<RetrieveInternalContent ")) || bytes.Contains(body, []byte(":RetrieveInternalContent ")) {
 				content := internalServiceInstanceContent{
-					NfcService: types.ManagedObjectReference{Type: "NfcService", Value: "NfcService"},
+					NfcService:  types.ManagedObjectReference{Type: "NfcService", Value: "NfcService"},
+					DiskManager: diskManager,
 				}
 				val, _ := xml.Marshal(content)
 				val = bytes.TrimSuffix(bytes.TrimPrefix(val, []byte("<internalServiceInstanceContent>")), []byte("</internalServiceInstanceContent>"))
