@@ -342,8 +342,8 @@ namespace VISDKWrapper {
             layout = (VirtualMachineFileLayout)_GetPropFromMoref(vmMoref, "layout");
             VirtualMachineFileLayoutSnapshotLayout[] snaplayout = null;
 
-            // get all the snapshot layout
-            snaplayout = layout.snapshot;
+            // get all the snapshot layout (none when the VM has no snapshot)
+            snaplayout = layout.snapshot ?? new VirtualMachineFileLayoutSnapshotLayout[0];
 
             foreach (var snapsht in snaplayout)
             {
@@ -455,8 +455,7 @@ namespace VISDKWrapper {
                     DiskManagerLeaseInfo = GetHostDiskManagerLeaseInfo(bMultiExtent, DiskManagerMoref, snapshotMoref, strDiskPath);
                     // Every call here is paired with the StopDiskLeaseRenewTimer in the finally
                     // block, so the shared timer keeps running while at least one lease is open.
-                    // It is started before the null check, so the finally block's decrement always
-                    // has a matching increment.
+                    // The finally block stops it only when a disk manager was found, as here.
                     StartDiskLeaseRenewTimer();
                     if (DiskManagerLeaseInfo != null)
                     {
@@ -689,7 +688,8 @@ namespace VISDKWrapper {
                         _connection.Service.ReleaseLease(DiskManagerLeaseInfo.lease);
                     }
                 }
-                StopDiskLeaseRenewTimer();
+                if (DiskManagerMoref != null)
+                    StopDiskLeaseRenewTimer();
             }
             return nResult;
         }
