@@ -48,7 +48,7 @@ namespace VISDKWrapper.Tests
             Assert.True(wrapper.GetConnectionApiVersion() > 0);
             string server, user, password;
             wrapper.GetCredentials(out server, out user, out password);
-            Assert.Equal(new[] { "127.0.0.1", m_vc.User, m_vc.Password }, new[] { server, user, password });
+            Assert.Equal(new[] { new Uri(m_vc.Url).Host, m_vc.User, m_vc.Password }, new[] { server, user, password });
 
             TalneRen second = new TalneRen();
             second.SetVMFocus_tester("tests", "VISDKWrapperTests", 1, false);
