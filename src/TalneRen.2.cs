@@ -41,9 +41,9 @@ namespace VISDKWrapper
                 try
                 {
                     SVMInfoLib vmInfo = _GetVMInfoFromVMMoref(arrVMMoRef[j], nBasicPropFlags, nExPropFlags);
-                    // Virtual machines whose fault tolerance state is 1 and role is 2 are left out
-                    // of the list entirely.
-                    if (vmInfo.faultToleranceState == 1 && vmInfo.faultToleranceRole == 2)
+                    // Secondary fault-tolerance VMs (role 2 with fault tolerance configured) are left
+                    // out of the list entirely.
+                    if (vmInfo.faultToleranceState != 0 && vmInfo.faultToleranceRole == 2)
                     {
                         continue;
                     }

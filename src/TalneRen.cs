@@ -687,7 +687,7 @@ namespace VISDKWrapper
 			try
 			{    		
 				ObjectContent[] oContents = new ObjectContent[1];
-				if (0 == vmUtils.GetAllComputeResources(ref oContents))
+				if (0 == vmUtils.GetAllManagedObjectForVC(ref oContents))
 				{
 					logger.Debug("GetAllManagedObjects", "Failed");
 					return -1;

@@ -62,7 +62,7 @@ namespace VISDKWrapper
             }
 
             String hostDataCenterUUID, hostDataCenterName;
-            m_vmUtils.GetHostDatacenter(hostMoref, out hostDataCenterUUID, out hostDataCenterName);
+            m_vmUtils.GetHostDatacenter(hostMoref, out hostDataCenterName, out hostDataCenterUUID);
 
             ManagedObjectReference viewMgr = null;
 

@@ -567,7 +567,7 @@ namespace VISDKWrapper
                             // property did come back. When everything is missing, only the summary
                             // error below is written.
                             if (nCount > 0)
-                                logger.Error(strMethodName, "Missed property [{0}] for [{1}] - {2}", missingProperty.path, missingProperty.fault.ToString());
+                                logger.Error(strMethodName, "Missed property [{0}] for [{1}] - {2}", missingProperty.path, hostMoref.Value, missingProperty.fault.ToString());
                             if (string.IsNullOrEmpty(strLastError))
                                 strLastError = missingProperty.fault.ToString();
                         }
@@ -970,8 +970,8 @@ namespace VISDKWrapper
 
         /// <summary>
         /// Walks from the root folder through folders and each datacenter's hostFolder, and returns
-        /// host and name for every compute resource and cluster. Returns 1 on success and 0 on
-        /// failure.
+        /// host and name for every compute resource and cluster, and the name of every VM on their
+        /// hosts. Returns 1 on success and 0 on failure.
         /// </summary>
         public int GetAllManagedObjectForVC(ref Vim25Api.ObjectContent[] objContent)
         {
@@ -993,12 +993,23 @@ namespace VISDKWrapper
                 traversalSpec1.path = "childEntity";
                 traversalSpec1.name = "traverseChild";
                 traversalSpec1.skip = false;
+                Vim25Api.TraversalSpec hostToVm = new Vim25Api.TraversalSpec();
+                hostToVm.type = "HostSystem";
+                hostToVm.path = "vm";
+                hostToVm.skip = false;
+
+                Vim25Api.TraversalSpec crToHost = new Vim25Api.TraversalSpec();
+                crToHost.type = "ComputeResource";
+                crToHost.path = "host";
+                crToHost.skip = false;
+                crToHost.selectSet = new Vim25Api.SelectionSpec[] { hostToVm };
+
                 // The unnamed first selection points back at "traverseChild", so nested folders
                 // are walked to any depth.
-                traversalSpec1.selectSet = new Vim25Api.SelectionSpec[] { new Vim25Api.SelectionSpec(), traversalSpec };
+                traversalSpec1.selectSet = new Vim25Api.SelectionSpec[] { new Vim25Api.SelectionSpec(), traversalSpec, crToHost };
                 traversalSpec1.selectSet[0].name = traversalSpec1.name;
 
-                Vim25Api.PropertySpec[] propertySpec = new Vim25Api.PropertySpec[2];
+                Vim25Api.PropertySpec[] propertySpec = new Vim25Api.PropertySpec[3];
 
                 propertySpec[0] = new Vim25Api.PropertySpec();
                 propertySpec[0].all = false;
@@ -1009,6 +1020,11 @@ namespace VISDKWrapper
                 propertySpec[1].all = false;
                 propertySpec[1].pathSet = new string[] { "host", "name" };
                 propertySpec[1].type = "ClusterComputeResource";
+
+                propertySpec[2] = new Vim25Api.PropertySpec();
+                propertySpec[2].all = false;
+                propertySpec[2].pathSet = new string[] { "name" };
+                propertySpec[2].type = "VirtualMachine";
 
                 Vim25Api.PropertyFilterSpec filter = new Vim25Api.PropertyFilterSpec();
                 filter.propSet = propertySpec;
@@ -2088,7 +2104,7 @@ namespace VISDKWrapper
         }
 
         /// <summary>
-        /// Same traversal as GetAllManagedObjectForVC, but the starting point can be chosen.
+        /// The traversal of GetAllManagedObjectForVC without the VMs, but the starting point can be chosen.
         /// </summary>
         public int GetAllComputeResources(ref Vim25Api.ObjectContent[] objContent)
         {

@@ -420,6 +420,10 @@ namespace Vim25Api
         public bool createTimeSpecified;
     }
 
+    public class HostBlockAdapterTargetTransport : HostTargetTransport
+    {
+    }
+
     public class HostBlockHba : HostHostBusAdapter
     {
     }
@@ -584,6 +588,10 @@ namespace Vim25Api
         public HostMultipathInfoLogicalUnit[] lun;
     }
 
+    public class HostMultipathInfoFixedLogicalUnitPolicy : HostMultipathInfoLogicalUnitPolicy
+    {
+    }
+
     public class HostMultipathInfoLogicalUnit
     {
         [XmlElement("path")]
@@ -591,6 +599,14 @@ namespace Vim25Api
         public string id;
         public string key;
         public string lun;
+    }
+
+    public class HostMultipathInfoLogicalUnitPolicy
+    {
+    }
+
+    public class HostMultipathInfoLogicalUnitStorageArrayTypePolicy
+    {
     }
 
     public class HostMultipathInfoPath
@@ -635,6 +651,10 @@ namespace Vim25Api
     {
     }
 
+    public class HostParallelScsiTargetTransport : HostTargetTransport
+    {
+    }
+
     public class HostPortGroupSpec
     {
         public string name;
@@ -646,6 +666,10 @@ namespace Vim25Api
     {
         public HostSystemConnectionState connectionState;
         public bool inMaintenanceMode;
+    }
+
+    public class HostScsiDisk : ScsiLun
+    {
     }
 
     public class HostScsiDiskPartition
@@ -1432,6 +1456,10 @@ namespace Vim25Api
     {
     }
 
+    public class VirtualKeyboard : VirtualDevice
+    {
+    }
+
     public class VirtualLsiLogicController : VirtualSCSIController
     {
     }
@@ -1713,12 +1741,32 @@ namespace Vim25Api
     {
     }
 
+    public class VirtualMachineVMCIDevice : VirtualDevice
+    {
+    }
+
     public class VirtualMachineVideoCard : VirtualDevice
     {
         public long videoRamSizeInKB;
     }
 
+    public class VirtualPCIController : VirtualController
+    {
+    }
+
     public class VirtualPCNet32 : VirtualEthernetCard
+    {
+    }
+
+    public class VirtualPS2Controller : VirtualController
+    {
+    }
+
+    public class VirtualPointingDevice : VirtualDevice
+    {
+    }
+
+    public class VirtualPointingDeviceDeviceBackingInfo : VirtualDeviceDeviceBackingInfo
     {
     }
 
@@ -1733,6 +1781,10 @@ namespace Vim25Api
     }
 
     public class VirtualSCSIPassthrough : VirtualDevice
+    {
+    }
+
+    public class VirtualSIOController : VirtualController
     {
     }
 
