@@ -271,11 +271,14 @@ namespace VISDKWrapper {
         public int GetPerformanceCounters(ManagedObjectReference vmMoref, string strVMName, 
                                           Dictionary<wEAlarmCondition, Tuple<int, int>> cond,
                                           ref PerfEntityMetricBase pemb) {
-            // The performance helper is created and initialised once, on first use, and then
-            // reused.
+            // The performance helper is created and initialised once, on first use. After that it
+            // is only re-checked against the current connection.
             if (m_perfInfo == null) {
                 m_perfInfo = new CPerfInfo(_connection, strFocus, logger);
                 m_perfInfo.Init();
+            }
+            else {
+                m_perfInfo.checkConnection(_connection);
             }
 
             return m_perfInfo.GetPerformanceCounters(vmMoref, strVMName, cond, ref pemb);
