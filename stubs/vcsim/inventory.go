@@ -1,8 +1,7 @@
 package main
 
 // What the simulator's inventory lacks against vCenter, for several jobs: each host's datastore browser is
-// registered (the simulator leaves HostSystem.datastoreBrowser pointing at an unregistered object), a datastore
-// that several hosts share lists all of them as mounts (the simulator keeps only the last host's),
+// registered (the simulator leaves HostSystem.datastoreBrowser pointing at an unregistered object),
 // VMware Tools are installed and, on a powered-on VM, running, and EnvironmentBrowser.QueryConfigOption
 // answers with the guest OS descriptors and the hardware options of the asked hardware version.
 
@@ -26,16 +25,6 @@ func init() {
 			browser := &simulator.HostDatastoreBrowser{}
 			browser.Datastore = host.Datastore
 			host.DatastoreBrowser = simulator.Map.Put(browser).Reference()
-			for _, ref := range host.Datastore {
-				ds := simulator.Map.Get(ref).(*simulator.Datastore)
-				mounted := false
-				for _, mount := range ds.Host {
-					mounted = mounted || mount.Key == host.Self
-				}
-				if !mounted {
-					ds.Host = append(ds.Host, types.DatastoreHostMount{Key: host.Self, MountInfo: ds.Host[0].MountInfo})
-				}
-			}
 		}
 		for _, e := range simulator.Map.All("VirtualMachine") {
 			vm := e.(*simulator.VirtualMachine)
