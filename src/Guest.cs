@@ -253,7 +253,7 @@ namespace VISDKWrapper
                     {
                         // Reads from offset index, at most 50 entries, with the filter applied.
                         // guestFilter is passed as given, and the public callers pass "".
-                        fileInfo = m_connection.Service.ListFilesInGuest(fileManager, vmMoref, authentication, guestPath, index, true, 50, false, guestFilter);
+                        fileInfo = m_connection.Service.ListFilesInGuest(fileManager, vmMoref, authentication, guestPath, index, true, 50, true, guestFilter);
                     }
                     catch (System.Web.Services.Protocols.SoapException soapEx)
                     {
@@ -492,9 +492,8 @@ namespace VISDKWrapper
                 try
                 {
                     WebClient client = new WebClient();
-                    // The URL is used exactly as the server returned it. Unlike the upload path,
-                    // there is no host substitution.
-                    client.DownloadFile(url, localFile);
+                    // As on the upload path, the server's "*" host is replaced by ours.
+                    client.DownloadFile(url.Replace("/*", "/" + m_connection.GetHost()), localFile);
                 }
                 catch (Exception e)
                 {
