@@ -138,7 +138,7 @@ namespace VISDKWrapper.Tests
             Assert.Equal(new[] { "DC0_C0:Cluster", "DC0_H0:Host" }, Names(dc.children));
             Assert.Equal(3, dc.children.Single(c => c.strName == "DC0_C0").children.Count);
 
-            Assert.Equal(new[] { "Datastores:Unknown", "Hosts:Unknown", "VMs:Unknown" }, Names(m_vc.BrowseInventory("\\", new SInventoryInfoLib(), 0, 0)));
+            Assert.Equal(new[] { "Datastores:Unknown", "Hosts:Unknown", "Tags:Unknown", "VMs:Unknown" }, Names(m_vc.BrowseInventory("\\", new SInventoryInfoLib(), 0, 0)));
             SInventoryInfoLib browsedDC = m_vc.BrowseInventory("\\Hosts", new SInventoryInfoLib(), 0, 0).Single();
             var browse = new SInventoryInfoLib { strName = "Hosts", children = new List<SInventoryInfoLib> { browsedDC } };
             List<SInventoryInfoLib> clusters = m_vc.BrowseInventory("\\Hosts\\DC0", browse, 0, 0);
