@@ -300,6 +300,10 @@ namespace Vim25Api
         public DateTime modification;
     }
 
+    public class FileLocked : FileFault
+    {
+    }
+
     public class FileQueryFlags
     {
         public bool modification;
@@ -418,6 +422,10 @@ namespace Vim25Api
         public DateTime createTime;
         [XmlIgnore]
         public bool createTimeSpecified;
+    }
+
+    public class HostBlockAdapterTargetTransport : HostTargetTransport
+    {
     }
 
     public class HostBlockHba : HostHostBusAdapter
@@ -584,6 +592,10 @@ namespace Vim25Api
         public HostMultipathInfoLogicalUnit[] lun;
     }
 
+    public class HostMultipathInfoFixedLogicalUnitPolicy : HostMultipathInfoLogicalUnitPolicy
+    {
+    }
+
     public class HostMultipathInfoLogicalUnit
     {
         [XmlElement("path")]
@@ -591,6 +603,14 @@ namespace Vim25Api
         public string id;
         public string key;
         public string lun;
+    }
+
+    public class HostMultipathInfoLogicalUnitPolicy
+    {
+    }
+
+    public class HostMultipathInfoLogicalUnitStorageArrayTypePolicy
+    {
     }
 
     public class HostMultipathInfoPath
@@ -635,6 +655,10 @@ namespace Vim25Api
     {
     }
 
+    public class HostParallelScsiTargetTransport : HostTargetTransport
+    {
+    }
+
     public class HostPortGroupSpec
     {
         public string name;
@@ -646,6 +670,10 @@ namespace Vim25Api
     {
         public HostSystemConnectionState connectionState;
         public bool inMaintenanceMode;
+    }
+
+    public class HostScsiDisk : ScsiLun
+    {
     }
 
     public class HostScsiDiskPartition
