@@ -61,12 +61,14 @@ func fetchVib(url string) (*types.IoFilterInfo, types.BaseMethodFault) {
 	return nil, &types.InvalidArgument{InvalidProperty: "vibUrl"}
 }
 
-func filterTask(compRes types.ManagedObjectReference, name string, run func() (types.AnyType, types.BaseMethodFault)) soap.HasFault {
+// filterTask runs the work as a task on the cluster and answers with the task, in the body that answer makes.
+func filterTask(compRes types.ManagedObjectReference, name string, run func() (types.AnyType, types.BaseMethodFault),
+	answer func(task types.ManagedObjectReference) soap.HasFault) soap.HasFault {
 	if simulator.Map.Get(compRes) == nil {
 		return fault("", &types.ManagedObjectNotFound{Obj: compRes})
 	}
 	task := simulator.CreateTask(compRes, name, func(*simulator.Task) (types.AnyType, types.BaseMethodFault) { return run() })
-	return &methods.InstallIoFilter_TaskBody{Res: &types.InstallIoFilter_TaskResponse{Returnval: task.Run()}}
+	return answer(task.Run())
 }
 
 func clusterFilter(compRes types.ManagedObjectReference, id string) *types.ClusterIoFilterInfo {
@@ -85,6 +87,8 @@ func installIoFilter(req interface{}) soap.HasFault {
 		}
 		ioFilters[r.CompRes.Value][info.Id] = &types.ClusterIoFilterInfo{IoFilterInfo: *info, OpType: "install", VibUrl: r.VibUrl}
 		return nil, nil
+	}, func(task types.ManagedObjectReference) soap.HasFault {
+		return &methods.InstallIoFilter_TaskBody{Res: &types.InstallIoFilter_TaskResponse{Returnval: task}}
 	})
 }
 
@@ -101,6 +105,8 @@ func upgradeIoFilter(req interface{}) soap.HasFault {
 		}
 		filter.Version, filter.OpType, filter.VibUrl = info.Version, "upgrade", r.VibUrl
 		return nil, nil
+	}, func(task types.ManagedObjectReference) soap.HasFault {
+		return &methods.UpgradeIoFilter_TaskBody{Res: &types.UpgradeIoFilter_TaskResponse{Returnval: task}}
 	})
 }
 
@@ -116,6 +122,8 @@ func uninstallIoFilter(req interface{}) soap.HasFault {
 		}
 		delete(ioFilters[r.CompRes.Value], r.FilterId)
 		return nil, nil
+	}, func(task types.ManagedObjectReference) soap.HasFault {
+		return &methods.UninstallIoFilter_TaskBody{Res: &types.UninstallIoFilter_TaskResponse{Returnval: task}}
 	})
 }
 
@@ -126,6 +134,8 @@ func resolveInstallationErrors(req interface{}) soap.HasFault {
 			return nil, &types.NotFound{}
 		}
 		return nil, nil
+	}, func(task types.ManagedObjectReference) soap.HasFault {
+		return &methods.ResolveInstallationErrorsOnCluster_TaskBody{Res: &types.ResolveInstallationErrorsOnCluster_TaskResponse{Returnval: task}}
 	})
 }
 
