@@ -315,6 +315,10 @@ namespace Vim25Api
         public string url;
     }
 
+    public class FolderFileInfo : FileInfo
+    {
+    }
+
     public class GuestAuthentication
     {
         public bool interactiveSession;
@@ -778,6 +782,14 @@ namespace Vim25Api
     {
     }
 
+    public class InvalidPowerState : InvalidState
+    {
+    }
+
+    public class InvalidState : VimFault
+    {
+    }
+
     public class IoFilterHostIssue
     {
         public ManagedObjectReference host;
@@ -1081,6 +1093,10 @@ namespace Vim25Api
         public string[] pathSet;
     }
 
+    public class RequestCanceled : RuntimeFault
+    {
+    }
+
     public class ResourceAllocationInfo
     {
         public long reservation;
@@ -1092,6 +1108,10 @@ namespace Vim25Api
     public class ResourceConfigSpec
     {
         public ResourceAllocationInfo memoryAllocation;
+    }
+
+    public class RuntimeFault : MethodFault
+    {
     }
 
     public class ScsiLun : HostDevice
@@ -1264,6 +1284,14 @@ namespace Vim25Api
     {
     }
 
+    public class VirtualCdromRemoteAtapiBackingInfo : VirtualDeviceRemoteDeviceBackingInfo
+    {
+    }
+
+    public class VirtualCdromRemotePassthroughBackingInfo : VirtualDeviceRemoteDeviceBackingInfo
+    {
+    }
+
     public class VirtualController : VirtualDevice
     {
         public int busNumber;
@@ -1316,6 +1344,10 @@ namespace Vim25Api
     {
         public string fileName;
         public ManagedObjectReference datastore;
+    }
+
+    public class VirtualDeviceRemoteDeviceBackingInfo : VirtualDeviceBackingInfo
+    {
     }
 
     public class VirtualDisk : VirtualDevice
@@ -1429,6 +1461,10 @@ namespace Vim25Api
     }
 
     public class VirtualIDEController : VirtualController
+    {
+    }
+
+    public class VirtualKeyboard : VirtualDevice
     {
     }
 
@@ -1713,12 +1749,32 @@ namespace Vim25Api
     {
     }
 
+    public class VirtualMachineVMCIDevice : VirtualDevice
+    {
+    }
+
     public class VirtualMachineVideoCard : VirtualDevice
     {
         public long videoRamSizeInKB;
     }
 
+    public class VirtualPCIController : VirtualController
+    {
+    }
+
     public class VirtualPCNet32 : VirtualEthernetCard
+    {
+    }
+
+    public class VirtualPS2Controller : VirtualController
+    {
+    }
+
+    public class VirtualPointingDevice : VirtualDevice
+    {
+    }
+
+    public class VirtualPointingDeviceDeviceBackingInfo : VirtualDeviceDeviceBackingInfo
     {
     }
 
@@ -1733,6 +1789,10 @@ namespace Vim25Api
     }
 
     public class VirtualSCSIPassthrough : VirtualDevice
+    {
+    }
+
+    public class VirtualSIOController : VirtualController
     {
     }
 

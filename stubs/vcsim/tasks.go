@@ -4,7 +4,8 @@ package main
 // every task before it answers, so no task is ever seen queued or running. Under -task-time a task asked for
 // by a *_Task call runs after the call returns, for that time, with progress, listed in its entity's
 // recentTask while it runs, and can be cancelled (CancelTask, which the simulator lacks; a finished task is
-// refused as on vCenter). Each host also gets its own date-time system answering QueryDateTime.
+// refused as on vCenter). A task is named by the method that asked for it (RelocateVM_Task), as on vCenter.
+// Each host also gets its own date-time system answering QueryDateTime.
 
 import (
 	"bytes"
@@ -28,11 +29,13 @@ var taskTime = flag.Duration("task-time", 0, "time a task asked for by a *_Task 
 
 const taskSteps = 10
 
-// taskRunner holds back the Execute of the task that a *_Task call on `this` creates (calls are served one at
-// a time), so that the task runs after the answer; cancels maps a running task to its cancel signal.
+// taskRunner names the task that a *_Task call on `this` creates after the call, as vCenter does (calls are
+// served one at a time), and under -task-time holds back its Execute so that the task runs after the answer;
+// cancels maps a running task to its cancel signal.
 type taskRunner struct {
 	mu      sync.Mutex
 	this    *types.ManagedObjectReference
+	name    string
 	task    *simulator.Task
 	execute func(*simulator.Task) (types.AnyType, types.BaseMethodFault)
 	cancels sync.Map
@@ -59,9 +62,12 @@ func (r *taskRunner) Reference() types.ManagedObjectReference {
 }
 
 func (r *taskRunner) PutObject(obj mo.Reference) {
-	if t, ok := obj.(*simulator.Task); ok && r.this != nil && r.task == nil && *t.Info.Entity == *r.this {
-		r.task, r.execute = t, t.Execute
-		t.Execute = func(*simulator.Task) (types.AnyType, types.BaseMethodFault) { return nil, nil }
+	if t, ok := obj.(*simulator.Task); ok && r.name != "" && *t.Info.Entity == *r.this {
+		t.Info.Name, r.name = r.name, ""
+		if *taskTime > 0 {
+			r.task, r.execute = t, t.Execute
+			t.Execute = func(*simulator.Task) (types.AnyType, types.BaseMethodFault) { return nil, nil }
+		}
 	}
 }
 
@@ -71,7 +77,7 @@ func (r *taskRunner) RemoveObject(types.ManagedObjectReference) {}
 
 func (r *taskRunner) serve(next http.Handler) http.Handler {
 	return http.HandlerFunc(func(w http.ResponseWriter, req *http.Request) {
-		if *taskTime == 0 || req.Method != http.MethodPost || req.URL.Path != "/sdk" {
+		if req.Method != http.MethodPost || req.URL.Path != "/sdk" {
 			next.ServeHTTP(w, req)
 			return
 		}
@@ -83,14 +89,14 @@ func (r *taskRunner) serve(next http.Handler) http.Handler {
 			return
 		}
 		r.mu.Lock()
-		r.this = &method.This
+		r.this, r.name = &method.This, method.Name
 		res := httptest.NewRecorder()
 		next.ServeHTTP(res, req)
 		task, execute := r.task, r.execute
-		r.this, r.task, r.execute = nil, nil, nil
+		r.this, r.name, r.task, r.execute = nil, "", nil, nil
 		r.mu.Unlock()
 		if task != nil {
-			r.start(task, execute)
+			r.start(method.This, task, execute)
 		}
 		for k, v := range res.Header() {
 			w.Header()[k] = v
@@ -101,7 +107,7 @@ func (r *taskRunner) serve(next http.Handler) http.Handler {
 }
 
 // start puts the task back to running (the simulator has marked it done) and runs it in steps of progress.
-func (r *taskRunner) start(task *simulator.Task, execute func(*simulator.Task) (types.AnyType, types.BaseMethodFault)) {
+func (r *taskRunner) start(this types.ManagedObjectReference, task *simulator.Task, execute func(*simulator.Task) (types.AnyType, types.BaseMethodFault)) {
 	cancel := make(chan struct{})
 	r.cancels.Store(task.Self, cancel)
 	simulator.Map.WithLock(task, func() {
@@ -112,11 +118,7 @@ func (r *taskRunner) start(task *simulator.Task, execute func(*simulator.Task) (
 			{Name: "info.completeTime", Val: nil},
 		})
 	})
-	entity := simulator.Map.Get(*task.Info.Entity)
-	simulator.Map.WithLock(entity, func() {
-		e := entity.(mo.Entity).Entity()
-		simulator.Map.Update(entity, []types.PropertyChange{{Name: "recentTask", Val: append(e.RecentTask, task.Self)}})
-	})
+	recentTask(task, true)
 	go func() {
 		var res types.AnyType
 		var fault types.BaseMethodFault
@@ -134,14 +136,14 @@ func (r *taskRunner) start(task *simulator.Task, execute func(*simulator.Task) (
 		}
 		r.cancels.Delete(task.Self)
 		if fault == nil {
-			simulator.Map.WithLock(entity, func() { res, fault = execute(task) })
+			simulator.Map.WithLock(this, func() { res, fault = execute(task) })
 		}
-		r.finish(task, entity, res, fault)
+		r.finish(task, res, fault)
 	}()
 }
 
 // finish ends the task as the simulator's Task.Run does and takes it off its entity's recentTask.
-func (r *taskRunner) finish(task *simulator.Task, entity mo.Reference, res types.AnyType, fault types.BaseMethodFault) {
+func (r *taskRunner) finish(task *simulator.Task, res types.AnyType, fault types.BaseMethodFault) {
 	state := types.TaskInfoStateSuccess
 	var failure interface{}
 	if fault != nil {
@@ -156,12 +158,24 @@ func (r *taskRunner) finish(task *simulator.Task, entity mo.Reference, res types
 			{Name: "info.error", Val: failure},
 		})
 	})
+	recentTask(task, false)
+}
+
+// recentTask adds the task to its entity's recentTask or takes it off; an object that is no entity has none.
+func recentTask(task *simulator.Task, add bool) {
+	entity, ok := simulator.Map.Get(*task.Info.Entity).(mo.Entity)
+	if !ok {
+		return
+	}
 	simulator.Map.WithLock(entity, func() {
 		var recent []types.ManagedObjectReference
-		for _, ref := range entity.(mo.Entity).Entity().RecentTask {
+		for _, ref := range entity.Entity().RecentTask {
 			if ref != task.Self {
 				recent = append(recent, ref)
 			}
+		}
+		if add {
+			recent = append(recent, task.Self)
 		}
 		simulator.Map.Update(entity, []types.PropertyChange{{Name: "recentTask", Val: recent}})
 	})
