@@ -319,6 +319,10 @@ namespace Vim25Api
         public string url;
     }
 
+    public class FolderFileInfo : FileInfo
+    {
+    }
+
     public class GuestAuthentication
     {
         public bool interactiveSession;
@@ -806,6 +810,14 @@ namespace Vim25Api
     {
     }
 
+    public class InvalidPowerState : InvalidState
+    {
+    }
+
+    public class InvalidState : VimFault
+    {
+    }
+
     public class IoFilterHostIssue
     {
         public ManagedObjectReference host;
@@ -1109,6 +1121,10 @@ namespace Vim25Api
         public string[] pathSet;
     }
 
+    public class RequestCanceled : RuntimeFault
+    {
+    }
+
     public class ResourceAllocationInfo
     {
         public long reservation;
@@ -1120,6 +1136,10 @@ namespace Vim25Api
     public class ResourceConfigSpec
     {
         public ResourceAllocationInfo memoryAllocation;
+    }
+
+    public class RuntimeFault : MethodFault
+    {
     }
 
     public class ScsiLun : HostDevice
@@ -1292,6 +1312,14 @@ namespace Vim25Api
     {
     }
 
+    public class VirtualCdromRemoteAtapiBackingInfo : VirtualDeviceRemoteDeviceBackingInfo
+    {
+    }
+
+    public class VirtualCdromRemotePassthroughBackingInfo : VirtualDeviceRemoteDeviceBackingInfo
+    {
+    }
+
     public class VirtualController : VirtualDevice
     {
         public int busNumber;
@@ -1351,6 +1379,7 @@ namespace Vim25Api
     }
 
     public class VirtualDevicePciBusSlotInfo : VirtualDeviceBusSlotInfo
+    public class VirtualDeviceRemoteDeviceBackingInfo : VirtualDeviceBackingInfo
     {
     }
 
