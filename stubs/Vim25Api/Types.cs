@@ -1379,6 +1379,9 @@ namespace Vim25Api
     }
 
     public class VirtualDevicePciBusSlotInfo : VirtualDeviceBusSlotInfo
+    {
+    }
+
     public class VirtualDeviceRemoteDeviceBackingInfo : VirtualDeviceBackingInfo
     {
     }
