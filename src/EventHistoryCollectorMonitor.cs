@@ -148,7 +148,7 @@ namespace VISDKWrapper
             }
             // Only the first object and its first property are read, because the spec asks for
             // exactly one object and the single latestPage path.
-            Event[] events = (Event[])objs[0].propSet[0].val;
+            Event[] events = (objs[0].propSet == null) ? new Event[0] : (Event[])objs[0].propSet[0].val;
             for(int nEvtCnt = 0; nEvtCnt < events.Length; nEvtCnt++)
             {
                 Event evt = events[nEvtCnt];
@@ -164,7 +164,7 @@ namespace VISDKWrapper
             while (true)
             {
                 Event[] evtHistoryEvents = m_vimService.ReadPreviousEvents(m_evtHistoryCollector, 100);
-                if (evtHistoryEvents.Length == 0)
+                if (evtHistoryEvents == null || evtHistoryEvents.Length == 0)
                 {
                     break;
                 }
@@ -185,7 +185,7 @@ namespace VISDKWrapper
             // recorded event. That event is used as the fallback power-off time.
             m_vimService.RewindCollector(m_evtHistoryCollector);
             Event[] evtHistoryEvents1 = m_vimService.ReadNextEvents(m_evtHistoryCollector, 1);
-            if (evtHistoryEvents1.Length == 0)
+            if (evtHistoryEvents1 == null || evtHistoryEvents1.Length == 0)
             {
                 m_logger.Debug(sFunticName, "No Event found! VM={0}",
                 m_vmMoref.Value);
@@ -221,13 +221,13 @@ namespace VISDKWrapper
                 m_vmMoref.Value);
                 return 0;
             }
-            Event[] events = (Event[])objs[0].propSet[0].val;
+            Event[] events = (objs[0].propSet == null) ? new Event[0] : (Event[])objs[0].propSet[0].val;
 
             // Unlike ParseEvents, this does no scan for power events and goes straight to the
             // oldest recorded event.
             m_vimService.RewindCollector(m_evtHistoryCollector);
             Event[] evtHistoryEvents1 = m_vimService.ReadNextEvents(m_evtHistoryCollector, 1);
-            if (evtHistoryEvents1.Length == 0)
+            if (evtHistoryEvents1 == null || evtHistoryEvents1.Length == 0)
             {
                 m_logger.Debug(sFunticName, "No Event found! VM={0}",
                 m_vmMoref.Value);

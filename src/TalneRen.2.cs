@@ -493,7 +493,7 @@ namespace VISDKWrapper
                 _FillFileInfo(ref vmInfo, ref vmMoref, ref vmSnapConfigInfo, nBasicPropFlags, nExPropFlags);
                 //Extended configuration - description, guestInfo
                 _FillExtraConfigInfo(ref vmInfo, vmSnapConfigInfo, nBasicPropFlags, nExPropFlags);
-                if ((nBasicPropFlags & ((ulong)VimConstants_All.DataFlags.VM_INFO_BASIC_FULL_LIST)) != 0)
+                if ((nBasicPropFlags & ((ulong)VimConstants_All.DataFlags.VM_INFO_BASIC_DATA)) != 0)
                 {
                     _FillHostInfo(ref vmInfo, vmRuntimeInfo, nBasicPropFlags, nExPropFlags);
                 }

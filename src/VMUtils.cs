@@ -1256,7 +1256,7 @@ namespace VISDKWrapper
                                                             null, strVMGUID, true, m_useInstanceUuid, m_useInstanceUuid);
                     // The dictionary keyed by moref value removes duplicates, so a VM returned by
                     // both searches is counted once.
-                    foreach (var tmp in retArray)
+                    foreach (var tmp in retArray ?? new Vim25Api.ManagedObjectReference[0])
                     {
                         if (!vmMorefs.ContainsKey(tmp.Value.ToString()))
                             vmMorefs.Add(tmp.Value.ToString(), tmp);
@@ -1268,7 +1268,7 @@ namespace VISDKWrapper
                     {
                         retArray = _mconnection.Service.FindAllByUuid(_mconnection.ServiceContent.searchIndex,
                                                             null, strVMGUID, true, !m_useInstanceUuid, !m_useInstanceUuid);
-                        foreach (var tmp in retArray)
+                        foreach (var tmp in retArray ?? new Vim25Api.ManagedObjectReference[0])
                         {
                             if (!vmMorefs.ContainsKey(tmp.Value.ToString()))
                                 vmMorefs.Add(tmp.Value.ToString(), tmp);

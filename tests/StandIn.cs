@@ -13,6 +13,7 @@ namespace VISDKWrapper.Tests
     public class StandIn : IDisposable
     {
         private readonly Process m_process;
+        private readonly System.Collections.Generic.List<TalneRen> m_wrappers = new System.Collections.Generic.List<TalneRen>();
 
         public string Url { get; }
         public string User { get; }
@@ -44,11 +45,13 @@ namespace VISDKWrapper.Tests
             TalneRen wrapper = new TalneRen();
             wrapper.SetVMFocus_tester("tests", "VISDKWrapperTests", 1, false);
             Assert.Equal(1, wrapper.Connect(Url, User, Password));
+            m_wrappers.Add(wrapper);
             return wrapper;
         }
 
         public void Dispose()
         {
+            m_wrappers.ForEach(w => w.Disconnect());
             m_process.Kill();
             m_process.WaitForExit();
         }

@@ -185,6 +185,14 @@ namespace Vim25Api
         public string name;
     }
 
+    public class DatacenterCreatedEvent : DatacenterEvent
+    {
+    }
+
+    public class DatacenterEvent : Event
+    {
+    }
+
     public class DatastoreHostMount
     {
         public ManagedObjectReference key;
@@ -263,6 +271,7 @@ namespace Vim25Api
     public class EventFilterSpecByEntity
     {
         public ManagedObjectReference entity;
+        public EventFilterSpecRecursionOption recursion;
     }
 
     public class ExtManagedEntityInfo
@@ -640,6 +649,10 @@ namespace Vim25Api
         public string name;
         public string vswitchName;
         public HostNetworkPolicy policy;
+    }
+
+    public class HostRemovedEvent : HostEvent
+    {
     }
 
     public class HostRuntimeInfo
@@ -1145,6 +1158,10 @@ namespace Vim25Api
         public ManagedObjectReference taskManager;
     }
 
+    public class SessionEvent : Event
+    {
+    }
+
     public class SessionManagerGenericServiceTicket
     {
         public string id;
@@ -1219,6 +1236,14 @@ namespace Vim25Api
         public string version;
     }
 
+    public class UserLoginSessionEvent : SessionEvent
+    {
+    }
+
+    public class UserLogoutSessionEvent : SessionEvent
+    {
+    }
+
     public class UserSession
     {
         public string key;
@@ -1287,6 +1312,10 @@ namespace Vim25Api
     {
     }
 
+    public class VirtualDeviceBusSlotInfo
+    {
+    }
+
     public class VirtualDeviceConfigSpec
     {
         public VirtualDeviceConfigSpecOperation operation;
@@ -1316,6 +1345,10 @@ namespace Vim25Api
     {
         public string fileName;
         public ManagedObjectReference datastore;
+    }
+
+    public class VirtualDevicePciBusSlotInfo : VirtualDeviceBusSlotInfo
+    {
     }
 
     public class VirtualDisk : VirtualDevice
@@ -1429,6 +1462,10 @@ namespace Vim25Api
     }
 
     public class VirtualIDEController : VirtualController
+    {
+    }
+
+    public class VirtualKeyboard : VirtualDevice
     {
     }
 
@@ -1713,12 +1750,32 @@ namespace Vim25Api
     {
     }
 
+    public class VirtualMachineVMCIDevice : VirtualDevice
+    {
+    }
+
     public class VirtualMachineVideoCard : VirtualDevice
     {
         public long videoRamSizeInKB;
     }
 
+    public class VirtualPCIController : VirtualController
+    {
+    }
+
     public class VirtualPCNet32 : VirtualEthernetCard
+    {
+    }
+
+    public class VirtualPS2Controller : VirtualController
+    {
+    }
+
+    public class VirtualPointingDevice : VirtualDevice
+    {
+    }
+
+    public class VirtualPointingDeviceDeviceBackingInfo : VirtualDeviceDeviceBackingInfo
     {
     }
 
@@ -1736,11 +1793,31 @@ namespace Vim25Api
     {
     }
 
+    public class VirtualSIOController : VirtualController
+    {
+    }
+
     public class VirtualVmxnet : VirtualEthernetCard
     {
     }
 
     public class VirtualVmxnet3 : VirtualVmxnet
+    {
+    }
+
+    public class VmBeingClonedEvent : VmCloneEvent
+    {
+    }
+
+    public class VmBeingCreatedEvent : VmEvent
+    {
+    }
+
+    public class VmCloneEvent : VmEvent
+    {
+    }
+
+    public class VmClonedEvent : VmCloneEvent
     {
     }
 
@@ -1752,6 +1829,10 @@ namespace Vim25Api
     {
     }
 
+    public class VmCreatedEvent : VmEvent
+    {
+    }
+
     public class VmDisconnectedEvent : VmEvent
     {
     }
@@ -1760,11 +1841,47 @@ namespace Vim25Api
     {
     }
 
+    public class VmGuestShutdownEvent : VmEvent
+    {
+    }
+
+    public class VmInstanceUuidAssignedEvent : VmEvent
+    {
+    }
+
     public class VmPoweredOffEvent : VmEvent
     {
     }
 
     public class VmPoweredOnEvent : VmEvent
+    {
+    }
+
+    public class VmReconfiguredEvent : VmEvent
+    {
+    }
+
+    public class VmRemovedEvent : VmEvent
+    {
+    }
+
+    public class VmStartingEvent : VmEvent
+    {
+    }
+
+    public class VmStoppingEvent : VmEvent
+    {
+    }
+
+    public class VmSuspendedEvent : VmEvent
+    {
+    }
+
+    public class VmSuspendingEvent : VmEvent
+    {
+    }
+
+    public class VmUuidAssignedEvent : VmEvent
     {
     }
 
@@ -1811,6 +1928,13 @@ namespace Vim25Api
     {
         perServer,
         perSeat,
+    }
+
+    public enum EventFilterSpecRecursionOption
+    {
+        self,
+        children,
+        all,
     }
 
     public enum HostSystemConnectionState
