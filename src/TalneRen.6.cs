@@ -933,7 +933,7 @@ namespace VISDKWrapper
           return 0;
         CustomFieldDef[] strObj = (CustomFieldDef[])_GetPropFromMoref(customFiledsManagerMoref, "field");
         // A field that already exists returns 1 without any privilege check or create call.
-        foreach (CustomFieldDef field in strObj)
+        foreach (CustomFieldDef field in strObj ?? new CustomFieldDef[0])
         {
           if (field.name == strCustomName)
             return 1;

@@ -759,7 +759,7 @@ namespace VISDKWrapper {
                 var arrayOfAlarmStates = (AlarmState[])_GetPropFromMoref(vmMoref, "triggeredAlarmState");
                 // Each triggered alarm is acknowledged first and then set to green. Doing both
                 // lets the same alarm be raised and acknowledged again later.
-                foreach (var alarmState in arrayOfAlarmStates) {
+                foreach (var alarmState in arrayOfAlarmStates ?? new AlarmState[0]) {
                     _connection.Service.AcknowledgeAlarm(
                         _connection.ServiceContent.alarmManager,
                         alarmState.alarm,        // to which alarm?

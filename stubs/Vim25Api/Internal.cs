@@ -1,5 +1,6 @@
 // Stand-in for VMware's vSphere SDK client (outside code that no registry serves): the internal API that the
-// library calls (internal service content, the host disk manager's leases and block maps), urn:vim25.
+// library calls (internal service content, the host disk manager's leases and block maps), urn:vim25; and
+// AuthorizationManager.DisableMethods, with which the tests play an extension that disables a VM's methods.
 using System;
 using System.Web.Services.Protocols;
 using System.Xml.Serialization;
@@ -40,6 +41,11 @@ namespace Vim25Api
         public long logicalStart;
         public long physicalStart;
         public long length;
+    }
+
+    public class DisabledMethodRequest
+    {
+        public string method;
     }
 
     [XmlInclude(typeof(InternalServiceInstanceContent))]
@@ -84,6 +90,12 @@ namespace Vim25Api
         public void SetAlarmStatus(ManagedObjectReference _this, ManagedObjectReference alarm, ManagedObjectReference entity, ManagedEntityStatus status)
         {
             Invoke("SetAlarmStatus", new object[] { _this, alarm, entity, status });
+        }
+
+        [SoapDocumentMethod("urn:vim25/6.5", RequestNamespace = "urn:vim25", ResponseNamespace = "urn:vim25", Use = System.Web.Services.Description.SoapBindingUse.Literal, ParameterStyle = SoapParameterStyle.Wrapped)]
+        public void DisableMethods(ManagedObjectReference _this, [XmlElement("entity")] ManagedObjectReference[] entity, [XmlElement("method")] DisabledMethodRequest[] method, string reason, string sourceId)
+        {
+            Invoke("DisableMethods", new object[] { _this, entity, method, reason, sourceId });
         }
 
         [SoapDocumentMethod("urn:vim25/6.5", RequestNamespace = "urn:vim25", ResponseNamespace = "urn:vim25", Use = System.Web.Services.Description.SoapBindingUse.Literal, ParameterStyle = SoapParameterStyle.Wrapped)]

@@ -1258,5 +1258,13 @@ namespace Vim25Api
             Invoke("SetEntityPermissions", new object[] { _this, entity, permission });
         }
 
+        [SoapDocumentMethod("urn:vim25/6.5", RequestNamespace = "urn:vim25", ResponseNamespace = "urn:vim25", Use = System.Web.Services.Description.SoapBindingUse.Literal, ParameterStyle = SoapParameterStyle.Wrapped)]
+        [return: XmlElement("returnval")]
+        public ManagedObjectReference[] GetAlarm(ManagedObjectReference _this, ManagedObjectReference entity)
+        {
+            object[] results = Invoke("GetAlarm", new object[] { _this, entity });
+            return (ManagedObjectReference[])results[0];
+        }
+
     }
 }
