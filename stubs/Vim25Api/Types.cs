@@ -185,6 +185,14 @@ namespace Vim25Api
         public string name;
     }
 
+    public class DatacenterCreatedEvent : DatacenterEvent
+    {
+    }
+
+    public class DatacenterEvent : Event
+    {
+    }
+
     public class DatastoreHostMount
     {
         public ManagedObjectReference key;
@@ -263,6 +271,7 @@ namespace Vim25Api
     public class EventFilterSpecByEntity
     {
         public ManagedObjectReference entity;
+        public EventFilterSpecRecursionOption recursion;
     }
 
     public class ExtManagedEntityInfo
@@ -668,6 +677,10 @@ namespace Vim25Api
         public string name;
         public string vswitchName;
         public HostNetworkPolicy policy;
+    }
+
+    public class HostRemovedEvent : HostEvent
+    {
     }
 
     public class HostRuntimeInfo
@@ -1193,6 +1206,10 @@ namespace Vim25Api
         public ManagedObjectReference taskManager;
     }
 
+    public class SessionEvent : Event
+    {
+    }
+
     public class SessionManagerGenericServiceTicket
     {
         public string id;
@@ -1265,6 +1282,14 @@ namespace Vim25Api
         [XmlElement("filterSet")]
         public PropertyFilterUpdate[] filterSet;
         public string version;
+    }
+
+    public class UserLoginSessionEvent : SessionEvent
+    {
+    }
+
+    public class UserLogoutSessionEvent : SessionEvent
+    {
     }
 
     public class UserSession
@@ -1840,11 +1865,31 @@ namespace Vim25Api
     {
     }
 
+    public class VmBeingClonedEvent : VmCloneEvent
+    {
+    }
+
+    public class VmBeingCreatedEvent : VmEvent
+    {
+    }
+
+    public class VmCloneEvent : VmEvent
+    {
+    }
+
+    public class VmClonedEvent : VmCloneEvent
+    {
+    }
+
     public class VmConfigInfo
     {
     }
 
     public class VmConnectedEvent : VmEvent
+    {
+    }
+
+    public class VmCreatedEvent : VmEvent
     {
     }
 
@@ -1856,11 +1901,47 @@ namespace Vim25Api
     {
     }
 
+    public class VmGuestShutdownEvent : VmEvent
+    {
+    }
+
+    public class VmInstanceUuidAssignedEvent : VmEvent
+    {
+    }
+
     public class VmPoweredOffEvent : VmEvent
     {
     }
 
     public class VmPoweredOnEvent : VmEvent
+    {
+    }
+
+    public class VmReconfiguredEvent : VmEvent
+    {
+    }
+
+    public class VmRemovedEvent : VmEvent
+    {
+    }
+
+    public class VmStartingEvent : VmEvent
+    {
+    }
+
+    public class VmStoppingEvent : VmEvent
+    {
+    }
+
+    public class VmSuspendedEvent : VmEvent
+    {
+    }
+
+    public class VmSuspendingEvent : VmEvent
+    {
+    }
+
+    public class VmUuidAssignedEvent : VmEvent
     {
     }
 
@@ -1907,6 +1988,13 @@ namespace Vim25Api
     {
         perServer,
         perSeat,
+    }
+
+    public enum EventFilterSpecRecursionOption
+    {
+        self,
+        children,
+        all,
     }
 
     public enum HostSystemConnectionState

@@ -41,6 +41,8 @@ namespace Vim25Api
     [XmlInclude(typeof(CustomizationVirtualMachineName))]
     [XmlInclude(typeof(CustomizationWinOptions))]
     [XmlInclude(typeof(DVPortgroupConfigInfo))]
+    [XmlInclude(typeof(DatacenterCreatedEvent))]
+    [XmlInclude(typeof(DatacenterEvent))]
     [XmlInclude(typeof(DatastoreHostMount))]
     [XmlInclude(typeof(DatastoreInfo))]
     [XmlInclude(typeof(DatastoreSummary))]
@@ -114,6 +116,7 @@ namespace Vim25Api
     [XmlInclude(typeof(HostParallelScsiHba))]
     [XmlInclude(typeof(HostParallelScsiTargetTransport))]
     [XmlInclude(typeof(HostPortGroupSpec))]
+    [XmlInclude(typeof(HostRemovedEvent))]
     [XmlInclude(typeof(HostRuntimeInfo))]
     [XmlInclude(typeof(HostScsiDisk))]
     [XmlInclude(typeof(HostScsiDiskPartition))]
@@ -192,6 +195,7 @@ namespace Vim25Api
     [XmlInclude(typeof(ScsiLunDurableName))]
     [XmlInclude(typeof(SelectionSpec))]
     [XmlInclude(typeof(ServiceContent))]
+    [XmlInclude(typeof(SessionEvent))]
     [XmlInclude(typeof(SessionManagerGenericServiceTicket))]
     [XmlInclude(typeof(SessionManagerHttpServiceRequestSpec))]
     [XmlInclude(typeof(SessionManagerServiceRequestSpec))]
@@ -203,6 +207,8 @@ namespace Vim25Api
     [XmlInclude(typeof(ToolsConfigInfo))]
     [XmlInclude(typeof(TraversalSpec))]
     [XmlInclude(typeof(UpdateSet))]
+    [XmlInclude(typeof(UserLoginSessionEvent))]
+    [XmlInclude(typeof(UserLogoutSessionEvent))]
     [XmlInclude(typeof(UserSession))]
     [XmlInclude(typeof(VAppPropertyInfo))]
     [XmlInclude(typeof(VStorageObject))]
@@ -289,12 +295,26 @@ namespace Vim25Api
     [XmlInclude(typeof(VirtualSIOController))]
     [XmlInclude(typeof(VirtualVmxnet))]
     [XmlInclude(typeof(VirtualVmxnet3))]
+    [XmlInclude(typeof(VmBeingClonedEvent))]
+    [XmlInclude(typeof(VmBeingCreatedEvent))]
+    [XmlInclude(typeof(VmCloneEvent))]
+    [XmlInclude(typeof(VmClonedEvent))]
     [XmlInclude(typeof(VmConfigInfo))]
     [XmlInclude(typeof(VmConnectedEvent))]
+    [XmlInclude(typeof(VmCreatedEvent))]
     [XmlInclude(typeof(VmDisconnectedEvent))]
     [XmlInclude(typeof(VmEvent))]
+    [XmlInclude(typeof(VmGuestShutdownEvent))]
+    [XmlInclude(typeof(VmInstanceUuidAssignedEvent))]
     [XmlInclude(typeof(VmPoweredOffEvent))]
     [XmlInclude(typeof(VmPoweredOnEvent))]
+    [XmlInclude(typeof(VmReconfiguredEvent))]
+    [XmlInclude(typeof(VmRemovedEvent))]
+    [XmlInclude(typeof(VmStartingEvent))]
+    [XmlInclude(typeof(VmStoppingEvent))]
+    [XmlInclude(typeof(VmSuspendedEvent))]
+    [XmlInclude(typeof(VmSuspendingEvent))]
+    [XmlInclude(typeof(VmUuidAssignedEvent))]
     [XmlInclude(typeof(VmfsDatastoreInfo))]
     [XmlInclude(typeof(VsanHostConfigInfo))]
     [XmlInclude(typeof(VsanHostFaultDomainInfo))]
@@ -305,6 +325,7 @@ namespace Vim25Api
     [XmlInclude(typeof(AlarmState[]))]
     [XmlInclude(typeof(AuthorizationRole[]))]
     [XmlInclude(typeof(CustomFieldDef[]))]
+    [XmlInclude(typeof(CustomFieldValue[]))]
     [XmlInclude(typeof(CustomizationSpecInfo[]))]
     [XmlInclude(typeof(DatastoreHostMount[]))]
     [XmlInclude(typeof(DiagnosticManagerBundleInfo[]))]
@@ -1244,6 +1265,20 @@ namespace Vim25Api
         public void setCustomValue(ManagedObjectReference _this, string key, string value)
         {
             Invoke("setCustomValue", new object[] { _this, key, value });
+        }
+
+        [SoapDocumentMethod("urn:vim25/6.5", RequestNamespace = "urn:vim25", ResponseNamespace = "urn:vim25", Use = System.Web.Services.Description.SoapBindingUse.Literal, ParameterStyle = SoapParameterStyle.Wrapped)]
+        public void SetEntityPermissions(ManagedObjectReference _this, ManagedObjectReference entity, [XmlElement("permission")] Permission[] permission)
+        {
+            Invoke("SetEntityPermissions", new object[] { _this, entity, permission });
+        }
+
+        [SoapDocumentMethod("urn:vim25/6.5", RequestNamespace = "urn:vim25", ResponseNamespace = "urn:vim25", Use = System.Web.Services.Description.SoapBindingUse.Literal, ParameterStyle = SoapParameterStyle.Wrapped)]
+        [return: XmlElement("returnval")]
+        public ManagedObjectReference[] GetAlarm(ManagedObjectReference _this, ManagedObjectReference entity)
+        {
+            object[] results = Invoke("GetAlarm", new object[] { _this, entity });
+            return (ManagedObjectReference[])results[0];
         }
 
     }
