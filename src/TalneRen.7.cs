@@ -254,7 +254,7 @@ namespace VISDKWrapper
         }
         public int CreateDataStoreFolder(String folderName, String strDataCenterName)
         {
-            int result = vmOperation.CreateDataStoreFolder(folderName, strDataCenterName);
+            int result = vmOperation.CreateDataStoreFolder(folderName, vmUtils.GetDatacenterMoref(strDataCenterName));
 
             return result;
         }

@@ -400,6 +400,7 @@ namespace VISDKWrapper
                     {
                         return false;
                     }
+                    fileStream.Close(); // ends the chunked body; the response comes only after it
                 }
 
                 // Send a request
@@ -407,6 +408,7 @@ namespace VISDKWrapper
                 {
                     return false;
                 }
+                httpResponse.Close(); // frees the connection for the next request
                 return true;
             }
             finally

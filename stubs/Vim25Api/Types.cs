@@ -39,6 +39,10 @@ namespace Vim25Api
         public ID id;
     }
 
+    public class CannotCreateFile : FileFault
+    {
+    }
+
     public class ClusterIoFilterInfo : IoFilterInfo
     {
         public string opType;
@@ -300,6 +304,14 @@ namespace Vim25Api
         public DateTime modification;
     }
 
+    public class FileLocked : FileFault
+    {
+    }
+
+    public class FileNotFound : FileFault
+    {
+    }
+
     public class FileQueryFlags
     {
         public bool modification;
@@ -418,6 +430,10 @@ namespace Vim25Api
         public DateTime createTime;
         [XmlIgnore]
         public bool createTimeSpecified;
+    }
+
+    public class HostBlockAdapterTargetTransport : HostTargetTransport
+    {
     }
 
     public class HostBlockHba : HostHostBusAdapter
@@ -584,6 +600,10 @@ namespace Vim25Api
         public HostMultipathInfoLogicalUnit[] lun;
     }
 
+    public class HostMultipathInfoFixedLogicalUnitPolicy : HostMultipathInfoLogicalUnitPolicy
+    {
+    }
+
     public class HostMultipathInfoLogicalUnit
     {
         [XmlElement("path")]
@@ -591,6 +611,14 @@ namespace Vim25Api
         public string id;
         public string key;
         public string lun;
+    }
+
+    public class HostMultipathInfoLogicalUnitPolicy
+    {
+    }
+
+    public class HostMultipathInfoLogicalUnitStorageArrayTypePolicy
+    {
     }
 
     public class HostMultipathInfoPath
@@ -635,6 +663,10 @@ namespace Vim25Api
     {
     }
 
+    public class HostParallelScsiTargetTransport : HostTargetTransport
+    {
+    }
+
     public class HostPortGroupSpec
     {
         public string name;
@@ -646,6 +678,10 @@ namespace Vim25Api
     {
         public HostSystemConnectionState connectionState;
         public bool inMaintenanceMode;
+    }
+
+    public class HostScsiDisk : ScsiLun
+    {
     }
 
     public class HostScsiDiskPartition
@@ -778,6 +814,14 @@ namespace Vim25Api
     {
     }
 
+    public class InvalidDatastore : VimFault
+    {
+    }
+
+    public class InvalidDatastorePath : InvalidDatastore
+    {
+    }
+
     public class IoFilterHostIssue
     {
         public ManagedObjectReference host;
@@ -819,6 +863,10 @@ namespace Vim25Api
     {
         public string type;
         public string extensionKey;
+    }
+
+    public class ManagedObjectNotFound : RuntimeFault
+    {
     }
 
     public class MethodFault
@@ -1094,6 +1142,10 @@ namespace Vim25Api
         public ResourceAllocationInfo memoryAllocation;
     }
 
+    public class RuntimeFault : MethodFault
+    {
+    }
+
     public class ScsiLun : HostDevice
     {
         public string canonicalName;
@@ -1287,6 +1339,10 @@ namespace Vim25Api
     {
     }
 
+    public class VirtualDeviceBusSlotInfo
+    {
+    }
+
     public class VirtualDeviceConfigSpec
     {
         public VirtualDeviceConfigSpecOperation operation;
@@ -1316,6 +1372,10 @@ namespace Vim25Api
     {
         public string fileName;
         public ManagedObjectReference datastore;
+    }
+
+    public class VirtualDevicePciBusSlotInfo : VirtualDeviceBusSlotInfo
+    {
     }
 
     public class VirtualDisk : VirtualDevice
@@ -1429,6 +1489,10 @@ namespace Vim25Api
     }
 
     public class VirtualIDEController : VirtualController
+    {
+    }
+
+    public class VirtualKeyboard : VirtualDevice
     {
     }
 
@@ -1713,12 +1777,32 @@ namespace Vim25Api
     {
     }
 
+    public class VirtualMachineVMCIDevice : VirtualDevice
+    {
+    }
+
     public class VirtualMachineVideoCard : VirtualDevice
     {
         public long videoRamSizeInKB;
     }
 
+    public class VirtualPCIController : VirtualController
+    {
+    }
+
     public class VirtualPCNet32 : VirtualEthernetCard
+    {
+    }
+
+    public class VirtualPS2Controller : VirtualController
+    {
+    }
+
+    public class VirtualPointingDevice : VirtualDevice
+    {
+    }
+
+    public class VirtualPointingDeviceDeviceBackingInfo : VirtualDeviceDeviceBackingInfo
     {
     }
 
@@ -1733,6 +1817,10 @@ namespace Vim25Api
     }
 
     public class VirtualSCSIPassthrough : VirtualDevice
+    {
+    }
+
+    public class VirtualSIOController : VirtualController
     {
     }
 
