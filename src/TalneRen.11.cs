@@ -105,7 +105,7 @@ namespace VISDKWrapper
             // costs one server round trip per disk until a match is found.
             ID[] allVstorageObjs = _connection.Service.ListVStorageObject(_connection.ServiceContent.vStorageObjectManager, datastoreMoref);
             ID diskId = null;
-            foreach (ID oneObjID in allVstorageObjs)
+            foreach (ID oneObjID in allVstorageObjs ?? new ID[0])
             {
                 VStorageObject oneObj = _connection.Service.RetrieveVStorageObject(_connection.ServiceContent.vStorageObjectManager, oneObjID, datastoreMoref);
                 // Names are not unique. When several disks share a name, only the first one listed

@@ -578,7 +578,7 @@ namespace VISDKWrapper
                 ManagedObjectReference vmFolderMoref = null;
                 bool bFreshlyCreated;
                 if (!FindCreateVirtualMachineObjects(vm.hostName, vm.strResourcePoolPath, vm.strInventoryPath,
-                        out hostMoref, out resPoolMoref, out dcFolderMoref,
+                        out hostMoref, out dcFolderMoref, out resPoolMoref,
                         out vmFolderMoref, out bFreshlyCreated))
                 {
                     return false;

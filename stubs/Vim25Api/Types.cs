@@ -1598,6 +1598,7 @@ namespace Vim25Api
         public string uuid;
         public string instanceUuid;
         public string annotation;
+        public int numCoresPerSocket;
     }
 
     public class VirtualMachineConfigSummary
@@ -1697,6 +1698,12 @@ namespace Vim25Api
         public string guestId;
         public string ipAddress;
         public string hostName;
+    }
+
+    public class VirtualMachineImportSpec : ImportSpec
+    {
+        public VirtualMachineConfigSpec configSpec;
+        public ManagedObjectReference resPoolEntity;
     }
 
     public class VirtualMachineNetworkInfo : VirtualMachineTargetInfo

@@ -264,6 +264,7 @@ namespace Vim25Api
     [XmlInclude(typeof(VirtualMachineFileLayoutExFileInfo))]
     [XmlInclude(typeof(VirtualMachineFileLayoutSnapshotLayout))]
     [XmlInclude(typeof(VirtualMachineGuestSummary))]
+    [XmlInclude(typeof(VirtualMachineImportSpec))]
     [XmlInclude(typeof(VirtualMachineNetworkInfo))]
     [XmlInclude(typeof(VirtualMachineProfileSpec))]
     [XmlInclude(typeof(VirtualMachineRelocateSpec))]
