@@ -39,6 +39,10 @@ namespace Vim25Api
         public ID id;
     }
 
+    public class CannotCreateFile : FileFault
+    {
+    }
+
     public class ClusterIoFilterInfo : IoFilterInfo
     {
         public string opType;
@@ -310,6 +314,10 @@ namespace Vim25Api
     }
 
     public class FileLocked : FileFault
+    {
+    }
+
+    public class FileNotFound : FileFault
     {
     }
 
@@ -828,6 +836,11 @@ namespace Vim25Api
     }
 
     public class InvalidState : VimFault
+    public class InvalidDatastore : VimFault
+    {
+    }
+
+    public class InvalidDatastorePath : InvalidDatastore
     {
     }
 
@@ -872,6 +885,10 @@ namespace Vim25Api
     {
         public string type;
         public string extensionKey;
+    }
+
+    public class ManagedObjectNotFound : RuntimeFault
+    {
     }
 
     public class MethodFault
@@ -1631,6 +1648,7 @@ namespace Vim25Api
         public string uuid;
         public string instanceUuid;
         public string annotation;
+        public int numCoresPerSocket;
     }
 
     public class VirtualMachineConfigSummary
@@ -1730,6 +1748,12 @@ namespace Vim25Api
         public string guestId;
         public string ipAddress;
         public string hostName;
+    }
+
+    public class VirtualMachineImportSpec : ImportSpec
+    {
+        public VirtualMachineConfigSpec configSpec;
+        public ManagedObjectReference resPoolEntity;
     }
 
     public class VirtualMachineNetworkInfo : VirtualMachineTargetInfo
