@@ -831,16 +831,19 @@ namespace Vim25Api
     {
     }
 
-    public class InvalidPowerState : InvalidState
-    {
-    }
-
-    public class InvalidState : VimFault
     public class InvalidDatastore : VimFault
     {
     }
 
     public class InvalidDatastorePath : InvalidDatastore
+    {
+    }
+
+    public class InvalidPowerState : InvalidState
+    {
+    }
+
+    public class InvalidState : VimFault
     {
     }
 
