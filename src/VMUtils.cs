@@ -1272,7 +1272,7 @@ namespace VISDKWrapper
                                                             null, strVMGUID, true, m_useInstanceUuid, m_useInstanceUuid);
                     // The dictionary keyed by moref value removes duplicates, so a VM returned by
                     // both searches is counted once.
-                    foreach (var tmp in retArray)
+                    foreach (var tmp in retArray ?? new Vim25Api.ManagedObjectReference[0])
                     {
                         if (!vmMorefs.ContainsKey(tmp.Value.ToString()))
                             vmMorefs.Add(tmp.Value.ToString(), tmp);
@@ -1284,7 +1284,7 @@ namespace VISDKWrapper
                     {
                         retArray = _mconnection.Service.FindAllByUuid(_mconnection.ServiceContent.searchIndex,
                                                             null, strVMGUID, true, !m_useInstanceUuid, !m_useInstanceUuid);
-                        foreach (var tmp in retArray)
+                        foreach (var tmp in retArray ?? new Vim25Api.ManagedObjectReference[0])
                         {
                             if (!vmMorefs.ContainsKey(tmp.Value.ToString()))
                                 vmMorefs.Add(tmp.Value.ToString(), tmp);

@@ -39,6 +39,10 @@ namespace Vim25Api
         public ID id;
     }
 
+    public class CannotCreateFile : FileFault
+    {
+    }
+
     public class ClusterIoFilterInfo : IoFilterInfo
     {
         public string opType;
@@ -185,6 +189,14 @@ namespace Vim25Api
         public string name;
     }
 
+    public class DatacenterCreatedEvent : DatacenterEvent
+    {
+    }
+
+    public class DatacenterEvent : Event
+    {
+    }
+
     public class DatastoreHostMount
     {
         public ManagedObjectReference key;
@@ -263,6 +275,7 @@ namespace Vim25Api
     public class EventFilterSpecByEntity
     {
         public ManagedObjectReference entity;
+        public EventFilterSpecRecursionOption recursion;
     }
 
     public class ExtManagedEntityInfo
@@ -304,6 +317,10 @@ namespace Vim25Api
     {
     }
 
+    public class FileNotFound : FileFault
+    {
+    }
+
     public class FileQueryFlags
     {
         public bool modification;
@@ -317,6 +334,10 @@ namespace Vim25Api
     public class FileTransferInformation
     {
         public string url;
+    }
+
+    public class FolderFileInfo : FileInfo
+    {
     }
 
     public class GuestAuthentication
@@ -666,6 +687,10 @@ namespace Vim25Api
         public HostNetworkPolicy policy;
     }
 
+    public class HostRemovedEvent : HostEvent
+    {
+    }
+
     public class HostRuntimeInfo
     {
         public HostSystemConnectionState connectionState;
@@ -806,6 +831,26 @@ namespace Vim25Api
     {
     }
 
+    public class InvalidArgument : RuntimeFault
+    {
+    }
+
+    public class InvalidDatastore : VimFault
+    {
+    }
+
+    public class InvalidDatastorePath : InvalidDatastore
+    {
+    }
+
+    public class InvalidPowerState : InvalidState
+    {
+    }
+
+    public class InvalidState : VimFault
+    {
+    }
+
     public class IoFilterHostIssue
     {
         public ManagedObjectReference host;
@@ -849,6 +894,10 @@ namespace Vim25Api
         public string extensionKey;
     }
 
+    public class ManagedObjectNotFound : RuntimeFault
+    {
+    }
+
     public class MethodFault
     {
         [XmlElement("faultMessage")]
@@ -878,6 +927,10 @@ namespace Vim25Api
         public ManagedObjectReference network;
         public string name;
         public bool accessible;
+    }
+
+    public class NotFound : VimFault
+    {
     }
 
     public class ObjectContent
@@ -1109,6 +1162,10 @@ namespace Vim25Api
         public string[] pathSet;
     }
 
+    public class RequestCanceled : RuntimeFault
+    {
+    }
+
     public class ResourceAllocationInfo
     {
         public long reservation;
@@ -1120,6 +1177,10 @@ namespace Vim25Api
     public class ResourceConfigSpec
     {
         public ResourceAllocationInfo memoryAllocation;
+    }
+
+    public class RuntimeFault : MethodFault
+    {
     }
 
     public class ScsiLun : HostDevice
@@ -1171,6 +1232,10 @@ namespace Vim25Api
         public ManagedObjectReference virtualDiskManager;
         public ManagedObjectReference authorizationManager;
         public ManagedObjectReference taskManager;
+    }
+
+    public class SessionEvent : Event
+    {
     }
 
     public class SessionManagerGenericServiceTicket
@@ -1245,6 +1310,14 @@ namespace Vim25Api
         [XmlElement("filterSet")]
         public PropertyFilterUpdate[] filterSet;
         public string version;
+    }
+
+    public class UserLoginSessionEvent : SessionEvent
+    {
+    }
+
+    public class UserLogoutSessionEvent : SessionEvent
+    {
     }
 
     public class UserSession
@@ -1606,6 +1679,7 @@ namespace Vim25Api
         public string uuid;
         public string instanceUuid;
         public string annotation;
+        public int numCoresPerSocket;
     }
 
     public class VirtualMachineConfigSummary
@@ -1705,6 +1779,12 @@ namespace Vim25Api
         public string guestId;
         public string ipAddress;
         public string hostName;
+    }
+
+    public class VirtualMachineImportSpec : ImportSpec
+    {
+        public VirtualMachineConfigSpec configSpec;
+        public ManagedObjectReference resPoolEntity;
     }
 
     public class VirtualMachineNetworkInfo : VirtualMachineTargetInfo
@@ -1860,11 +1940,31 @@ namespace Vim25Api
     {
     }
 
+    public class VmBeingClonedEvent : VmCloneEvent
+    {
+    }
+
+    public class VmBeingCreatedEvent : VmEvent
+    {
+    }
+
+    public class VmCloneEvent : VmEvent
+    {
+    }
+
+    public class VmClonedEvent : VmCloneEvent
+    {
+    }
+
     public class VmConfigInfo
     {
     }
 
     public class VmConnectedEvent : VmEvent
+    {
+    }
+
+    public class VmCreatedEvent : VmEvent
     {
     }
 
@@ -1876,11 +1976,47 @@ namespace Vim25Api
     {
     }
 
+    public class VmGuestShutdownEvent : VmEvent
+    {
+    }
+
+    public class VmInstanceUuidAssignedEvent : VmEvent
+    {
+    }
+
     public class VmPoweredOffEvent : VmEvent
     {
     }
 
     public class VmPoweredOnEvent : VmEvent
+    {
+    }
+
+    public class VmReconfiguredEvent : VmEvent
+    {
+    }
+
+    public class VmRemovedEvent : VmEvent
+    {
+    }
+
+    public class VmStartingEvent : VmEvent
+    {
+    }
+
+    public class VmStoppingEvent : VmEvent
+    {
+    }
+
+    public class VmSuspendedEvent : VmEvent
+    {
+    }
+
+    public class VmSuspendingEvent : VmEvent
+    {
+    }
+
+    public class VmUuidAssignedEvent : VmEvent
     {
     }
 
@@ -1927,6 +2063,13 @@ namespace Vim25Api
     {
         perServer,
         perSeat,
+    }
+
+    public enum EventFilterSpecRecursionOption
+    {
+        self,
+        children,
+        all,
     }
 
     public enum HostSystemConnectionState
