@@ -376,7 +376,7 @@ namespace VISDKWrapper
             }
             catch (Exception e)
             {
-                logger.Error(m_funcname, "CloneAndReConfigVM_Task failed!", e.ToString());
+                logger.Error(m_funcname, "CloneAndReConfigVM_Task failed! {0}", e.ToString());
                 m_lastErrorString = e.Message;
                 return false;
             }

@@ -3820,10 +3820,7 @@ namespace VISDKWrapper
                                 }
                                 foreach (var device in vmConfigInfo.hardware.device)
                                 {
-                                    // The device key is compared with the controller key, not the
-                                    // disk's controllerKey, so no slot is marked busy and unit 0
-                                    // is always chosen.
-                                    if (device is Vim25Api.VirtualDisk && device.key == switchIDEController)
+                                    if (device is Vim25Api.VirtualDisk && device.controllerKey == switchIDEController)
                                         busyAvailableNumbers[device.unitNumber] = 1;
                                 }
                                 for (int index = 0; index < busyAvailableNumbers.Length; index++)

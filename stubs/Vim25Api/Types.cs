@@ -782,6 +782,18 @@ namespace Vim25Api
     {
     }
 
+    public class InvalidDeviceBacking : InvalidDeviceSpec
+    {
+    }
+
+    public class InvalidDeviceSpec : InvalidVmConfig
+    {
+    }
+
+    public class InvalidVmConfig : VmConfigFault
+    {
+    }
+
     public class IoFilterHostIssue
     {
         public ManagedObjectReference host;
@@ -806,6 +818,10 @@ namespace Vim25Api
     {
         public string key;
         public string value;
+    }
+
+    public class LocalDatastoreInfo : DatastoreInfo
+    {
     }
 
     public class LocalizableMessage
@@ -1268,6 +1284,14 @@ namespace Vim25Api
     {
     }
 
+    public class VirtualCdromRemoteAtapiBackingInfo : VirtualDeviceRemoteDeviceBackingInfo
+    {
+    }
+
+    public class VirtualCdromRemotePassthroughBackingInfo : VirtualDeviceRemoteDeviceBackingInfo
+    {
+    }
+
     public class VirtualController : VirtualDevice
     {
         public int busNumber;
@@ -1327,6 +1351,10 @@ namespace Vim25Api
     }
 
     public class VirtualDevicePciBusSlotInfo : VirtualDeviceBusSlotInfo
+    {
+    }
+
+    public class VirtualDeviceRemoteDeviceBackingInfo : VirtualDeviceBackingInfo
     {
     }
 
@@ -1425,6 +1453,10 @@ namespace Vim25Api
     {
         public string opaqueNetworkId;
         public string opaqueNetworkType;
+    }
+
+    public class VirtualFloppy : VirtualDevice
+    {
     }
 
     public class VirtualHardware
@@ -1781,6 +1813,10 @@ namespace Vim25Api
     }
 
     public class VirtualVmxnet3 : VirtualVmxnet
+    {
+    }
+
+    public class VmConfigFault : VimFault
     {
     }
 
