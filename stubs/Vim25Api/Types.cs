@@ -848,6 +848,15 @@ namespace Vim25Api
     }
 
     public class InvalidState : VimFault
+    public class InvalidDeviceBacking : InvalidDeviceSpec
+    {
+    }
+
+    public class InvalidDeviceSpec : InvalidVmConfig
+    {
+    }
+
+    public class InvalidVmConfig : VmConfigFault
     {
     }
 
@@ -875,6 +884,10 @@ namespace Vim25Api
     {
         public string key;
         public string value;
+    }
+
+    public class LocalDatastoreInfo : DatastoreInfo
+    {
     }
 
     public class LocalizableMessage
@@ -1953,6 +1966,7 @@ namespace Vim25Api
     }
 
     public class VmClonedEvent : VmCloneEvent
+    public class VmConfigFault : VimFault
     {
     }
 
