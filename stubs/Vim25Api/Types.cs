@@ -843,16 +843,19 @@ namespace Vim25Api
     {
     }
 
-    public class InvalidPowerState : InvalidState
-    {
-    }
-
-    public class InvalidState : VimFault
     public class InvalidDeviceBacking : InvalidDeviceSpec
     {
     }
 
     public class InvalidDeviceSpec : InvalidVmConfig
+    {
+    }
+
+    public class InvalidPowerState : InvalidState
+    {
+    }
+
+    public class InvalidState : VimFault
     {
     }
 
@@ -1966,6 +1969,9 @@ namespace Vim25Api
     }
 
     public class VmClonedEvent : VmCloneEvent
+    {
+    }
+
     public class VmConfigFault : VimFault
     {
     }
