@@ -39,6 +39,10 @@ namespace Vim25Api
         public ID id;
     }
 
+    public class CannotAccessFile : FileFault
+    {
+    }
+
     public class CannotCreateFile : FileFault
     {
     }
@@ -250,6 +254,10 @@ namespace Vim25Api
         public string portgroupKey;
     }
 
+    public class DuplicateName : VimFault
+    {
+    }
+
     public class DynamicProperty
     {
         public object val;
@@ -340,6 +348,10 @@ namespace Vim25Api
     {
     }
 
+    public class GenericVmConfigFault : VmConfigFault
+    {
+    }
+
     public class GuestAuthentication
     {
         public bool interactiveSession;
@@ -394,6 +406,14 @@ namespace Vim25Api
         public string[] ipAddress;
     }
 
+    public class GuestOperationsFault : VimFault
+    {
+    }
+
+    public class GuestOperationsUnavailable : GuestOperationsFault
+    {
+    }
+
     public class GuestOsDescriptor
     {
         public string id;
@@ -401,6 +421,10 @@ namespace Vim25Api
         public string recommendedSCSIController;
         public string family;
         public string fullName;
+    }
+
+    public class GuestPermissionDenied : GuestOperationsFault
+    {
     }
 
     public class GuestPosixFileAttributes : GuestFileAttributes
@@ -429,6 +453,10 @@ namespace Vim25Api
         public string cmdLine;
     }
 
+    public class GuestProcessNotFound : GuestOperationsFault
+    {
+    }
+
     public class GuestProgramSpec
     {
         public string programPath;
@@ -450,6 +478,10 @@ namespace Vim25Api
     }
 
     public class HostBlockHba : HostHostBusAdapter
+    {
+    }
+
+    public class HostConfigFault : VimFault
     {
     }
 
@@ -835,6 +867,14 @@ namespace Vim25Api
     {
     }
 
+    public class InvalidCollectorVersion : MethodFault
+    {
+    }
+
+    public class InvalidController : InvalidDeviceSpec
+    {
+    }
+
     public class InvalidDatastore : VimFault
     {
     }
@@ -851,11 +891,35 @@ namespace Vim25Api
     {
     }
 
+    public class InvalidFolder : VimFault
+    {
+    }
+
+    public class InvalidGuestLogin : GuestOperationsFault
+    {
+    }
+
+    public class InvalidLogin : VimFault
+    {
+    }
+
+    public class InvalidName : VimFault
+    {
+    }
+
     public class InvalidPowerState : InvalidState
     {
     }
 
+    public class InvalidRequest : RuntimeFault
+    {
+    }
+
     public class InvalidState : VimFault
+    {
+    }
+
+    public class InvalidType : InvalidRequest
     {
     }
 
@@ -921,6 +985,10 @@ namespace Vim25Api
         public LocalizedMethodFault faultCause;
     }
 
+    public class MethodNotFound : InvalidRequest
+    {
+    }
+
     public class MissingProperty
     {
         public string path;
@@ -945,7 +1013,23 @@ namespace Vim25Api
         public bool accessible;
     }
 
+    public class NoDiskFound : VimFault
+    {
+    }
+
+    public class NoPermission : SecurityError
+    {
+    }
+
     public class NotFound : VimFault
+    {
+    }
+
+    public class NotImplemented : RuntimeFault
+    {
+    }
+
+    public class NotSupported : RuntimeFault
     {
     }
 
@@ -1195,6 +1279,10 @@ namespace Vim25Api
         public ResourceAllocationInfo memoryAllocation;
     }
 
+    public class ResourceInUse : VimFault
+    {
+    }
+
     public class RuntimeFault : MethodFault
     {
     }
@@ -1218,6 +1306,10 @@ namespace Vim25Api
         public string @namespace;
         [XmlElement("data")]
         public sbyte[] data;
+    }
+
+    public class SecurityError : RuntimeFault
+    {
     }
 
     public class SelectionSpec
@@ -1274,6 +1366,10 @@ namespace Vim25Api
         public int shares;
     }
 
+    public class SystemError : RuntimeFault
+    {
+    }
+
     public class Tag
     {
         public string key;
@@ -1287,6 +1383,10 @@ namespace Vim25Api
     public class TaskFilterSpecByEntity
     {
         public ManagedObjectReference entity;
+    }
+
+    public class TaskInProgress : VimFault
+    {
     }
 
     public class TaskInfo
@@ -1993,6 +2093,10 @@ namespace Vim25Api
     }
 
     public class VmEvent : Event
+    {
+    }
+
+    public class VmFaultToleranceIssue : VimFault
     {
     }
 
