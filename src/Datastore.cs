@@ -173,7 +173,7 @@ namespace VISDKWrapper
                                         // An address with an empty address or port fails the call
                                         // before the extent string is built. At that point
                                         // adapterInfo already holds the iSCSI type and name.
-                                        if (hostInternetScsiHbaStaticTarget[tgt].address.Equals("") || hostInternetScsiHbaStaticTarget[tgt].port.Equals(""))
+                                        if (hostInternetScsiHbaStaticTarget[tgt].address.Equals("") || hostInternetScsiHbaStaticTarget[tgt].port == 0)
                                             return false;
                                         string IscsiAddressPort = "";
                                         IscsiAddressPort = hostInternetScsiHbaStaticTarget[tgt].address;
@@ -502,9 +502,9 @@ namespace VISDKWrapper
 
                             if ((nBasicPropFlags & PropFlagScsiLunInfo)!=0)
                             {
-                                // With no host, GetLUNSAssociatedWithDS returns an empty list at
-                                // once, so this stores an empty extent list.
-                                dstInfo.extentsInfoList = GetLUNSAssociatedWithDS(null, entirename, dstInfo.extentsList);
+                                // The lookup starts with the first host that mounts the datastore.
+                                DatastoreHostMount[] dsMounts = (DatastoreHostMount[])vmUtils._GetPropFromMoref(entirename, "host");
+                                dstInfo.extentsInfoList = GetLUNSAssociatedWithDS(dsMounts != null && dsMounts.Length > 0 ? dsMounts[0].key : null, entirename, dstInfo.extentsList);
                             }
                             // Fill VM info for this DS
                             if(nBasicPropFlags != 0)
@@ -642,7 +642,7 @@ namespace VISDKWrapper
                         logger.Debug(methodName, "Datastore name:[{0}]", datastoreSummary.name.ToString());
                         if (null != datastoreSummary)
                         {
-                            logger.Debug(methodName, "\nDatastore Name Found :{0} " + datastoreSummary.name.ToString());
+                            logger.Debug(methodName, "\nDatastore Name Found :{0} ", datastoreSummary.name.ToString());
                         }
                         List<string> extentsList = new List<string>();
                         //Known Limitation: using first host we get may not always get

@@ -466,7 +466,7 @@ namespace VISDKWrapper
                                 logger.Debug(strFnName, "Datastore is exposed to:[{0}] ESX server", hosts.Length.ToString());
                                 for (int k = 0; k < hosts.Length; k++)
                                 {
-                                    if (HostMoref.Equals(hosts[k].key))
+                                    if (HostMoref.Value.Equals(hosts[k].key.Value))
                                     {
                                         continue;
                                     }

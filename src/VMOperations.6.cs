@@ -35,10 +35,7 @@ namespace VISDKWrapper
                     return 0;
                 }
 
-                // The result of the inner call is overwritten, so success is reported whenever no
-                // exception escapes.
                 ret = RemoveDatastore(mo_hostmoref, mo_datastoremoref);
-                ret = 1;
             }
 
             catch (Exception e)

@@ -420,6 +420,10 @@ namespace Vim25Api
         public bool createTimeSpecified;
     }
 
+    public class HostBlockAdapterTargetTransport : HostTargetTransport
+    {
+    }
+
     public class HostBlockHba : HostHostBusAdapter
     {
     }
@@ -635,6 +639,10 @@ namespace Vim25Api
     {
     }
 
+    public class HostParallelScsiTargetTransport : HostTargetTransport
+    {
+    }
+
     public class HostPortGroupSpec
     {
         public string name;
@@ -646,6 +654,10 @@ namespace Vim25Api
     {
         public HostSystemConnectionState connectionState;
         public bool inMaintenanceMode;
+    }
+
+    public class HostScsiDisk : ScsiLun
+    {
     }
 
     public class HostScsiDiskPartition
