@@ -208,15 +208,17 @@ namespace VISDKWrapper
     public int PerformVMOperation(int nOperationType, long operationFlags, string strInputXML,
         ref string strOutputXML, uint locale)
     {
-      // This overload always returns 0 and does nothing.
-      return 0;
+      XMLWrapper xmlWrapper = new XMLWrapper(ref vmOperation, ref vmUtils, ref logger, locale);
+      return xmlWrapper.PerformVMOperation(nOperationType, operationFlags, strInputXML, ref strOutputXML);
     }
 
     public String PerformVMOperation(int nOperationType, long operationFlags, string strInputXML,
                                         string strInstance, string strApplication, uint locale)
     {
-      // This overload always returns an empty string.
-      return "";
+      SetVMFocus(strInstance, strApplication, logger == null ? 0 : logger.GetJobId());
+      string strOutputXML = "";
+      PerformVMOperation(nOperationType, operationFlags, strInputXML, ref strOutputXML, locale);
+      return strOutputXML;
     }
 
     public List<SResourcePoolInfoLib> GetRPInfoListForHostOrCluster(String strHostNameOrClusterMoref,

@@ -3078,6 +3078,7 @@ namespace VISDKWrapper
             vmInfo.strMoRef = "";
             vmInfo.strUuid = "";
             vmInfo.diskList = new List<SDiskLib>();
+            vmInfo.diskControllerList = new List<SDiskControllerLib>();
             vmInfo.networkCards = new List<SVMNetworkCardLib>();
             vmInfo.scsiController = new VMScsiController();
             vmInfo.dataStores = new List<VMSVDataStore>();

@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using System.Management.Automation;
 using Vim25Api;
 
 namespace VISDKWrapper
@@ -95,6 +94,7 @@ namespace VISDKWrapper
         {
           VMSVDataStore ds = new VMSVDataStore();
           ds.name = vmInfoSrc.vmLocation.datastore.name;
+          vmInfoDest.strDataStoreName = ds.name;
           // Destination lists are appended to, never cleared, so they must exist beforehand and
           // reusing one target adds duplicate entries.
           vmInfoDest.dataStores.Add(ds);

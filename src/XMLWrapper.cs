@@ -829,6 +829,8 @@ namespace VISDKWrapper
                             XMLUtils.CopyManagedObjectReference(ref vmwOpMoRef, taskMoRef);
                             response.task.vwTaskMoRef = vmwOpMoRef;
                         }
+                        else
+                            retVal = (int)ErrorType.e_OperationFailed;
                     }
                 }
                 else
@@ -975,15 +977,16 @@ namespace VISDKWrapper
                 vmInput = args.vmInfo;
                 SVMInfoLib vm = vmUtils.new_SVMInfoLib();
                 XMLUtils.CopyVMInfo(ref vm, vmInput);
-                // CreateVirtualMachine returns zero on failure, and zero is mapped to
-                // e_OperationFailed. Any other value is passed through as the result code
-                // unchanged.
+                // CreateVirtualMachine returns zero on failure, mapped to e_OperationFailed, and
+                // one on success, mapped to e_OK.
                 retVal = vmOperation.CreateVirtualMachine(ref vm);
                 if (retVal == 0)
                 {
                     this.logger.Error(methodName, "Failed to create VM {0}", vm.strName);
                     retVal = (int)ErrorType.e_OperationFailed;
                 }
+                else
+                    retVal = (int)ErrorType.e_OK;
                 
             }
             catch (Exception e)
@@ -1074,6 +1077,7 @@ namespace VISDKWrapper
                             retVal = (int)ErrorType.PLUGIN_NOT_FOUND;
                             this.eventManaged.evPrintf(0x5B000060u, ref errorMessage, MessageSize, this.locale);
                             message = errorMessage;
+                            break;
                         }
                         XMLUtils.CopyPluginInfo(ref plugin, ref vc_plugin);
                         response.plugin = plugin;

@@ -278,6 +278,31 @@ namespace Vim25Api
         [XmlElement("managedEntityInfo")]
         public ExtManagedEntityInfo[] managedEntityInfo;
         public DateTime lastHeartbeatTime;
+        public string company;
+        public string type;
+        [XmlElement("server")]
+        public ExtensionServerInfo[] server;
+        [XmlElement("client")]
+        public ExtensionClientInfo[] client;
+    }
+
+    public class ExtensionClientInfo
+    {
+        public string version;
+        public Description description;
+        public string company;
+        public string type;
+        public string url;
+    }
+
+    public class ExtensionServerInfo
+    {
+        public string url;
+        public Description description;
+        public string company;
+        public string type;
+        [XmlElement("adminEmail")]
+        public string[] adminEmail;
     }
 
     public class FaultToleranceConfigInfo
@@ -1192,6 +1217,7 @@ namespace Vim25Api
         public string key;
         public DateTime completeTime;
         public DateTime startTime;
+        public LocalizableMessage description;
     }
 
     public class ToolsConfigInfo
@@ -1287,6 +1313,10 @@ namespace Vim25Api
     {
     }
 
+    public class VirtualDeviceBusSlotInfo
+    {
+    }
+
     public class VirtualDeviceConfigSpec
     {
         public VirtualDeviceConfigSpecOperation operation;
@@ -1316,6 +1346,10 @@ namespace Vim25Api
     {
         public string fileName;
         public ManagedObjectReference datastore;
+    }
+
+    public class VirtualDevicePciBusSlotInfo : VirtualDeviceBusSlotInfo
+    {
     }
 
     public class VirtualDisk : VirtualDevice
@@ -1429,6 +1463,10 @@ namespace Vim25Api
     }
 
     public class VirtualIDEController : VirtualController
+    {
+    }
+
+    public class VirtualKeyboard : VirtualDevice
     {
     }
 
@@ -1713,12 +1751,32 @@ namespace Vim25Api
     {
     }
 
+    public class VirtualMachineVMCIDevice : VirtualDevice
+    {
+    }
+
     public class VirtualMachineVideoCard : VirtualDevice
     {
         public long videoRamSizeInKB;
     }
 
+    public class VirtualPCIController : VirtualController
+    {
+    }
+
     public class VirtualPCNet32 : VirtualEthernetCard
+    {
+    }
+
+    public class VirtualPS2Controller : VirtualController
+    {
+    }
+
+    public class VirtualPointingDevice : VirtualDevice
+    {
+    }
+
+    public class VirtualPointingDeviceDeviceBackingInfo : VirtualDeviceDeviceBackingInfo
     {
     }
 
@@ -1733,6 +1791,10 @@ namespace Vim25Api
     }
 
     public class VirtualSCSIPassthrough : VirtualDevice
+    {
+    }
+
+    public class VirtualSIOController : VirtualController
     {
     }
 
