@@ -41,9 +41,9 @@ namespace VISDKWrapper
                 try
                 {
                     SVMInfoLib vmInfo = _GetVMInfoFromVMMoref(arrVMMoRef[j], nBasicPropFlags, nExPropFlags);
-                    // Virtual machines whose fault tolerance state is 1 and role is 2 are left out
-                    // of the list entirely.
-                    if (vmInfo.faultToleranceState == 1 && vmInfo.faultToleranceRole == 2)
+                    // Secondary fault-tolerance VMs (role 2 with fault tolerance configured) are left
+                    // out of the list entirely.
+                    if (vmInfo.faultToleranceState != 0 && vmInfo.faultToleranceRole == 2)
                     {
                         continue;
                     }
@@ -493,7 +493,7 @@ namespace VISDKWrapper
                 _FillFileInfo(ref vmInfo, ref vmMoref, ref vmSnapConfigInfo, nBasicPropFlags, nExPropFlags);
                 //Extended configuration - description, guestInfo
                 _FillExtraConfigInfo(ref vmInfo, vmSnapConfigInfo, nBasicPropFlags, nExPropFlags);
-                if ((nBasicPropFlags & ((ulong)VimConstants_All.DataFlags.VM_INFO_BASIC_FULL_LIST)) != 0)
+                if ((nBasicPropFlags & ((ulong)VimConstants_All.DataFlags.VM_INFO_BASIC_DATA)) != 0)
                 {
                     _FillHostInfo(ref vmInfo, vmRuntimeInfo, nBasicPropFlags, nExPropFlags);
                 }

@@ -740,6 +740,9 @@ namespace VISDKWrapper
 
           // Find this file in fileListFromDSBrowser
           var fileFromDeviceQuery = fileListFromDSBrowser.Find(SVMFileLib => SVMFileLib.strName == vmFile.strName);
+          // A file missing from the listing (empty name) keeps what the layout says.
+          if (String.IsNullOrEmpty(fileFromDeviceQuery.strName))
+            fileFromDeviceQuery = vmFile;
 
           // Update modified time
           vmFile.modifiedTime = fileFromDeviceQuery.modifiedTime;
@@ -935,7 +938,7 @@ namespace VISDKWrapper
           return 0;
         CustomFieldDef[] strObj = (CustomFieldDef[])_GetPropFromMoref(customFiledsManagerMoref, "field");
         // A field that already exists returns 1 without any privilege check or create call.
-        foreach (CustomFieldDef field in strObj)
+        foreach (CustomFieldDef field in strObj ?? new CustomFieldDef[0])
         {
           if (field.name == strCustomName)
             return 1;

@@ -271,11 +271,14 @@ namespace VISDKWrapper {
         public int GetPerformanceCounters(ManagedObjectReference vmMoref, string strVMName, 
                                           Dictionary<wEAlarmCondition, Tuple<int, int>> cond,
                                           ref PerfEntityMetricBase pemb) {
-            // The performance helper is created and initialised once, on first use, and then
-            // reused.
+            // The performance helper is created and initialised once, on first use. After that it
+            // is only re-checked against the current connection.
             if (m_perfInfo == null) {
                 m_perfInfo = new CPerfInfo(_connection, strFocus, logger);
                 m_perfInfo.Init();
+            }
+            else {
+                m_perfInfo.checkConnection(_connection);
             }
 
             return m_perfInfo.GetPerformanceCounters(vmMoref, strVMName, cond, ref pemb);
@@ -342,8 +345,8 @@ namespace VISDKWrapper {
             layout = (VirtualMachineFileLayout)_GetPropFromMoref(vmMoref, "layout");
             VirtualMachineFileLayoutSnapshotLayout[] snaplayout = null;
 
-            // get all the snapshot layout
-            snaplayout = layout.snapshot;
+            // get all the snapshot layout (none when the VM has no snapshot)
+            snaplayout = layout.snapshot ?? new VirtualMachineFileLayoutSnapshotLayout[0];
 
             foreach (var snapsht in snaplayout)
             {
@@ -455,8 +458,7 @@ namespace VISDKWrapper {
                     DiskManagerLeaseInfo = GetHostDiskManagerLeaseInfo(bMultiExtent, DiskManagerMoref, snapshotMoref, strDiskPath);
                     // Every call here is paired with the StopDiskLeaseRenewTimer in the finally
                     // block, so the shared timer keeps running while at least one lease is open.
-                    // It is started before the null check, so the finally block's decrement always
-                    // has a matching increment.
+                    // The finally block stops it only when a disk manager was found, as here.
                     StartDiskLeaseRenewTimer();
                     if (DiskManagerLeaseInfo != null)
                     {
@@ -689,7 +691,8 @@ namespace VISDKWrapper {
                         _connection.Service.ReleaseLease(DiskManagerLeaseInfo.lease);
                     }
                 }
-                StopDiskLeaseRenewTimer();
+                if (DiskManagerMoref != null)
+                    StopDiskLeaseRenewTimer();
             }
             return nResult;
         }
@@ -759,7 +762,7 @@ namespace VISDKWrapper {
                 var arrayOfAlarmStates = (AlarmState[])_GetPropFromMoref(vmMoref, "triggeredAlarmState");
                 // Each triggered alarm is acknowledged first and then set to green. Doing both
                 // lets the same alarm be raised and acknowledged again later.
-                foreach (var alarmState in arrayOfAlarmStates) {
+                foreach (var alarmState in arrayOfAlarmStates ?? new AlarmState[0]) {
                     _connection.Service.AcknowledgeAlarm(
                         _connection.ServiceContent.alarmManager,
                         alarmState.alarm,        // to which alarm?

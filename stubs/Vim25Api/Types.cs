@@ -39,6 +39,14 @@ namespace Vim25Api
         public ID id;
     }
 
+    public class CannotAccessFile : FileFault
+    {
+    }
+
+    public class CannotCreateFile : FileFault
+    {
+    }
+
     public class ClusterIoFilterInfo : IoFilterInfo
     {
         public string opType;
@@ -185,6 +193,14 @@ namespace Vim25Api
         public string name;
     }
 
+    public class DatacenterCreatedEvent : DatacenterEvent
+    {
+    }
+
+    public class DatacenterEvent : Event
+    {
+    }
+
     public class DatastoreHostMount
     {
         public ManagedObjectReference key;
@@ -238,6 +254,10 @@ namespace Vim25Api
         public string portgroupKey;
     }
 
+    public class DuplicateName : VimFault
+    {
+    }
+
     public class DynamicProperty
     {
         public object val;
@@ -263,6 +283,7 @@ namespace Vim25Api
     public class EventFilterSpecByEntity
     {
         public ManagedObjectReference entity;
+        public EventFilterSpecRecursionOption recursion;
     }
 
     public class ExtManagedEntityInfo
@@ -325,6 +346,14 @@ namespace Vim25Api
         public DateTime modification;
     }
 
+    public class FileLocked : FileFault
+    {
+    }
+
+    public class FileNotFound : FileFault
+    {
+    }
+
     public class FileQueryFlags
     {
         public bool modification;
@@ -338,6 +367,14 @@ namespace Vim25Api
     public class FileTransferInformation
     {
         public string url;
+    }
+
+    public class FolderFileInfo : FileInfo
+    {
+    }
+
+    public class GenericVmConfigFault : VmConfigFault
+    {
     }
 
     public class GuestAuthentication
@@ -394,6 +431,14 @@ namespace Vim25Api
         public string[] ipAddress;
     }
 
+    public class GuestOperationsFault : VimFault
+    {
+    }
+
+    public class GuestOperationsUnavailable : GuestOperationsFault
+    {
+    }
+
     public class GuestOsDescriptor
     {
         public string id;
@@ -401,6 +446,10 @@ namespace Vim25Api
         public string recommendedSCSIController;
         public string family;
         public string fullName;
+    }
+
+    public class GuestPermissionDenied : GuestOperationsFault
+    {
     }
 
     public class GuestPosixFileAttributes : GuestFileAttributes
@@ -429,6 +478,10 @@ namespace Vim25Api
         public string cmdLine;
     }
 
+    public class GuestProcessNotFound : GuestOperationsFault
+    {
+    }
+
     public class GuestProgramSpec
     {
         public string programPath;
@@ -445,7 +498,15 @@ namespace Vim25Api
         public bool createTimeSpecified;
     }
 
+    public class HostBlockAdapterTargetTransport : HostTargetTransport
+    {
+    }
+
     public class HostBlockHba : HostHostBusAdapter
+    {
+    }
+
+    public class HostConfigFault : VimFault
     {
     }
 
@@ -609,6 +670,10 @@ namespace Vim25Api
         public HostMultipathInfoLogicalUnit[] lun;
     }
 
+    public class HostMultipathInfoFixedLogicalUnitPolicy : HostMultipathInfoLogicalUnitPolicy
+    {
+    }
+
     public class HostMultipathInfoLogicalUnit
     {
         [XmlElement("path")]
@@ -616,6 +681,14 @@ namespace Vim25Api
         public string id;
         public string key;
         public string lun;
+    }
+
+    public class HostMultipathInfoLogicalUnitPolicy
+    {
+    }
+
+    public class HostMultipathInfoLogicalUnitStorageArrayTypePolicy
+    {
     }
 
     public class HostMultipathInfoPath
@@ -660,6 +733,10 @@ namespace Vim25Api
     {
     }
 
+    public class HostParallelScsiTargetTransport : HostTargetTransport
+    {
+    }
+
     public class HostPortGroupSpec
     {
         public string name;
@@ -667,10 +744,18 @@ namespace Vim25Api
         public HostNetworkPolicy policy;
     }
 
+    public class HostRemovedEvent : HostEvent
+    {
+    }
+
     public class HostRuntimeInfo
     {
         public HostSystemConnectionState connectionState;
         public bool inMaintenanceMode;
+    }
+
+    public class HostScsiDisk : ScsiLun
+    {
     }
 
     public class HostScsiDiskPartition
@@ -803,6 +888,70 @@ namespace Vim25Api
     {
     }
 
+    public class InvalidArgument : RuntimeFault
+    {
+    }
+
+    public class InvalidCollectorVersion : MethodFault
+    {
+    }
+
+    public class InvalidController : InvalidDeviceSpec
+    {
+    }
+
+    public class InvalidDatastore : VimFault
+    {
+    }
+
+    public class InvalidDatastorePath : InvalidDatastore
+    {
+    }
+
+    public class InvalidDeviceBacking : InvalidDeviceSpec
+    {
+    }
+
+    public class InvalidDeviceSpec : InvalidVmConfig
+    {
+    }
+
+    public class InvalidFolder : VimFault
+    {
+    }
+
+    public class InvalidGuestLogin : GuestOperationsFault
+    {
+    }
+
+    public class InvalidLogin : VimFault
+    {
+    }
+
+    public class InvalidName : VimFault
+    {
+    }
+
+    public class InvalidPowerState : InvalidState
+    {
+    }
+
+    public class InvalidRequest : RuntimeFault
+    {
+    }
+
+    public class InvalidState : VimFault
+    {
+    }
+
+    public class InvalidType : InvalidRequest
+    {
+    }
+
+    public class InvalidVmConfig : VmConfigFault
+    {
+    }
+
     public class IoFilterHostIssue
     {
         public ManagedObjectReference host;
@@ -829,6 +978,10 @@ namespace Vim25Api
         public string value;
     }
 
+    public class LocalDatastoreInfo : DatastoreInfo
+    {
+    }
+
     public class LocalizableMessage
     {
         public string message;
@@ -846,11 +999,19 @@ namespace Vim25Api
         public string extensionKey;
     }
 
+    public class ManagedObjectNotFound : RuntimeFault
+    {
+    }
+
     public class MethodFault
     {
         [XmlElement("faultMessage")]
         public LocalizableMessage[] faultMessage;
         public LocalizedMethodFault faultCause;
+    }
+
+    public class MethodNotFound : InvalidRequest
+    {
     }
 
     public class MissingProperty
@@ -875,6 +1036,26 @@ namespace Vim25Api
         public ManagedObjectReference network;
         public string name;
         public bool accessible;
+    }
+
+    public class NoDiskFound : VimFault
+    {
+    }
+
+    public class NoPermission : SecurityError
+    {
+    }
+
+    public class NotFound : VimFault
+    {
+    }
+
+    public class NotImplemented : RuntimeFault
+    {
+    }
+
+    public class NotSupported : RuntimeFault
+    {
     }
 
     public class ObjectContent
@@ -1106,6 +1287,10 @@ namespace Vim25Api
         public string[] pathSet;
     }
 
+    public class RequestCanceled : RuntimeFault
+    {
+    }
+
     public class ResourceAllocationInfo
     {
         public long reservation;
@@ -1117,6 +1302,14 @@ namespace Vim25Api
     public class ResourceConfigSpec
     {
         public ResourceAllocationInfo memoryAllocation;
+    }
+
+    public class ResourceInUse : VimFault
+    {
+    }
+
+    public class RuntimeFault : MethodFault
+    {
     }
 
     public class ScsiLun : HostDevice
@@ -1138,6 +1331,10 @@ namespace Vim25Api
         public string @namespace;
         [XmlElement("data")]
         public sbyte[] data;
+    }
+
+    public class SecurityError : RuntimeFault
+    {
     }
 
     public class SelectionSpec
@@ -1170,6 +1367,10 @@ namespace Vim25Api
         public ManagedObjectReference taskManager;
     }
 
+    public class SessionEvent : Event
+    {
+    }
+
     public class SessionManagerGenericServiceTicket
     {
         public string id;
@@ -1190,6 +1391,10 @@ namespace Vim25Api
         public int shares;
     }
 
+    public class SystemError : RuntimeFault
+    {
+    }
+
     public class Tag
     {
         public string key;
@@ -1203,6 +1408,10 @@ namespace Vim25Api
     public class TaskFilterSpecByEntity
     {
         public ManagedObjectReference entity;
+    }
+
+    public class TaskInProgress : VimFault
+    {
     }
 
     public class TaskInfo
@@ -1243,6 +1452,14 @@ namespace Vim25Api
         [XmlElement("filterSet")]
         public PropertyFilterUpdate[] filterSet;
         public string version;
+    }
+
+    public class UserLoginSessionEvent : SessionEvent
+    {
+    }
+
+    public class UserLogoutSessionEvent : SessionEvent
+    {
     }
 
     public class UserSession
@@ -1287,6 +1504,14 @@ namespace Vim25Api
     }
 
     public class VirtualCdromIsoBackingInfo : VirtualDeviceFileBackingInfo
+    {
+    }
+
+    public class VirtualCdromRemoteAtapiBackingInfo : VirtualDeviceRemoteDeviceBackingInfo
+    {
+    }
+
+    public class VirtualCdromRemotePassthroughBackingInfo : VirtualDeviceRemoteDeviceBackingInfo
     {
     }
 
@@ -1349,6 +1574,18 @@ namespace Vim25Api
     }
 
     public class VirtualDevicePciBusSlotInfo : VirtualDeviceBusSlotInfo
+    {
+    }
+
+    public class VirtualDevicePipeBackingInfo : VirtualDeviceBackingInfo
+    {
+    }
+
+    public class VirtualDeviceRemoteDeviceBackingInfo : VirtualDeviceBackingInfo
+    {
+    }
+
+    public class VirtualDeviceURIBackingInfo : VirtualDeviceBackingInfo
     {
     }
 
@@ -1447,6 +1684,18 @@ namespace Vim25Api
     {
         public string opaqueNetworkId;
         public string opaqueNetworkType;
+    }
+
+    public class VirtualFloppy : VirtualDevice
+    {
+    }
+
+    public class VirtualFloppyDeviceBackingInfo : VirtualDeviceDeviceBackingInfo
+    {
+    }
+
+    public class VirtualFloppyImageBackingInfo : VirtualDeviceFileBackingInfo
+    {
     }
 
     public class VirtualHardware
@@ -1572,6 +1821,7 @@ namespace Vim25Api
         public string uuid;
         public string instanceUuid;
         public string annotation;
+        public int numCoresPerSocket;
     }
 
     public class VirtualMachineConfigSummary
@@ -1673,6 +1923,12 @@ namespace Vim25Api
         public string hostName;
     }
 
+    public class VirtualMachineImportSpec : ImportSpec
+    {
+        public VirtualMachineConfigSpec configSpec;
+        public ManagedObjectReference resPoolEntity;
+    }
+
     public class VirtualMachineNetworkInfo : VirtualMachineTargetInfo
     {
         public NetworkSummary network;
@@ -1760,6 +2016,10 @@ namespace Vim25Api
         public long videoRamSizeInKB;
     }
 
+    public class VirtualNVMEController : VirtualController
+    {
+    }
+
     public class VirtualPCIController : VirtualController
     {
     }
@@ -1798,11 +2058,47 @@ namespace Vim25Api
     {
     }
 
+    public class VirtualSerialPort : VirtualDevice
+    {
+    }
+
+    public class VirtualUSBController : VirtualController
+    {
+    }
+
+    public class VirtualUSBXHCIController : VirtualController
+    {
+    }
+
     public class VirtualVmxnet : VirtualEthernetCard
     {
     }
 
+    public class VirtualVmxnet2 : VirtualVmxnet
+    {
+    }
+
     public class VirtualVmxnet3 : VirtualVmxnet
+    {
+    }
+
+    public class VmBeingClonedEvent : VmCloneEvent
+    {
+    }
+
+    public class VmBeingCreatedEvent : VmEvent
+    {
+    }
+
+    public class VmCloneEvent : VmEvent
+    {
+    }
+
+    public class VmClonedEvent : VmCloneEvent
+    {
+    }
+
+    public class VmConfigFault : VimFault
     {
     }
 
@@ -1814,6 +2110,10 @@ namespace Vim25Api
     {
     }
 
+    public class VmCreatedEvent : VmEvent
+    {
+    }
+
     public class VmDisconnectedEvent : VmEvent
     {
     }
@@ -1822,11 +2122,51 @@ namespace Vim25Api
     {
     }
 
+    public class VmFaultToleranceIssue : VimFault
+    {
+    }
+
+    public class VmGuestShutdownEvent : VmEvent
+    {
+    }
+
+    public class VmInstanceUuidAssignedEvent : VmEvent
+    {
+    }
+
     public class VmPoweredOffEvent : VmEvent
     {
     }
 
     public class VmPoweredOnEvent : VmEvent
+    {
+    }
+
+    public class VmReconfiguredEvent : VmEvent
+    {
+    }
+
+    public class VmRemovedEvent : VmEvent
+    {
+    }
+
+    public class VmStartingEvent : VmEvent
+    {
+    }
+
+    public class VmStoppingEvent : VmEvent
+    {
+    }
+
+    public class VmSuspendedEvent : VmEvent
+    {
+    }
+
+    public class VmSuspendingEvent : VmEvent
+    {
+    }
+
+    public class VmUuidAssignedEvent : VmEvent
     {
     }
 
@@ -1873,6 +2213,13 @@ namespace Vim25Api
     {
         perServer,
         perSeat,
+    }
+
+    public enum EventFilterSpecRecursionOption
+    {
+        self,
+        children,
+        all,
     }
 
     public enum HostSystemConnectionState
