@@ -20,9 +20,9 @@ namespace VISDKWrapper.Tests
             m_wrapper = vc.Connect();
         }
 
-        private static string VmOp(string vmName, string extra = "")
+        private static string VmOp(string vmName, string extra = "", string vmGuid = "")
         {
-            return "<VMOpReq><vmInfo><vm><vmName>" + vmName + "</vmName><vmGUID /></vm>" + extra + "</vmInfo></VMOpReq>";
+            return "<VMOpReq><vmInfo><vm><vmName>" + vmName + "</vmName><vmGUID>" + vmGuid + "</vmGUID></vm>" + extra + "</vmInfo></VMOpReq>";
         }
 
         private XElement Perform(VMOperationType type, string request, int expected, long flags = 0)
@@ -48,10 +48,11 @@ namespace VISDKWrapper.Tests
             return Vms(vmName).Single().poweredState;
         }
 
-        private static string Snap(string vmName, string snapName, string flags = "")
+        private static string Snap(string vmName, string snapName, Vim25Api.ManagedObjectReference snapshot = null)
         {
+            string moRef = snapshot == null ? "" : "<moRef><type>" + snapshot.type + "</type><value>" + snapshot.Value + "</value></moRef>";
             return "<VMSnapOpReq><snapshot><virtualMachine><vmName>" + vmName + "</vmName><vmGUID /></virtualMachine><snapShotName>" +
-                snapName + "</snapShotName><snapShotDesc>by test</snapShotDesc></snapshot>" + flags + "</VMSnapOpReq>";
+                snapName + "</snapShotName><snapShotDesc>by test</snapShotDesc>" + moRef + "</snapshot></VMSnapOpReq>";
         }
 
         private static string Plugin(string operation)
@@ -94,14 +95,16 @@ namespace VISDKWrapper.Tests
                 "</vmInfo><vmEntity><vmName>XmlCreated</vmName><vmGUID /></vmEntity></VMOpReq>", 0);
             Assert.Single(Vms("XmlClone"));
 
-            Perform(VMOperationType.VM_RECONFIG, VmOp("XmlClone", "<numberOfCPUs>2</numberOfCPUs><memory>128</memory>"), 0);
+            Perform(VMOperationType.VM_RECONFIG, VmOp("XmlClone", "<numberOfCPUs>2</numberOfCPUs><memory>128</memory>", Vms("XmlClone").Single().strUuid), 0);
             Assert.Equal(2, Vms("XmlClone").Single().numOfCPU);
 
             byte[] password = ProtectedData.Protect(Encoding.UTF8.GetBytes("secret"), null, DataProtectionScope.LocalMachine);
-            Perform(VMOperationType.VM_CUSTOMIZE, "<VMOpReq><vmInfo><vm><vmName>DC0_H0_VM0</vmName><vmGUID /></vm></vmInfo><password><password>" +
+            Perform(VMOperationType.VM_POWER_OFF, VmOp("DC0_C0_RP0_VM1"), 0);
+            Perform(VMOperationType.VM_CUSTOMIZE, "<VMOpReq><vmInfo><vm><vmName>DC0_C0_RP0_VM1</vmName><vmGUID>" + Vms("DC0_C0_RP0_VM1").Single().strUuid +
+                "</vmGUID></vm><numberOfNICs>1</numberOfNICs></vmInfo><password><password>" +
                 Convert.ToBase64String(Encoding.UTF8.GetBytes(Convert.ToBase64String(password))) + "</password></password></VMOpReq>", 0);
 
-            Perform(VMOperationType.VM_DELETE, VmOp("XmlClone"), 0);
+            Perform(VMOperationType.VM_DELETE, VmOp("XmlClone", "", Vms("XmlClone").Single().strUuid), 0);
             Assert.Empty(Vms("XmlClone"));
         }
 
@@ -109,9 +112,11 @@ namespace VISDKWrapper.Tests
         public void CreatesRevertsAndDeletesASnapshot()
         {
             Perform(VMOperationType.VM_CREATE_SNAP, Snap("DC0_C0_RP0_VM0", "xmlsnap"), 0);
-            Perform(VMOperationType.VM_REVERT_SNAP, Snap("DC0_C0_RP0_VM0", "xmlsnap"), 0);
-            Perform(VMOperationType.VM_DELETE_SNAP, Snap("DC0_C0_RP0_VM0", "xmlsnap"), 0);
-            Perform(VMOperationType.VM_DELETE_SNAP, Snap("DC0_C0_RP0_VM0", "xmlsnap"), (int)ErrorType.e_OperationFailed);
+            Vim25Api.ManagedObjectReference snapshot = m_wrapper._GetSnapshotMorefFromVMMorefBySnapName(Vms("DC0_C0_RP0_VM0").Single().moRef, "xmlsnap");
+            Perform(VMOperationType.VM_REVERT_SNAP, Snap("DC0_C0_RP0_VM0", "xmlsnap", snapshot), 0);
+            Perform(VMOperationType.VM_DELETE_SNAP, Snap("DC0_C0_RP0_VM0", "xmlsnap", snapshot), 0);
+            Assert.Null(m_wrapper._GetSnapshotMorefFromVMMorefBySnapName(Vms("DC0_C0_RP0_VM0").Single().moRef, "xmlsnap"));
+            Perform(VMOperationType.VM_DELETE_SNAP, Snap("DC0_C0_RP0_VM0", "xmlsnap", snapshot), (int)ErrorType.e_OperationFailed);
             Perform(VMOperationType.VM_REVERT_SNAP, Snap("DC0_C0_RP0_VM1", ""), (int)ErrorType.SNAPSHOT_NOT_FOUND, (long)CVOperationFramework.Asynchronous);
         }
 

@@ -83,6 +83,10 @@ namespace Vim25Api
     {
     }
 
+    public class CustomizationFault : VimFault
+    {
+    }
+
     public class CustomizationGlobalIPSettings
     {
     }
@@ -140,6 +144,10 @@ namespace Vim25Api
     {
         public bool plainText;
         public string value;
+    }
+
+    public class CustomizationPending : CustomizationFault
+    {
     }
 
     public class CustomizationSpec
@@ -1036,6 +1044,10 @@ namespace Vim25Api
         public ManagedObjectReference network;
         public string name;
         public bool accessible;
+    }
+
+    public class NicSettingMismatch : CustomizationFault
+    {
     }
 
     public class NoDiskFound : VimFault

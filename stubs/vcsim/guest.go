@@ -92,7 +92,7 @@ func guestHandler(next http.Handler) http.Handler {
 			if bytes.Contains(body, []byte("RetrieveProperties")) {
 				for _, e := range simulator.Map.All("VirtualMachine") {
 					vm := e.(*simulator.VirtualMachine)
-					simulator.Map.WithLock(vm, func() { reportGuest(vm) })
+					simulator.Map.WithLock(vm, func() { reportGuest(vm); reportDatastores(vm) })
 				}
 			}
 		}

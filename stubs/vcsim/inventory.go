@@ -2,7 +2,8 @@ package main
 
 // What the simulator's inventory lacks against vCenter, for several jobs: each host's datastore browser is
 // registered (the simulator leaves HostSystem.datastoreBrowser pointing at an unregistered object),
-// VMware Tools are installed and, on a powered-on VM, running, and EnvironmentBrowser.QueryConfigOption
+// VMware Tools are installed and, on a powered-on VM, running, a VM's config lists the datastores it uses
+// (datastoreUrl, read fresh before each property read), and EnvironmentBrowser.QueryConfigOption
 // answers with the guest OS descriptors and the hardware options of the asked hardware version.
 
 import (
@@ -16,7 +17,10 @@ import (
 	"github.com/vmware/govmomi/vim25/types"
 )
 
-const toolsVersion = "11269"
+const (
+	toolsVersion       = "11269"
+	toolsVersionNumber = 11269
+)
 
 func init() {
 	started = append(started, func(*simulator.Model, *simulator.Server) {
@@ -29,6 +33,9 @@ func init() {
 		for _, e := range simulator.Map.All("VirtualMachine") {
 			vm := e.(*simulator.VirtualMachine)
 			vm.Guest.ToolsVersion = toolsVersion
+			if vm.Config.Tools != nil {
+				vm.Config.Tools.ToolsVersion = toolsVersionNumber
+			}
 			vm.Guest.ToolsVersionStatus2 = string(types.VirtualMachineToolsVersionStatusGuestToolsCurrent)
 			if vm.Runtime.PowerState == types.VirtualMachinePowerStatePoweredOn {
 				vm.Guest.ToolsRunningStatus = string(types.VirtualMachineToolsRunningStatusGuestToolsRunning)
@@ -37,6 +44,16 @@ func init() {
 		}
 	})
 	extraMethods["QueryConfigOption"] = queryConfigOption
+}
+
+// reportDatastores fills config.datastoreUrl from the datastores the VM uses, as vCenter does.
+func reportDatastores(vm *simulator.VirtualMachine) {
+	vm.Config.DatastoreUrl = nil
+	for _, ref := range vm.Datastore {
+		if ds, ok := simulator.Map.Get(ref).(*simulator.Datastore); ok {
+			vm.Config.DatastoreUrl = append(vm.Config.DatastoreUrl, types.VirtualMachineConfigInfoDatastoreUrlPair{Name: ds.Name, Url: ds.Summary.Url})
+		}
+	}
 }
 
 func queryConfigOption(req interface{}) soap.HasFault {
