@@ -83,6 +83,10 @@ namespace Vim25Api
     {
     }
 
+    public class CustomizationFault : VimFault
+    {
+    }
+
     public class CustomizationGlobalIPSettings
     {
     }
@@ -140,6 +144,10 @@ namespace Vim25Api
     {
         public bool plainText;
         public string value;
+    }
+
+    public class CustomizationPending : CustomizationFault
+    {
     }
 
     public class CustomizationSpec
@@ -299,6 +307,31 @@ namespace Vim25Api
         [XmlElement("managedEntityInfo")]
         public ExtManagedEntityInfo[] managedEntityInfo;
         public DateTime lastHeartbeatTime;
+        public string company;
+        public string type;
+        [XmlElement("server")]
+        public ExtensionServerInfo[] server;
+        [XmlElement("client")]
+        public ExtensionClientInfo[] client;
+    }
+
+    public class ExtensionClientInfo
+    {
+        public string version;
+        public Description description;
+        public string company;
+        public string type;
+        public string url;
+    }
+
+    public class ExtensionServerInfo
+    {
+        public string url;
+        public Description description;
+        public string company;
+        public string type;
+        [XmlElement("adminEmail")]
+        public string[] adminEmail;
     }
 
     public class FaultToleranceConfigInfo
@@ -1013,6 +1046,10 @@ namespace Vim25Api
         public bool accessible;
     }
 
+    public class NicSettingMismatch : CustomizationFault
+    {
+    }
+
     public class NoDiskFound : VimFault
     {
     }
@@ -1401,6 +1438,7 @@ namespace Vim25Api
         public string key;
         public DateTime completeTime;
         public DateTime startTime;
+        public LocalizableMessage description;
     }
 
     public class ToolsConfigInfo
