@@ -12,9 +12,9 @@ import (
 	"os"
 	"path"
 
+	"github.com/vmware/govmomi/object"
 	"github.com/vmware/govmomi/simulator"
 	"github.com/vmware/govmomi/vim25/methods"
-	"github.com/vmware/govmomi/object"
 	"github.com/vmware/govmomi/vim25/soap"
 	"github.com/vmware/govmomi/vim25/types"
 )
@@ -134,4 +134,3 @@ func deleteFile(req interface{}) soap.HasFault {
 	_ = os.Remove(file)
 	return &methods.DeleteFileBody{Res: &types.DeleteFileResponse{}}
 }
-
