@@ -69,6 +69,10 @@ namespace VISDKWrapper.Tests
             SVMInfoLib vm = Vm("DC0_C0_RP0_VM0");
             Assert.True(m_wrapper.GetVMStoragePolicyForVMDisk(vm.moRef, vm.diskList[0].nDeviceKey, out id, out name));
             Assert.Equal("Stripe policy", name);
+
+            string guid = "";
+            Assert.Equal(1, m_wrapper.CreateVM("NoDisks", "DC0_H0", "LocalDS_0", "", "", ref guid));
+            Assert.False(m_wrapper.AttachVMStoragePolicyToVM("NoDisks", guid, "Stripe policy", "stripeWidth"));
         }
     }
 }
