@@ -862,8 +862,8 @@ namespace VISDKWrapper
             {
                 vmInfo.moRef = vmUtils._GetMorefFromVMName(vmInfo.strName, vmInfo.strUuid);
             }
-            // The host is read before the config check, so a null vmInfo.moRef at this point
-            // reaches the lookup unchecked.
+            if (vmInfo.moRef == null)
+                return false;
             ManagedObjectReference hostMoRef = vmUtils.GetHostMorefFromVMMoref(vmInfo.moRef);
             
             if (!vmUtils.GetVMConfig(vmInfo.moRef, ref vmConfig)  || vmConfig == null)

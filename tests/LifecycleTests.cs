@@ -122,11 +122,14 @@ namespace VISDKWrapper.Tests
             SVMInfoLib vm = Info("DC0_H0_VM0", "", S_VM_PROP.VM_PROP_VM_DISK_LIST | S_VM_PROP.VM_PROP_VM_NW_LIST);
             vm.strName = "clone";
             vm.hostName = Host;
+            vm.numOfCPU = 2;
+            vm.memorySizeInMB = 256;
             string task;
             Assert.True(m_wrapper.CloneAndReConfigVM_Task(ref vm, "DC0_H0_VM0", "", out task) == 1, m_wrapper.GetLastErrorString());
             Assert.NotEmpty(task);
             SVMInfoLib clone = Info("clone");
             Assert.Equal("clone", clone.strName);
+            Assert.Equal(new long[] { 2, 256 }, new[] { clone.numOfCPU, clone.memorySizeInMB });
             Assert.NotEqual(Info("DC0_H0_VM0").strUuid, clone.strUuid);
             Assert.Equal(0, m_wrapper.CloneAndReConfigVM_Task(ref vm, "NoSuchVM", "", out task));
 
@@ -224,6 +227,47 @@ namespace VISDKWrapper.Tests
             Assert.Equal(0, m_wrapper.ReloadVM("NoSuchVM", ""));
             Assert.Equal(0, m_wrapper.MarkAsTemplate("NoSuchVM", ""));
             Assert.Equal(0, m_wrapper.UnRegisterVM("NoSuchVM", ""));
+        }
+
+        [Fact]
+        public void ReconfigVMChangesTheHardware()
+        {
+            string guid = Create("resized");
+            SVMInfoLib vm = Info("resized", guid, S_VM_PROP.VM_PROP_VM_DISK_LIST | S_VM_PROP.VM_PROP_VM_NW_LIST);
+            vm.numOfCPU = 2;
+            vm.memorySizeInMB = 256;
+            Assert.True(m_wrapper.ReconfigVM(ref vm), m_wrapper.GetLastErrorString());
+            SVMInfoLib back = Info("resized", guid);
+            Assert.Equal(new long[] { 2, 256 }, new[] { back.numOfCPU, back.memorySizeInMB });
+            SVMInfoLib none = new SVMInfoLib { strName = "NoSuchVM", strUuid = Guid.NewGuid().ToString() };
+            Assert.False(m_wrapper.ReconfigVM(ref none));
+            Assert.Equal(0, m_wrapper.CustomizeVM(ref none, ""));
+        }
+
+        [Fact]
+        public void CustomizeVMSetsAPendingCustomization()
+        {
+            const string name = "DC0_C0_RP0_VM1";
+            Assert.Equal(1, m_wrapper.PowerOffVM(name, ""));
+            SVMInfoLib vm = Info(name, "", S_VM_PROP.VM_PROP_VM_NW_LIST);
+            Assert.True(m_wrapper.CustomizeVM(ref vm, "secret") == 1, m_wrapper.GetLastErrorString());
+            Assert.NotEmpty((string)Prop(name, "config.tools.pendingCustomization"));
+            Assert.Equal(0, m_wrapper.CustomizeVM(ref vm, "secret"));
+            SVMInfoLib created = Info("untooled", Create("untooled"));
+            Assert.Equal(0, m_wrapper.CustomizeVM(ref created, ""));
+        }
+
+        [Fact]
+        public void SetVMSnapshotLocationPointsTheSnapshotsElsewhere()
+        {
+            string guid = Create("snapdir");
+            Assert.True(m_wrapper.SetVMSnapshotLocation("snapdir", guid, "LocalDS_0", "snaps", false), m_wrapper.GetLastErrorString());
+            Assert.Equal("[LocalDS_0] snaps/", Prop("snapdir", "config.files.snapshotDirectory"));
+            List<SVMOptionValueLib> values = new List<SVMOptionValueLib>();
+            Assert.True(m_wrapper.GetConfigValues("snapdir", guid, ref values));
+            Assert.Contains(values, v => v.key == "snapshot.redoNotWithParent" && v.value == "true");
+            Assert.False(m_wrapper.SetVMSnapshotLocation("NoSuchVM", "", "LocalDS_0", "snaps", false));
+            Assert.False(m_wrapper.SetVMSnapshotLocation("snapdir", guid, "NoSuchDS", "snaps", false));
         }
     }
 }
