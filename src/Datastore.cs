@@ -808,7 +808,7 @@ namespace VISDKWrapper
                                     }
                                     else
                                     {
-                                        logger.Debug(methodName, "Unregister VM Name :[{1}] with GUID:[{1}][{2}]", vmConfigInfo.name.ToString(),vmConfigInfo.uuid.ToString(),vmConfigInfo.instanceUuid.ToString());
+                                        logger.Debug(methodName, "Unregister VM Name :[{0}] with GUID:[{1}][{2}]", vmConfigInfo.name.ToString(),vmConfigInfo.uuid.ToString(),vmConfigInfo.instanceUuid.ToString());
                                         #region check VM power state
                                         VirtualMachineSummary vmSummaryInfo = (VirtualMachineSummary)vmUtils._GetPropFromMoref(vmmorels[nVm], "summary");
                                         if (vmSummaryInfo != null)

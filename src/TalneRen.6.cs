@@ -662,7 +662,7 @@ namespace VISDKWrapper
       catch (Exception e)
       {
         logger.Error(METHOD_NAME,
-            "Non- fatal Error: Error while adding to FileList", "Failed [{0}]", e.ToString());
+            "Non- fatal Error: Error while adding to FileList. Failed [{0}]", e.ToString());
       }
       // The method always returns 1. Errors are logged as non-fatal, and fileLayout is then left
       // unset.

@@ -8,16 +8,18 @@ namespace VISDKWrapper.Tests
     /// <summary>
     /// A stand-in with a storage array the hosts see over iSCSI: one target per LUN; "san1" is a VMFS
     /// datastore on an EqualLogic LUN, the next LUN is the array's snapshot copy of it, "lone" is a copy
-    /// whose original is not presented, and the NetApp LUN is raw (for RDM).
+    /// whose original is not presented, "gx_GX_BACKUP" another such copy for VMs to be registered on, and the NetApp
+    /// LUN is raw (for RDM).
     /// </summary>
     public class ArrayStandIn : StandIn
     {
         public static readonly string File = Path.Combine(Path.GetTempPath(), "vcsim-array-" + Guid.NewGuid() + ".json");
         public const string San1 = "naa.6090a038f0cd4e5bdaa8248e6856d4fe", Copy = "naa.6090a038f0cd4e5bdaa8248e6856d4ff";
         public const string Lone = "naa.600a098038303053453f463045727a40", Raw = "naa.600a098038303053453f463045727a41";
+        public const string Gx = "naa.600a098038303053453f463045727a42";
 
         public ArrayStandIn() : base("-storage", Declare(Lun(San1, "EQLOGIC", "san1", false), Lun(Copy, "EQLOGIC", "san1", true),
-            Lun(Lone, "NETAPP", "lone", true), Lun(Raw, "NETAPP", "", false)))
+            Lun(Lone, "NETAPP", "lone", true), Lun(Raw, "NETAPP", "", false), Lun(Gx, "NETAPP", "gx_GX_BACKUP", true)))
         {
         }
 
@@ -43,6 +45,7 @@ namespace VISDKWrapper.Tests
     public class StorageTests : IClassFixture<ArrayStandIn>
     {
         private const string Host = "DC0_H0", ClusterHost = "DC0_C0_H0", OtherClusterHost = "DC0_C0_H1";
+        private const ulong Disks = (ulong)(VimConstants_All.DataFlags.VM_INFO_BASIC_FULL_LIST | (VimConstants_All.DataFlags)EVMInfoBasicPropFlagsLib.eVMInfoBasic_Disks);
         private readonly ArrayStandIn m_vc;
 
         public StorageTests(ArrayStandIn vc)
@@ -171,6 +174,45 @@ namespace VISDKWrapper.Tests
 
             ctx.datastores = new List<SDatastoreInfoLib> { Snapshot("missing", "missing", "", "0200nosuchlun") };
             Assert.Equal(0, wrapper.MountSnap(ctx));
+        }
+
+        [Fact]
+        public void AddRDMToVMMapsAHostLunOnAnRdmCapableDatastore()
+        {
+            TalneRen wrapper = m_vc.Connect();
+            string guid = "", uuid = Device(wrapper, Host, "NETAPP", ArrayStandIn.Raw).strUUID;
+            Assert.Equal(1, wrapper.CreateVM("rdmvm", Host, "san1", "", "", ref guid));
+            string path = wrapper.AddRDMToVM("rdmvm", guid, "rdmvm", "san1", 1, 0, 1, uuid);
+            Assert.StartsWith("[san1] rdmvm/scsi-", path);
+            SDiskLib rdm = wrapper.GetVMInfoForVM("rdmvm", guid, "", Disks, 0).diskList.Find(d => d.strFileName == path);
+            Assert.Equal(new object[] { 1, uuid, 1, 10L << 30 }, new object[] { rdm.nRawDeviceMap, rdm.strLUNUUID, rdm.nRDMCompatMode, rdm.llMaxSizeInBytes });
+
+            Assert.Equal("", wrapper.AddRDMToVM("rdmvm", guid, "rdmvm", "LocalDS_0", 0, 0, 1, uuid));
+            Assert.Equal("", wrapper.AddRDMToVM("rdmvm", guid, "rdmvm", "san1", 0, 0, 1, "0200nosuchlun"));
+            Assert.Equal("", wrapper.AddRDMToVM("NoSuchVM", "", "rdmvm", "san1", 0, 0, 1, uuid));
+        }
+
+        [Fact]
+        public void UnMountSnapRemovesBackupDisksOfVMsOrUnregistersThemOnAPrimaryDeviceMount()
+        {
+            TalneRen wrapper = m_vc.Connect();
+            SnapRestoreCtxLib ctx = new SnapRestoreCtxLib { strEsxServerName = Host, datastores = new List<SDatastoreInfoLib> {
+                Snapshot("gx_GX_BACKUP", "gx_GX_BACKUP", "", Device(wrapper, Host, "NETAPP", ArrayStandIn.Gx).strUUID) } };
+            Assert.Equal(1, wrapper.MountSnap(ctx));
+            string guid = "";
+            Assert.Equal(1, wrapper.CreateVM("gxvm", Host, "gx_GX_BACKUP", "", "", ref guid));
+            Assert.Equal(1, wrapper.AddDiskToVM("gxvm", guid, "[gx_GX_BACKUP] gxvm/gx.vmdk", 1024, true, false, false, false, false));
+            Assert.Equal(1, wrapper.AddDiskToVM("gxvm", guid, "[LocalDS_0] gxvm.vmdk", 1024, true, false, false, false, false));
+
+            Assert.Equal(0, wrapper.UnMountSnap(ctx, ""));
+            SVMInfoLib vm = wrapper.GetVMInfoForVM("gxvm", guid, "", Disks, 0);
+            Assert.Equal(new[] { "[LocalDS_0] gxvm.vmdk" }, vm.diskList.FindAll(d => d.nCDRomDevice == 0).ConvertAll(d => d.strFileName));
+            Assert.True(wrapper.GetDSInfoForDS("gx_GX_BACKUP", "", Host, 0, 0).accessible);
+
+            ctx.bPrimaryDeviceMount = true;
+            Assert.Equal(1, wrapper.UnMountSnap(ctx, ""));
+            Assert.Null(wrapper.GetVMInfoForVM("gxvm", guid, "", 0, 0).moRef);
+            Assert.False(wrapper.GetDSInfoForDS("gx_GX_BACKUP", "", Host, 0, 0).accessible);
         }
 
         [Fact]
