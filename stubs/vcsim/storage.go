@@ -119,7 +119,9 @@ func readArray() (decl arrayDecl) {
 
 func hexOf(s string, n int) string { return fmt.Sprintf("%x", md5.Sum([]byte(s)))[:n] }
 
-func lunUuid(l lunDecl) string { return "0200000000" + strings.TrimPrefix(l.Name, "naa.") + hexOf(l.Model, 12) }
+func lunUuid(l lunDecl) string {
+	return "0200000000" + strings.TrimPrefix(l.Name, "naa.") + hexOf(l.Model, 12)
+}
 
 func vmfsUuid(label string) string {
 	h := hexOf(label, 32)
