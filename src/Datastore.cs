@@ -198,7 +198,7 @@ namespace VISDKWrapper
                         }
                     }
                     //----------------Build extent----------------------
-                    strExtent += "type:iscsi";
+                    strExtent += ",type:iscsi";
                     strExtent += ",remotehost:";
                     // The extent uses the first transport address for both remote host and remote
                     // path. That throws if the transport has no address, and the throw is reported
@@ -217,7 +217,7 @@ namespace VISDKWrapper
                         HostFibreChannelTargetTransport hostFibreChannelTargetTransport = (HostFibreChannelTargetTransport)hostTargetTransport;
                         logger.DebugLvl(methodName,10,"Target is FC with WWPN:{0}" , adapterInfo.strportWorldWideName.ToString());
                         adapterInfo.strAdapterType = "fiber";
-                        strExtent += "type:fiber";
+                        strExtent += ",type:fiber";
                         // A zero WWPN means no usable FC port identity. The call fails after
                         // "type:fiber" was already appended to strExtent.
                         if(hostFibreChannelTargetTransport.portWorldWideName==0)

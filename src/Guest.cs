@@ -1100,12 +1100,11 @@ namespace VISDKWrapper
 
             string strProcessName = fullGuestScriptPath;
             string strArgs = "";
+            if (!String.IsNullOrEmpty(scriptArguments))
+                strArgs += scriptArguments;
             if (!String.IsNullOrEmpty(fullGuestOutputPath))
             {
-                if (!String.IsNullOrEmpty(scriptArguments))
-                    strArgs += scriptArguments;
-                // The redirection is added only when a log file is wanted, and scriptArguments are
-                // passed only in that case. Without a log file, strArgs stays empty.
+                // The redirection is added only when a log file is wanted.
                 strArgs += " > \"" + fullGuestOutputPath + "\" 2>&1";
             }
 

@@ -155,10 +155,8 @@ namespace VISDKWrapper
                 _service.CookieContainer = new System.Net.CookieContainer();
                 System.Net.Cookie authCookie = new System.Net.Cookie();
 
-                // Read the domain from the URL
-                int hostStart = url.IndexOf("https://") + "https://".Length;
-                int hostEnd = url.IndexOf("/", hostStart + 1);
-                string vcDomain = url.Substring(hostStart, (hostEnd - hostStart));
+                // Read the domain from the URL: its host, without the port
+                string vcDomain = new Uri(url).Host;
 
                 // Make sure the session id is quoted.
                 string quotedSessionId = "";

@@ -66,7 +66,7 @@ namespace VISDKWrapper
       diskInfoDest.llMaxSizeInBytes = diskInfoSrc.diskSize * 1024L * 1024L;
       diskInfoDest.strLabel = diskInfoSrc.label;
       diskInfoDest.strFileName = diskInfoSrc.uniqueDiskName;
-      if (diskInfoSrc.diskType == IdaMsg.VHardDiskType.pre_allocated) {
+      if (diskInfoSrc.diskType == IdaMsg.VHardDiskType.thin) {
         diskInfoDest.nThinProvisioned = 1;
       }
     }
@@ -116,6 +116,7 @@ namespace VISDKWrapper
         foreach (IdaMsg.VHardDisk vDiskSrc in vmInfoSrc.hardDisks.hardDisk) {
           SDiskLib vDiskDest = new SDiskLib();
           CopyVMDiskInfo(ref vDiskDest, vDiskSrc);
+          vDiskDest.strDataStoreName = vmInfoDest.strDataStoreName ?? "";
           vmInfoDest.diskList.Add(vDiskDest);
         }
       } else {

@@ -135,15 +135,17 @@ namespace VISDKWrapper.Tests
         {
             string script = Path.Combine(Path.GetTempPath(), "guest" + Guid.NewGuid().ToString("N") + ".sh");
             string log = script + ".log";
-            File.WriteAllText(script, "#!/bin/sh\necho args $1 $2 in $(pwd)\nexit 3\n");
+            File.WriteAllText(script, "#!/bin/sh\necho args $1 $2 in $(pwd)\nexit $#\n");
             string temp = "";
             Assert.True(m_wrapper.GetGuestTempFolder(VM, "", User, Password, ref temp));
             Assert.Equal("/tmp", temp);
 
             int exitCode;
             Assert.True(m_wrapper.ExecuteScriptInGuest(VM, "", User, Password, script, "a b", "", 30, log, out exitCode), m_wrapper.GetLastErrorString());
-            Assert.Equal(3, exitCode);
+            Assert.Equal(2, exitCode);
             Assert.Equal("args a b in /tmp\n", File.ReadAllText(log));
+            Assert.True(m_wrapper.ExecuteScriptInGuest(VM, "", User, Password, script, "a b c", "", 30, "", out exitCode), m_wrapper.GetLastErrorString());
+            Assert.Equal(3, exitCode);
             Assert.Empty(Directory.GetFiles(m_vc.Guest(VM, "/tmp")));
         }
 

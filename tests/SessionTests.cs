@@ -62,7 +62,8 @@ namespace VISDKWrapper.Tests
             Assert.NotEqual(key, wrapper.GetSessionKey());
 
             string cookie = wrapper.GetSessionCookie();
-            Assert.Equal(1, other.LoadSession(m_vc.Url, cookie));
+            Uri url = new Uri(m_vc.Url);
+            Assert.Equal(1, other.LoadSession("https://" + url.Host + ":" + url.Port + url.AbsolutePath, cookie));
             Assert.Equal(1, other.CheckConnection());
             wrapper.ReleaseConnection();
             Assert.Equal(0, other.CheckConnection());

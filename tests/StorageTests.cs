@@ -89,7 +89,7 @@ namespace VISDKWrapper.Tests
             SDatastoreInfoLib info = new SDatastoreInfoLib();
             Assert.True(wrapper.GetLUNInformationForRDM(Host, uuid, ref info));
             Assert.Equal(ArrayStandIn.Raw, info.extentsInfoList[0].strCanonicalName);
-            Assert.Contains("type:iscsi,remotehost:127.0.0.18:3260", info.extentsList[0]);
+            Assert.Contains(",uuid:" + uuid + ",type:iscsi,remotehost:127.0.0.18:3260", info.extentsList[0]);
             Assert.False(wrapper.GetLUNInformationForRDM("nohost", uuid, ref info));
 
             string serial = BitConverter.ToString(System.Text.Encoding.ASCII.GetBytes(ArrayStandIn.Raw.Substring(24))).Replace("-", "");

@@ -5,6 +5,7 @@ using System.Text;
 using System.Xml.Linq;
 using Vim25Api;
 using Xunit;
+using VMInfoPropFlags;
 using XmlManagedMsgTaskMgr;
 
 namespace VISDKWrapper.Tests
@@ -88,8 +89,11 @@ namespace VISDKWrapper.Tests
         {
             string location = "<vmLocation><hostName>DC0_C0_H0</hostName><datastore><name>LocalDS_0</name></datastore></vmLocation>";
             Perform(VMOperationType.VM_CREATE, VmOp("XmlCreated", location + "<numberOfCPUs>1</numberOfCPUs><memory>64</memory>" +
-                "<hardDisks><hardDisk><label>Hard disk 1</label><diskSize>10</diskSize></hardDisk></hardDisks>"), 0);
-            Assert.Single(Vms("XmlCreated"));
+                "<hardDisks><hardDisk><label>Hard disk 1</label><diskSize>20</diskSize><diskType>pre_allocated</diskType></hardDisk></hardDisks>" +
+                "<advancedProperties><networkCards><networkName>VM Network</networkName><isConnected>true</isConnected></networkCards></advancedProperties>"), 0);
+            SVMInfoLib created = m_wrapper.GetVMInfoForVM("XmlCreated", "", "", S_VM_PROP.VM_PROP_VM_DISK_LIST | S_VM_PROP.VM_PROP_VM_NW_LIST, 0);
+            Assert.Equal(new[] { "20 MB thin 0" }, created.diskList.Where(d => d.nCDRomDevice == 0).Select(d => d.llMaxSizeInBytes / (1 << 20) + " MB thin " + d.nThinProvisioned));
+            Assert.Equal("VM Network", created.networkCards.Single().networkName);
 
             Perform(VMOperationType.VM_CLONE, "<VMOpReq><vmInfo><vm><vmName>XmlClone</vmName><vmGUID /></vm>" + location +
                 "</vmInfo><vmEntity><vmName>XmlCreated</vmName><vmGUID /></vmEntity></VMOpReq>", 0);

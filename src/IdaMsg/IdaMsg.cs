@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Xml.Serialization;
 using CvEntitiesMsg;
 
 namespace IdaMsg
@@ -74,11 +75,13 @@ namespace IdaMsg
 
     public class VirtualMachineHardDisks
     {
+        [XmlElement("hardDisk")]
         public List<VHardDisk> hardDisk = new List<VHardDisk>();
     }
 
     public class VirtualMachineAdvancedProperties
     {
+        [XmlElement("networkCards")]
         public List<NetworkCard> networkCards;
     }
 
