@@ -38,6 +38,8 @@ namespace VISDKWrapper.Tests
             Assert.Equal(1, vc.SetHostConfigValue(Host, LogLevel, "verbose"));
             Assert.Equal(1, vc.GetHostConfigValue(Host, LogLevel, out value));
             Assert.Equal("verbose", value);
+            Assert.Equal(1, vc.GetHostConfigValue("DC0_C0_H1", LogLevel, out value));
+            Assert.Equal("info", value);
             List<SVMOptionValueLib> values = null;
             Assert.Equal(1, vc.GetHostConfigValues(Host, ref values));
             Assert.Equal("verbose", values.Single(v => v.key == LogLevel).value);
