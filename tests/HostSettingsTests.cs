@@ -68,19 +68,23 @@ namespace VISDKWrapper.Tests
             TalneRen vc = m_vc.Connect();
             Assert.Equal(1, vc.AddCustomField("Owner"));
             Assert.Equal(1, vc.AddCustomField("Owner"));
+            Assert.Equal(1, vc.SetCustomField(VM, "", "Owner", "nobody"));
             Assert.Equal(1, vc.SetCustomField(VM, "", "Owner", "backup team"));
             string value = "";
             Assert.Equal(1, vc.GetCustomField(VM, "", "Owner", ref value));
             Assert.Equal("backup team", value);
 
+            // A second backup replaces the first one's stamps.
+            Assert.Equal(1, vc.SetBackupStatusCustomField(VM, "", "client", "set", "subclient", 6, 0));
+            Assert.Equal(1, vc.SetCustomField(VM, "", "Last Backup", "never"));
             Assert.Equal(1, vc.SetBackupStatusCustomField(VM, "", "client", "set", "subclient", 7, 0));
             Assert.Equal(1, vc.GetCustomField(VM, "", "Backup Status", ref value));
             Assert.Equal("Backup Job ID [7]  Client: [client], Backup Set: [set], Subclient: [subclient]", value);
             Assert.Equal(1, vc.SetLastBackupCustomField(VM, ""));
             Assert.Equal(1, vc.GetCustomField(VM, "", "Last Backup", ref value));
             Assert.True(DateTime.Parse(value) > DateTime.Now.AddMinutes(-5));
-            Assert.Contains(vc.GetVMInfoForVM(VM, "", "", S_VM_PROP.VM_PROP_VM_ATTRIBUTES, 0).customAttributes,
-                a => a.key == "Owner" && a.value == "backup team");
+            Assert.Equal("backup team", Assert.Single(vc.GetVMInfoForVM(VM, "", "", S_VM_PROP.VM_PROP_VM_ATTRIBUTES, 0)
+                .customAttributes, a => a.key == "Owner").value);
 
             Assert.Equal(0, vc.SetCustomField("NoSuchVM", "", "Owner", "x"));
             Assert.Equal(0, vc.GetCustomField("NoSuchVM", "", "Owner", ref value));
