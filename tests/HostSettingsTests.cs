@@ -54,9 +54,18 @@ namespace VISDKWrapper.Tests
         public void VirtualNetworksAreAddedAndRemoved()
         {
             TalneRen vc = m_vc.Connect();
-            Assert.True(vc.AddVirtualNetwork("Backup Network", Host));
-            Assert.False(vc.AddVirtualNetwork("Backup Network", Host));
-            Assert.True(vc.RemoveVirtualNetwork("Backup Network", Host));
+            string[] hosts = { Host, "DC0_C0_H0" };
+            Func<string, bool> listed = h => vc.GetHostInfoForHost(h, (ulong)S_VM_PROP.VM_PROP_HOST_NW_LIST, 0)
+                .nwList.Any(n => n.strNetworkName == "Backup Network");
+            for (int round = 0; round < 2; round++)
+            {
+                Assert.All(hosts, h => Assert.True(vc.AddVirtualNetwork("Backup Network", h)));
+                Assert.Equal(new[] { true, true }, hosts.Select(listed));
+                Assert.False(vc.AddVirtualNetwork("Backup Network", Host));
+                Assert.True(vc.RemoveVirtualNetwork("Backup Network", Host));
+                Assert.Equal(new[] { false, true }, hosts.Select(listed));
+                Assert.True(vc.RemoveVirtualNetwork("Backup Network", hosts[1]));
+            }
             Assert.False(vc.RemoveVirtualNetwork("Backup Network", Host));
             Assert.False(vc.AddVirtualNetwork("Backup Network", "NoSuchHost"));
             Assert.False(vc.RemoveVirtualNetwork("Backup Network", "NoSuchHost"));
