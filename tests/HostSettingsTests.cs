@@ -38,6 +38,8 @@ namespace VISDKWrapper.Tests
             Assert.Equal(1, vc.SetHostConfigValue(Host, LogLevel, "verbose"));
             Assert.Equal(1, vc.GetHostConfigValue(Host, LogLevel, out value));
             Assert.Equal("verbose", value);
+            Assert.Equal(1, vc.GetHostConfigValue("DC0_C0_H1", LogLevel, out value));
+            Assert.Equal("info", value);
             List<SVMOptionValueLib> values = null;
             Assert.Equal(1, vc.GetHostConfigValues(Host, ref values));
             Assert.Equal("verbose", values.Single(v => v.key == LogLevel).value);
@@ -52,9 +54,18 @@ namespace VISDKWrapper.Tests
         public void VirtualNetworksAreAddedAndRemoved()
         {
             TalneRen vc = m_vc.Connect();
-            Assert.True(vc.AddVirtualNetwork("Backup Network", Host));
-            Assert.False(vc.AddVirtualNetwork("Backup Network", Host));
-            Assert.True(vc.RemoveVirtualNetwork("Backup Network", Host));
+            string[] hosts = { Host, "DC0_C0_H0" };
+            Func<string, bool> listed = h => vc.GetHostInfoForHost(h, (ulong)S_VM_PROP.VM_PROP_HOST_NW_LIST, 0)
+                .nwList.Any(n => n.strNetworkName == "Backup Network");
+            for (int round = 0; round < 2; round++)
+            {
+                Assert.All(hosts, h => Assert.True(vc.AddVirtualNetwork("Backup Network", h)));
+                Assert.Equal(new[] { true, true }, hosts.Select(listed));
+                Assert.False(vc.AddVirtualNetwork("Backup Network", Host));
+                Assert.True(vc.RemoveVirtualNetwork("Backup Network", Host));
+                Assert.Equal(new[] { false, true }, hosts.Select(listed));
+                Assert.True(vc.RemoveVirtualNetwork("Backup Network", hosts[1]));
+            }
             Assert.False(vc.RemoveVirtualNetwork("Backup Network", Host));
             Assert.False(vc.AddVirtualNetwork("Backup Network", "NoSuchHost"));
             Assert.False(vc.RemoveVirtualNetwork("Backup Network", "NoSuchHost"));
@@ -66,19 +77,23 @@ namespace VISDKWrapper.Tests
             TalneRen vc = m_vc.Connect();
             Assert.Equal(1, vc.AddCustomField("Owner"));
             Assert.Equal(1, vc.AddCustomField("Owner"));
+            Assert.Equal(1, vc.SetCustomField(VM, "", "Owner", "nobody"));
             Assert.Equal(1, vc.SetCustomField(VM, "", "Owner", "backup team"));
             string value = "";
             Assert.Equal(1, vc.GetCustomField(VM, "", "Owner", ref value));
             Assert.Equal("backup team", value);
 
+            // A second backup replaces the first one's stamps.
+            Assert.Equal(1, vc.SetBackupStatusCustomField(VM, "", "client", "set", "subclient", 6, 0));
+            Assert.Equal(1, vc.SetCustomField(VM, "", "Last Backup", "never"));
             Assert.Equal(1, vc.SetBackupStatusCustomField(VM, "", "client", "set", "subclient", 7, 0));
             Assert.Equal(1, vc.GetCustomField(VM, "", "Backup Status", ref value));
             Assert.Equal("Backup Job ID [7]  Client: [client], Backup Set: [set], Subclient: [subclient]", value);
             Assert.Equal(1, vc.SetLastBackupCustomField(VM, ""));
             Assert.Equal(1, vc.GetCustomField(VM, "", "Last Backup", ref value));
             Assert.True(DateTime.Parse(value) > DateTime.Now.AddMinutes(-5));
-            Assert.Contains(vc.GetVMInfoForVM(VM, "", "", S_VM_PROP.VM_PROP_VM_ATTRIBUTES, 0).customAttributes,
-                a => a.key == "Owner" && a.value == "backup team");
+            Assert.Equal("backup team", Assert.Single(vc.GetVMInfoForVM(VM, "", "", S_VM_PROP.VM_PROP_VM_ATTRIBUTES, 0)
+                .customAttributes, a => a.key == "Owner").value);
 
             Assert.Equal(0, vc.SetCustomField("NoSuchVM", "", "Owner", "x"));
             Assert.Equal(0, vc.GetCustomField("NoSuchVM", "", "Owner", ref value));
