@@ -1,5 +1,8 @@
 using System;
+using System.IO;
+using System.Linq;
 using Vim25Api;
+using VMInfoPropFlags;
 using Xunit;
 
 namespace VISDKWrapper.Tests
@@ -61,6 +64,45 @@ namespace VISDKWrapper.Tests
             Assert.StartsWith("task-", task);
             Assert.Equal(1, m_ti.RemoveSnapshot(VM, "", first));
             Assert.Null(m_ti._GetPropFromMoref(vmMoref, "snapshot"));
+        }
+
+        [Fact]
+        public void RemovingSnapshotsDeletesOnlyTheirOwnFiles()
+        {
+            string first = "", second = "";
+            Assert.Equal(1, m_ti.CreateBackupSnapshot(VM, "", false, false, ref first));
+            Assert.Equal(1, m_ti.CreateBackupSnapshot(VM, "", false, false, ref second));
+            Assert.Equal(1, m_ti.RemoveSnapshot(VM, "", first));
+            Assert.Equal(1, m_ti.RemoveSnapshots(VM, ""));
+            Assert.Equal(new[] { VM + ".nvram", VM + ".vmx", "disk1-flat.vmdk", "disk1.vmdk", "vmware.log" },
+                m_ti.GetFilesOnDSForHost("DC0_H0", "LocalDS_0", VM, "", false).Select(Path.GetFileName).OrderBy(n => n, StringComparer.Ordinal));
+        }
+
+        [Fact]
+        public void RevertsBringBackTheHardwareAndPowerStateTheSnapshotRecorded()
+        {
+            const string vm = "DC0_C0_RP0_VM1";
+            Func<long, long[]> cpusAndPower = cpus =>
+            {
+                SVMInfoLib info = m_ti.GetVMInfoForVM(vm, "", "", S_VM_PROP.VM_PROP_VM_DISK_LIST | S_VM_PROP.VM_PROP_VM_NW_LIST, 0);
+                if (cpus > 0)
+                {
+                    info.numOfCPU = cpus;
+                    Assert.True(m_ti.ReconfigVM(ref info));
+                }
+                return new[] { info.numOfCPU, info.poweredState };
+            };
+            string off = "", on = "";
+            Assert.Equal(1, m_ti.CreateSnapshotWithName(vm, "", "off", "", false, false, ref off));
+            cpusAndPower(2);
+            Assert.Equal(1, m_ti.CreateSnapshotWithName(vm, "", "on", "", true, false, ref on));
+            cpusAndPower(4);
+            Assert.Equal(1, m_ti.PowerOffVM(vm, ""));
+
+            Assert.Equal(1, m_ti.RevertToCurrentSnapshot(vm, ""));
+            Assert.Equal(new long[] { 2, 1 }, cpusAndPower(0));
+            Assert.True(m_ti.RevertToSnapshot(vm, "", off));
+            Assert.Equal(new long[] { 1, 0 }, cpusAndPower(0));
         }
 
         [Fact]
