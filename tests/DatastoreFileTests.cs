@@ -96,6 +96,19 @@ namespace VISDKWrapper.Tests
         }
 
         [Fact]
+        public void AFolderWithASubfolderIsSearchedBeforeIt()
+        {
+            Assert.Equal(1, m_wrapper.CreateDataStoreFolder("[" + DS + "] sf/sub", DC));
+            Assert.Equal(1, m_wrapper.UploadDatastoreFile("f.txt", "sf", DS, DC, LocalFile("top.txt", "top")));
+            Assert.Equal(1, m_wrapper.UploadDatastoreFile("g.txt", "sf", DS, DC, LocalFile("g.txt", "g")));
+            Assert.Equal(1, m_wrapper.UploadDatastoreFile("f.txt", "sf/sub", DS, DC, LocalFile("sub.txt", "in the subfolder")));
+            Assert.Equal(1, m_wrapper.CheckDatastoreFile("g.txt", "sf", DS, DC, false));
+            SVMFileLib file = new SVMFileLib();
+            Assert.True(m_wrapper.GetDetailsForFileOnHost(Host, DS, "sf", "f.txt", true, true, ref file));
+            Assert.Equal(3, file.lSize);
+        }
+
+        [Fact]
         public void UploadAndDownloadStraightToAHostWithATicket()
         {
             string host = m_vc.HostName;
