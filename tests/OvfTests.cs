@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Text;
+using VMInfoPropFlags;
 using Xunit;
 
 namespace VISDKWrapper.Tests
@@ -19,7 +21,7 @@ namespace VISDKWrapper.Tests
   xmlns:vssd=""http://schemas.dmtf.org/wbem/wscim/1/cim-schema/2/CIM_VirtualSystemSettingData""
   xmlns:rasd=""http://schemas.dmtf.org/wbem/wscim/1/cim-schema/2/CIM_ResourceAllocationSettingData"">
   <References><File ovf:id=""file1"" ovf:href=""disk.vmdk"" ovf:size=""{0}""/></References>
-  <DiskSection><Info>disks</Info><Disk ovf:diskId=""vmdisk1"" ovf:fileRef=""file1"" ovf:capacity=""1048576""/></DiskSection>
+  <DiskSection><Info>disks</Info><Disk ovf:diskId=""vmdisk1"" ovf:fileRef=""file1"" {1}/></DiskSection>
   <NetworkSection><Info>networks</Info><Network ovf:name=""source net""><Description>the source</Description></Network></NetworkSection>
   <VirtualSystem ovf:id=""ovfvm"">
     <Info>a VM</Info>
@@ -51,7 +53,7 @@ namespace VISDKWrapper.Tests
         {
             SVMInfoLib vm;
             List<string> properties;
-            Assert.True(m_wrapper.ParseOVF(string.Format(Descriptor, 5), out vm, out properties));
+            Assert.True(m_wrapper.ParseOVF(string.Format(Descriptor, 5, ""), out vm, out properties));
             Assert.Equal("ovfvm", vm.strName);
             Assert.Equal("source net", vm.networkCards[0].networkName);
             Assert.Equal(new[] { "greeting" }, properties);
@@ -64,32 +66,43 @@ namespace VISDKWrapper.Tests
         public void ImportAnOVFUploadItsDiskAndReadTheVMBack()
         {
             byte[] disk = Encoding.ASCII.GetBytes("disk bytes " + Guid.NewGuid());
-            string descriptor = string.Format(Descriptor, disk.Length);
-            SVMInfoLib vm = new SVMInfoLib { strName = "imported", hostName = "DC0_H0", strDataStoreName = DS };
-            vm.networkCards = new List<SVMNetworkCardLib> { new SVMNetworkCardLib { networkName = "VM Network" } };
             var props = new List<SVMOptionValueLib> { new SVMOptionValueLib { key = "greeting", value = "hello" } };
-            string lease;
+            string lease, descriptor = "";
             List<SVMOptionValueLib> uploads;
-            Assert.True(m_wrapper.StartOVFImport(descriptor, ref vm, out lease, out uploads, props), m_wrapper.GetLastErrorString());
-            Assert.Equal("imported", vm.strName);
-            Assert.Equal("disk.vmdk", uploads[0].key);
+            // A capacity in bytes (the default unit) and one in MB.
+            foreach (var c in new[] { Tuple.Create("imported", @"ovf:capacity=""1048576""", 1048576L),
+                Tuple.Create("imported2", @"ovf:capacity=""2"" ovf:capacityAllocationUnits=""byte * 2^20""", 2097152L) })
+            {
+                descriptor = string.Format(Descriptor, disk.Length, c.Item2);
+                SVMInfoLib vm = new SVMInfoLib { strName = c.Item1, hostName = "DC0_H0", strDataStoreName = DS };
+                vm.networkCards = new List<SVMNetworkCardLib> { new SVMNetworkCardLib { networkName = "VM Network" } };
+                Assert.True(m_wrapper.StartOVFImport(descriptor, ref vm, out lease, out uploads, props), m_wrapper.GetLastErrorString());
+                Assert.Equal(c.Item1, vm.strName);
+                Assert.Equal("disk.vmdk", uploads[0].key);
 
-            using (var client = new WebClient())
-                client.UploadData(uploads[0].value.Replace("https://*/", "https://" + new Uri(m_vc.Url).Authority + "/"), "PUT", disk);
-            Assert.True(m_wrapper.UpdateOVFImportProgress(lease, 100));
-            Assert.True(m_wrapper.FinishOVFImport(lease, ref vm));
-            Assert.Equal("imported", vm.strName);
-            Assert.Equal(2, vm.numOfCPU);
-            Assert.Equal(64, vm.memorySizeInMB);
-            Assert.False(m_wrapper.UpdateOVFImportProgress(lease, 100));
+                using (var client = new WebClient())
+                    client.UploadData(uploads[0].value.Replace("https://*/", "https://" + new Uri(m_vc.Url).Authority + "/"), "PUT", disk);
+                Assert.True(m_wrapper.UpdateOVFImportProgress(lease, 100));
+                Assert.True(m_wrapper.FinishOVFImport(lease, ref vm));
+                Assert.Equal(c.Item1, vm.strName);
+                Assert.Equal(2, vm.numOfCPU);
+                Assert.Equal(64, vm.memorySizeInMB);
+                Assert.False(m_wrapper.UpdateOVFImportProgress(lease, 100));
+                SDiskLib imported = m_wrapper.GetVMInfoForVM(c.Item1, "", "", S_VM_PROP.VM_PROP_ALL, 0).diskList.Single(d => d.nCDRomDevice == 0);
+                Assert.Equal(c.Item3, imported.llMaxSizeInBytes);
+                string file = imported.strFileName.Substring(imported.strFileName.IndexOf(']') + 2), local = Path.GetTempFileName();
+                Assert.Equal(1, m_wrapper.DownloadDatastoreFile(Path.GetFileName(file), Path.GetDirectoryName(file), DS, DC, local));
+                Assert.Equal(disk, File.ReadAllBytes(local));
+                File.Delete(local);
+            }
 
             // A property the descriptor lacks, a datastore that does not exist.
-            vm = new SVMInfoLib { strName = "imported2", hostName = "DC0_H0", strDataStoreName = DS };
+            SVMInfoLib other = new SVMInfoLib { strName = "imported3", hostName = "DC0_H0", strDataStoreName = DS };
             props[0] = new SVMOptionValueLib { key = "nosuch", value = "x" };
-            Assert.False(m_wrapper.StartOVFImport(descriptor, ref vm, out lease, out uploads, props));
+            Assert.False(m_wrapper.StartOVFImport(descriptor, ref other, out lease, out uploads, props));
             Assert.Contains("nosuch", m_wrapper.GetLastErrorString());
-            vm.strDataStoreName = "NoSuchDS";
-            Assert.False(m_wrapper.StartOVFImport(descriptor, ref vm, out lease, out uploads, new List<SVMOptionValueLib>()));
+            other.strDataStoreName = "NoSuchDS";
+            Assert.False(m_wrapper.StartOVFImport(descriptor, ref other, out lease, out uploads, new List<SVMOptionValueLib>()));
             Assert.Contains("NoSuchDS", m_wrapper.GetLastErrorString());
         }
 

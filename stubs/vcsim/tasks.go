@@ -98,12 +98,17 @@ func (r *taskRunner) serve(next http.Handler) http.Handler {
 		if task != nil {
 			r.start(method.This, task, execute)
 		}
-		for k, v := range res.Header() {
-			w.Header()[k] = v
-		}
-		w.WriteHeader(res.Code)
-		_, _ = w.Write(res.Body.Bytes())
+		replay(w, res)
 	})
+}
+
+// replay writes a recorded answer.
+func replay(w http.ResponseWriter, res *httptest.ResponseRecorder) {
+	for k, v := range res.Header() {
+		w.Header()[k] = v
+	}
+	w.WriteHeader(res.Code)
+	_, _ = w.Write(res.Body.Bytes())
 }
 
 // start puts the task back to running (the simulator has marked it done) and runs it in steps of progress.
