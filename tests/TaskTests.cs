@@ -1,4 +1,5 @@
 using System;
+using System.Threading;
 using Vim25Api;
 using Xunit;
 
@@ -12,6 +13,47 @@ namespace VISDKWrapper.Tests
         }
     }
 
+    /// <summary>A stand-in whose finished tasks leave the live objects a second after they end.</summary>
+    public class ExpiringStandIn : StandIn
+    {
+        public ExpiringStandIn() : base("-task-expiry", "1s")
+        {
+        }
+    }
+
+    public class TaskHistoryTests : IClassFixture<ExpiringStandIn>
+    {
+        private readonly ExpiringStandIn m_vc;
+
+        public TaskHistoryTests(ExpiringStandIn vc)
+        {
+            m_vc = vc;
+        }
+
+        [Fact]
+        public void AnExpiredTaskIsReadFromTheHistory()
+        {
+            TalneRen wrapper = m_vc.Connect();
+            string task = "", last = "";
+            bool complete, failed;
+            int progress;
+            Assert.True(wrapper.RelocateVM_Task("DC0_C0_RP0_VM1", "", "DC0_C0_H0", "", "", false, null, ref task), wrapper.GetLastErrorString());
+            // More than a page of later tasks, each failing: powering on a VM that is on.
+            ManagedObjectReference vm = TaskTests.Find(wrapper, "DC0/vm/DC0_H0_VM0");
+            for (int i = 0; i < 120; i++)
+                last = wrapper._connection.Service.PowerOnVM_Task(vm, null).Value;
+            Thread.Sleep(2500);
+            Assert.Null(wrapper._GetPropFromMoref(new ManagedObjectReference { type = "Task", Value = task }, "info"));
+
+            Assert.True(wrapper.WaitForTask(task, 30, out complete, out failed));
+            Assert.True(complete && !failed);
+            Assert.True(wrapper.CheckTaskProgress(last, out complete, out failed, out progress));
+            Assert.True(complete && failed);
+            Assert.NotEmpty(wrapper.GetLastErrorString());
+            wrapper.Disconnect();
+        }
+    }
+
     public class TaskTests : IClassFixture<SlowStandIn>
     {
         private readonly SlowStandIn m_vc;
@@ -21,7 +63,7 @@ namespace VISDKWrapper.Tests
             m_vc = vc;
         }
 
-        private static ManagedObjectReference Find(TalneRen wrapper, string path)
+        internal static ManagedObjectReference Find(TalneRen wrapper, string path)
         {
             return wrapper._connection.Service.FindByInventoryPath(wrapper._connection.ServiceContent.searchIndex, path);
         }

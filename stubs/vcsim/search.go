@@ -66,17 +66,17 @@ func findAllByUuid(req interface{}) soap.HasFault {
 		case *simulator.HostSystem:
 			uuid = o.Summary.Hardware.Uuid
 		}
-		if strings.EqualFold(uuid, r.Uuid) && (r.Datacenter == nil || inDatacenter(e, *r.Datacenter)) {
+		if strings.EqualFold(uuid, r.Uuid) && (r.Datacenter == nil || isUnder(e, *r.Datacenter)) {
 			res.Returnval = append(res.Returnval, e.Reference())
 		}
 	}
 	return &methods.FindAllByUuidBody{Res: res}
 }
 
-// inDatacenter tells whether the entity lies under the datacenter.
-func inDatacenter(e mo.Entity, dc types.ManagedObjectReference) bool {
+// isUnder tells whether the entity lies under the other (a datacenter, a folder, ...).
+func isUnder(e mo.Entity, above types.ManagedObjectReference) bool {
 	for p := e.Entity().Parent; p != nil; p = simulator.Map.Get(*p).(mo.Entity).Entity().Parent {
-		if *p == dc {
+		if *p == above {
 			return true
 		}
 	}
