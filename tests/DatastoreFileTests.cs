@@ -96,7 +96,7 @@ namespace VISDKWrapper.Tests
         }
 
         [Fact]
-        public void AFolderWithASubfolderIsSearchedBeforeIt()
+        public void AFolderIsSearchedBeforeItsSubfolders()
         {
             Assert.Equal(1, m_wrapper.CreateDataStoreFolder("[" + DS + "] sf/sub", DC));
             Assert.Equal(1, m_wrapper.UploadDatastoreFile("f.txt", "sf", DS, DC, LocalFile("top.txt", "top")));

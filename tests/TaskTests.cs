@@ -38,7 +38,7 @@ namespace VISDKWrapper.Tests
             bool complete, failed;
             int progress;
             Assert.True(wrapper.RelocateVM_Task("DC0_C0_RP0_VM1", "", "DC0_C0_H0", "", "", false, null, ref task), wrapper.GetLastErrorString());
-            // More than a page of later tasks, each failing: powering on a VM that is on.
+            // More than a history page (100) of later tasks, each failing: powering on a VM that is on.
             ManagedObjectReference vm = TaskTests.Find(wrapper, "DC0/vm/DC0_H0_VM0");
             for (int i = 0; i < 120; i++)
                 last = wrapper._connection.Service.PowerOnVM_Task(vm, null).Value;

@@ -48,8 +48,11 @@ func (h *taskHistory) PutObject(obj mo.Reference) {
 }
 
 func (h *taskHistory) UpdateObject(obj mo.Reference, changes []types.PropertyChange) {
+	if *taskExpiry == 0 || obj.Reference().Type != "Task" {
+		return
+	}
 	t, ok := simulator.Map.Get(obj.Reference()).(*simulator.Task)
-	if !ok || *taskExpiry == 0 {
+	if !ok {
 		return
 	}
 	for _, c := range changes {
