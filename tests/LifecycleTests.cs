@@ -51,6 +51,8 @@ namespace VISDKWrapper.Tests
             Assert.Equal(1, m_wrapper.PowerOffVM(vm, ""));
             Assert.Equal(1, m_wrapper.ShutdownVM(vm, ""));
             Assert.Equal(0, m_wrapper.MountVMTools(vm, ""));
+            Assert.Equal(0, m_wrapper.SuspendVM(vm, ""));
+            Assert.Equal(0, Info(vm).poweredState);
 
             Assert.Equal(1, m_wrapper.PowerOnVM(vm, ""));
             Assert.Equal(1, Info(vm).poweredState);

@@ -59,6 +59,20 @@ func init() {
 		vm.Runtime.ToolsInstallerMounted, vm.Summary.Runtime.ToolsInstallerMounted = true, true
 		return &methods.MountToolsInstallerBody{Res: &types.MountToolsInstallerResponse{}}
 	}
+	extraMethods["SuspendVM_Task"] = func(req interface{}) soap.HasFault {
+		r := req.(*types.SuspendVM_Task)
+		vm, ok := simulator.Map.Get(r.This).(*simulator.VirtualMachine)
+		if !ok {
+			return fault("", &types.ManagedObjectNotFound{Obj: r.This})
+		}
+		if state := vm.Runtime.PowerState; state == types.VirtualMachinePowerStatePoweredOff {
+			task := simulator.CreateTask(vm, "suspend", func(*simulator.Task) (types.AnyType, types.BaseMethodFault) {
+				return nil, &types.InvalidPowerState{RequestedState: types.VirtualMachinePowerStateSuspended, ExistingState: state}
+			})
+			return &methods.SuspendVM_TaskBody{Res: &types.SuspendVM_TaskResponse{Returnval: task.Run()}}
+		}
+		return vm.SuspendVMTask(lifecycleContext(r.This), r)
+	}
 	extraMethods["Reload"] = func(req interface{}) soap.HasFault {
 		ref := req.(*types.Reload).This
 		if vm, ok := simulator.Map.Get(ref).(*simulator.VirtualMachine); ok {
