@@ -123,14 +123,14 @@ namespace VISDKWrapper.Tests
         {
             SVMInfoLib vm = Info("DC0_H0_VM0", "", S_VM_PROP.VM_PROP_VM_DISK_LIST | S_VM_PROP.VM_PROP_VM_NW_LIST);
             vm.strName = "clone";
-            vm.hostName = Host;
+            vm.hostName = "DC0_C0_H1";
             vm.numOfCPU = 2;
             vm.memorySizeInMB = 256;
             string task;
             Assert.True(m_wrapper.CloneAndReConfigVM_Task(ref vm, "DC0_H0_VM0", "", out task) == 1, m_wrapper.GetLastErrorString());
             Assert.NotEmpty(task);
             SVMInfoLib clone = Info("clone");
-            Assert.Equal("clone", clone.strName);
+            Assert.Equal(new[] { "clone", "DC0_C0_H1" }, new[] { clone.strName, clone.hostName });
             Assert.Equal(new long[] { 2, 256 }, new[] { clone.numOfCPU, clone.memorySizeInMB });
             Assert.NotEqual(Info("DC0_H0_VM0").strUuid, clone.strUuid);
             Assert.Equal(0, m_wrapper.CloneAndReConfigVM_Task(ref vm, "NoSuchVM", "", out task));
@@ -183,8 +183,17 @@ namespace VISDKWrapper.Tests
             const string name = "DC0_H0_VM0";
             Assert.True(m_wrapper.ReconfigureVMNetworks(name, "", new List<SVMNetworkCardLib> { new SVMNetworkCardLib { networkName = "DC0_DVPG0", isConnected = true } }, true), m_wrapper.GetLastErrorString());
             Assert.StartsWith("DC0_DVPG0", Info(name, "", S_VM_PROP.VM_PROP_VM_NW_LIST).networkCards.Single().networkName);
-            Assert.False(m_wrapper.ResetNetworkConnections(name, ""));
-            Assert.StartsWith("DC0_DVPG0", Info(name, "", S_VM_PROP.VM_PROP_VM_NW_LIST).networkCards.Single().networkName);
+            foreach (string reset in new[] { name, "DC0_H0_VM1" })
+            {
+                SVMNetworkCardLib nic = Info(reset, "", S_VM_PROP.VM_PROP_VM_NW_LIST).networkCards.Single();
+                Assert.True(m_wrapper.ResetNetworkConnections(reset, ""), reset);
+                SVMNetworkCardLib after = Info(reset, "", S_VM_PROP.VM_PROP_VM_NW_LIST).networkCards.Single();
+                Assert.Equal(new object[] { "none", nic.key, nic.macAddress }, new object[] { after.networkName, after.key, after.macAddress });
+            }
+            Assert.True(m_wrapper.ReconfigureVMNetworks(name, "", new List<SVMNetworkCardLib> { new SVMNetworkCardLib { networkName = "NoSuchNet", isConnected = true } }, true));
+            Assert.Equal("", Info(name, "", S_VM_PROP.VM_PROP_VM_NW_LIST).networkCards.Single().networkName);
+            Assert.True(m_wrapper.ReconfigureVMNetworks("DC0_H0_VM1", "", new List<SVMNetworkCardLib> { new SVMNetworkCardLib { networkName = "DC0_DVPG0", isConnected = true } }, true));
+            Assert.StartsWith("DC0_DVPG0", Info("DC0_H0_VM1", "", S_VM_PROP.VM_PROP_VM_NW_LIST).networkCards.Single().networkName);
 
             string disk = vm.diskList.First(d => d.nCDRomDevice == 0).strFileName;
             Assert.True(m_wrapper.ReconfigureVMBootOptions(name, "", new List<string> { disk }, true, false, false), m_wrapper.GetLastErrorString());

@@ -91,9 +91,9 @@ namespace VISDKWrapper.Tests
                 "<hardDisks><hardDisk><label>Hard disk 1</label><diskSize>10</diskSize></hardDisk></hardDisks>"), 0);
             Assert.Single(Vms("XmlCreated"));
 
-            Perform(VMOperationType.VM_CLONE, "<VMOpReq><vmInfo><vm><vmName>XmlClone</vmName><vmGUID /></vm>" + location +
+            Perform(VMOperationType.VM_CLONE, "<VMOpReq><vmInfo><vm><vmName>XmlClone</vmName><vmGUID /></vm>" + location.Replace("H0", "H1") +
                 "</vmInfo><vmEntity><vmName>XmlCreated</vmName><vmGUID /></vmEntity></VMOpReq>", 0);
-            Assert.Single(Vms("XmlClone"));
+            Assert.Equal("DC0_C0_H1", Vms("XmlClone").Single().hostName);
 
             Perform(VMOperationType.VM_RECONFIG, VmOp("XmlClone", "<numberOfCPUs>2</numberOfCPUs><memory>128</memory>", Vms("XmlClone").Single().strUuid), 0);
             Assert.Equal(2, Vms("XmlClone").Single().numOfCPU);
