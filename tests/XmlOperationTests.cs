@@ -95,9 +95,9 @@ namespace VISDKWrapper.Tests
             Assert.Equal(new[] { "20 MB thin 0" }, created.diskList.Where(d => d.nCDRomDevice == 0).Select(d => d.llMaxSizeInBytes / (1 << 20) + " MB thin " + d.nThinProvisioned));
             Assert.Equal("VM Network", created.networkCards.Single().networkName);
 
-            Perform(VMOperationType.VM_CLONE, "<VMOpReq><vmInfo><vm><vmName>XmlClone</vmName><vmGUID /></vm>" + location +
+            Perform(VMOperationType.VM_CLONE, "<VMOpReq><vmInfo><vm><vmName>XmlClone</vmName><vmGUID /></vm>" + location.Replace("H0", "H1") +
                 "</vmInfo><vmEntity><vmName>XmlCreated</vmName><vmGUID /></vmEntity></VMOpReq>", 0);
-            Assert.Single(Vms("XmlClone"));
+            Assert.Equal("DC0_C0_H1", Vms("XmlClone").Single().hostName);
 
             Perform(VMOperationType.VM_RECONFIG, VmOp("XmlClone", "<numberOfCPUs>2</numberOfCPUs><memory>128</memory>", Vms("XmlClone").Single().strUuid), 0);
             Assert.Equal(2, Vms("XmlClone").Single().numOfCPU);
