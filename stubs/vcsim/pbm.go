@@ -4,7 +4,7 @@ package main
 // (the simulator reads only the HTTP cookie); the profiles that reconfigure specs attach to a VM's home and
 // disks are recorded and answered by PbmQueryAssociatedProfile and PbmQueryAssociatedEntity;
 // PbmFetchCapabilityMetadata describes the capabilities that the service's profiles use; PbmCheckCompatibility
-// places an existing profile on the asked datastores.
+// answers for each asked datastore whether it offers every capability that the profile's rules name.
 
 import (
 	"bytes"
@@ -218,14 +218,56 @@ func pbmQueryAssociatedEntity(req interface{}) soap.HasFault {
 
 func pbmCheckCompatibility(req interface{}) soap.HasFault {
 	r := req.(*pbmtypes.PbmCheckCompatibility)
-	if _, f := profileContent([]pbmtypes.PbmProfileId{r.Profile}); f != nil {
+	results, f := checkCompatibility(r.Profile, r.HubsToSearch)
+	if f != nil {
 		return &pbmmethods.PbmCheckCompatibilityBody{Fault_: f}
 	}
-	body := &pbmmethods.PbmCheckCompatibilityBody{Res: new(pbmtypes.PbmCheckCompatibilityResponse)}
-	for _, hub := range r.HubsToSearch {
-		if simulator.Map.Get(types.ManagedObjectReference{Type: hub.HubType, Value: hub.HubId}) != nil {
-			body.Res.Returnval = append(body.Res.Returnval, pbmtypes.PbmPlacementCompatibilityResult{Hub: hub})
+	return &pbmmethods.PbmCheckCompatibilityBody{Res: &pbmtypes.PbmCheckCompatibilityResponse{Returnval: results}}
+}
+
+// checkCompatibility answers for each existing datastore among the hubs whether it offers every capability
+// that the profile's rules name, with an error on the ones that do not.
+func checkCompatibility(profile pbmtypes.PbmProfileId, hubs []pbmtypes.PbmPlacementHub) ([]pbmtypes.PbmPlacementCompatibilityResult, *soap.Fault) {
+	profiles, f := profileContent([]pbmtypes.PbmProfileId{profile})
+	if f != nil {
+		return nil, f
+	}
+	var results []pbmtypes.PbmPlacementCompatibilityResult
+	for _, hub := range hubs {
+		ds, ok := simulator.Map.Get(types.ManagedObjectReference{Type: hub.HubType, Value: hub.HubId}).(*simulator.Datastore)
+		if !ok {
+			continue
+		}
+		res := pbmtypes.PbmPlacementCompatibilityResult{Hub: hub}
+		for _, capability := range capabilities(profiles[0]) {
+			if !offers(ds, capability.Id) {
+				res.Error = []types.LocalizedMethodFault{{Fault: &pbmtypes.PbmCompatibilityCheckFault{Hub: hub},
+					LocalizedMessage: "Datastore does not offer capability " + capability.Id.Id}}
+				break
+			}
+		}
+		results = append(results, res)
+	}
+	return results, nil
+}
+
+// offers tells whether the datastore offers the capability. An IO filter's capability (data service namespace,
+// named as the filter) is offered by the datastores of the hosts of a cluster where the filter is installed;
+// no datastore here is vSAN, nor offers another namespace's capability.
+func offers(ds *simulator.Datastore, id pbmtypes.PbmCapabilityMetadataUniqueId) bool {
+	if id.Namespace != "com.vmware.storageprofile.dataservice" {
+		return false
+	}
+	for _, mount := range ds.Host {
+		host, ok := simulator.Map.Get(mount.Key).(*simulator.HostSystem)
+		if !ok || host.Parent == nil {
+			continue
+		}
+		for _, filter := range ioFilters[host.Parent.Value] {
+			if filter.Name == id.Id {
+				return true
+			}
 		}
 	}
-	return body
+	return false
 }
