@@ -437,7 +437,9 @@ namespace VISDKWrapper
             {
                 foreach (var compatibleEntity in placementCompatibilityResult)
                 {
-                    compatibleDs.Add(compatibleEntity.hub.hubId);
+                    // A hub that is not compatible comes back with an error.
+                    if (compatibleEntity.error == null)
+                        compatibleDs.Add(compatibleEntity.hub.hubId);
                 }
 
                 return compatibleDs;

@@ -184,6 +184,15 @@ namespace PBMService
     {
         [XmlElement("hub")]
         public PbmPlacementHub hub;
+
+        [XmlElement("error")]
+        public LocalizedMethodFault[] error;
+    }
+
+    /// <summary>A fault reported within a result; only its presence is read.</summary>
+    [XmlType(Namespace = "urn:pbm")]
+    public class LocalizedMethodFault
+    {
     }
 
     [XmlType(Namespace = "urn:pbm")]
