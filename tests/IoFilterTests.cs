@@ -10,32 +10,26 @@ using Xunit;
 namespace VISDKWrapper.Tests
 {
     /// <summary>
-    /// IO filters installed on the stand-in's cluster from VIB offline bundles that this test serves over HTTP.
+    /// Serves VIB offline bundles over HTTP: Url + VERSION/offline-bundle.zip holds the cbfilter VIB of that
+    /// version (9.9.9 is not found).
     /// </summary>
-    public class IoFilterTests : IClassFixture<StandIn>, IDisposable
+    public class VibServer : IDisposable
     {
-        private readonly TalneRen m_wrapper;
         private readonly HttpListener m_listener = new HttpListener();
-        private readonly string m_vibs;
-        private readonly string m_cluster;
 
-        public IoFilterTests(StandIn vc)
+        public string Url { get; }
+
+        public VibServer()
         {
-            m_wrapper = vc.Connect();
             TcpListener free = new TcpListener(IPAddress.Loopback, 0);
             free.Start();
-            m_vibs = "http://127.0.0.1:" + ((IPEndPoint)free.LocalEndpoint).Port + "/vibs/cbfilter/";
+            Url = "http://127.0.0.1:" + ((IPEndPoint)free.LocalEndpoint).Port + "/vibs/cbfilter/";
             free.Stop();
-            m_listener.Prefixes.Add(m_vibs);
+            m_listener.Prefixes.Add(Url);
             m_listener.Start();
             new Thread(Serve) { IsBackground = true }.Start();
-            m_wrapper.RefreshClusterInfoList(0, 0);
-            m_cluster = m_wrapper.GetClusterInfoList(0, 0).Single(cluster => cluster.strClusterName == "DC0_C0").strClusterMoref;
         }
 
-        /// <summary>
-        /// Answers .../cbfilter/VERSION/offline-bundle.zip with a bundle holding the filter's VIB of that version.
-        /// </summary>
         private void Serve()
         {
             while (m_listener.IsListening)
@@ -55,6 +49,30 @@ namespace VISDKWrapper.Tests
         public void Dispose()
         {
             m_listener.Stop();
+        }
+    }
+
+    /// <summary>
+    /// IO filters installed on the stand-in's cluster from VIB offline bundles that this test serves over HTTP.
+    /// </summary>
+    public class IoFilterTests : IClassFixture<StandIn>, IDisposable
+    {
+        private readonly TalneRen m_wrapper;
+        private readonly VibServer m_server = new VibServer();
+        private readonly string m_vibs;
+        private readonly string m_cluster;
+
+        public IoFilterTests(StandIn vc)
+        {
+            m_wrapper = vc.Connect();
+            m_vibs = m_server.Url;
+            m_wrapper.RefreshClusterInfoList(0, 0);
+            m_cluster = m_wrapper.GetClusterInfoList(0, 0).Single(cluster => cluster.strClusterName == "DC0_C0").strClusterMoref;
+        }
+
+        public void Dispose()
+        {
+            m_server.Dispose();
         }
 
         private SIOFilterResultLib Status(string capability = "cbfilter")

@@ -56,12 +56,10 @@ namespace VISDKWrapper.Tests
         }
 
         [Fact]
-        public void CompatibleDatastoresAreThoseAskedThatExistAndADiskKeepsAPolicyOfAnotherCapability()
+        public void AVsanRulePolicyFitsNoDatastoreAndADiskKeepsAPolicyOfAnotherCapability()
         {
-            string datastore = DatastoreMoref();
             string policyId = m_wrapper.CreateVMStoragePolicy("Stripe policy", "stripeWidth");
-            List<SDatastoreInfoLib> compatible = m_wrapper.GetCompatibleDatastoresForStoragePolicy(policyId, new List<string> { datastore, "datastore-none" });
-            Assert.Equal(new[] { datastore }, compatible.Select(ds => ds.strMoref));
+            Assert.Empty(m_wrapper.GetCompatibleDatastoresForStoragePolicy(policyId, new List<string> { DatastoreMoref(), "datastore-none" }));
 
             Assert.True(m_wrapper.AttachVMStoragePolicyToVM("DC0_C0_RP0_VM0", "", "Stripe policy", "stripeWidth"));
             Assert.False(m_wrapper.AttachVMStoragePolicyToVM("DC0_C0_RP0_VM0", "", "vSAN Default Storage Policy", Capability));
