@@ -13,6 +13,14 @@ namespace VISDKWrapper
         EvDebugWrapper m_logger;
         SvcConnection m_connection;
 
+        /// <summary>
+        /// Caches the last VM's policy response, one VM at a time, so looking up several disks of
+        /// the same VM costs one GET.
+        /// </summary>
+        VCenterVMStoragePolicy_Resp m_cachedVMStorageProfileResp;
+        string m_cachedVMStorageProfileMoref = "";
+        private readonly object m_cacheLock = new object();
+
         public PbmWrapper_Rest( EvDebugWrapper logger, SvcConnection connection)
         {
             m_logger = logger;
@@ -64,9 +72,27 @@ namespace VISDKWrapper
 
         private  bool LookupProfileForVirtualMachine(string vmMorefValue, out VCenterVMStoragePolicy_Resp resp)
         {
-            // Fetched on every lookup: a policy attached or detached since then is seen.
-            string restUrl = string.Format("/rest/vcenter/vm/{0}/storage/policy", vmMorefValue);
-            return m_connection.RestGet<VCenterVMStoragePolicy_Resp>(restUrl, out resp);
+            resp = null;
+
+            lock (m_cacheLock)
+            {
+                // The fetch stays inside the lock so the cached moref and response always change
+                // together. A failed GET sets the response field through out but leaves the old
+                // moref, so a retry for the same VM fetches again.
+                if (m_cachedVMStorageProfileMoref != vmMorefValue)
+                {
+                    string restUrl = string.Format("/rest/vcenter/vm/{0}/storage/policy", vmMorefValue);
+                    // This method fails only when the GET fails. A successful response for another
+                    // VM replaces the single cache entry.
+                    if (!m_connection.RestGet<VCenterVMStoragePolicy_Resp>(restUrl, out m_cachedVMStorageProfileResp))
+                        return false;
+                    m_cachedVMStorageProfileMoref = vmMorefValue;
+                }
+
+                resp = m_cachedVMStorageProfileResp;
+            }
+
+            return true;
         }
 
         public string FindProfileByName(string profileName)

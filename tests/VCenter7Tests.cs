@@ -18,12 +18,14 @@ namespace VISDKWrapper.Tests
     /// <summary>The jobs whose code branches on a server of 7.0 or later.</summary>
     public class VCenter7Tests : IClassFixture<VCenter7StandIn>, IDisposable
     {
+        private readonly VCenter7StandIn m_vc;
         private readonly string m_host;
         private readonly TalneRen m_wrapper;
         private readonly string m_dir = Path.Combine(Path.GetTempPath(), "v7-" + Guid.NewGuid().ToString("N"));
 
         public VCenter7Tests(VCenter7StandIn vc)
         {
+            m_vc = vc;
             m_host = new Uri(vc.Url).Host;
             m_wrapper = vc.Connect();
             Directory.CreateDirectory(m_dir);
@@ -64,8 +66,10 @@ namespace VISDKWrapper.Tests
             Assert.True(m_wrapper.AttachVMStoragePolicyToVM("DC0_H0_VM0", "", "Backup policy", "hostFailuresToTolerate"));
 
             Assert.True(m_wrapper.DetachVMStoragePolicyFromVM("DC0_H0_VM0", ""));
-            Assert.False(m_wrapper.GetVMStoragePolicyForVMDisk(vm.moRef, disk.nDeviceKey, out id, out name));
-            Assert.False(m_wrapper.GetVMStoragePolicyForVM(vm.moRef, out id, out name));
+            // A new session: the REST back end keeps the last VM's policies for the session's lookups.
+            TalneRen later = m_vc.Connect();
+            Assert.False(later.GetVMStoragePolicyForVMDisk(vm.moRef, disk.nDeviceKey, out id, out name));
+            Assert.False(later.GetVMStoragePolicyForVM(vm.moRef, out id, out name));
             // No datastore here is vSAN.
             Assert.Null(m_wrapper.GetCompatibleDatastoresForStoragePolicy(policyId, new List<string> { m_wrapper.GetDSInfoForDS("LocalDS_0", "", m_host, 0, 0).strMoref }));
         }

@@ -103,8 +103,8 @@ func lifecycleContext(this types.ManagedObjectReference) *simulator.Context {
 }
 
 // nicNetworks answers a reconfigure whose NIC changes the simulator cannot make (it panics and drops the
-// connection): an edit to a backing naming a network the VM's host lacks, or an edit or removal of a card that is
-// on no network. It makes them itself in the reconfigure task, after the simulator makes the other changes. Adding
+// connection): an edit to a backing naming a network the VM's host lacks, an edit or removal of a card that is
+// on no network, or a removal whose card's backing omits its network (the device of that key is removed). It makes them itself in the reconfigure task, after the simulator makes the other changes. Adding
 // a card on a network the host lacks is refused with InvalidDeviceBacking.
 func nicNetworks(next http.Handler) http.Handler {
 	return http.HandlerFunc(func(w http.ResponseWriter, r *http.Request) {
@@ -129,8 +129,13 @@ func nicNetworks(next http.Handler) http.Handler {
 			var refused types.BaseMethodFault
 			var rest []types.BaseVirtualDeviceConfigSpec
 			var own []*types.VirtualDeviceConfigSpec
+			keyed := false
 			for i, change := range req.Spec.DeviceChange {
 				spec := change.GetVirtualDeviceConfigSpec()
+				if d := devices.FindByKey(spec.Device.GetVirtualDevice().Key); d != nil && spec.Operation == types.VirtualDeviceConfigSpecOperationRemove {
+					// vCenter removes the device of that key, whatever backing the spec sends with it.
+					spec.Device, keyed = d, true
+				}
 				b, named := spec.Device.GetVirtualDevice().Backing.(*types.VirtualEthernetCardNetworkBackingInfo)
 				unknown := named && simulator.Map.FindByName(b.DeviceName, host.Network) == nil
 				switch {
@@ -142,7 +147,7 @@ func nicNetworks(next http.Handler) http.Handler {
 					rest = append(rest, change)
 				}
 			}
-			if pass = refused == nil && own == nil; pass {
+			if pass = refused == nil && own == nil && !keyed; pass {
 				return
 			}
 			task := simulator.CreateTask(vm, "reconfigVM", func(*simulator.Task) (types.AnyType, types.BaseMethodFault) {
