@@ -70,11 +70,7 @@ func cloneHardware(next http.Handler) http.Handler {
 				}
 			})
 		}
-		for k, v := range rec.Header() {
-			w.Header()[k] = v
-		}
-		w.WriteHeader(rec.Code)
-		w.Write(rec.Body.Bytes())
+		replay(w, rec)
 	})
 }
 

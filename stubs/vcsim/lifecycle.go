@@ -104,8 +104,9 @@ func lifecycleContext(this types.ManagedObjectReference) *simulator.Context {
 
 // nicNetworks answers a reconfigure whose NIC changes the simulator cannot make (it panics and drops the
 // connection): an edit to a backing naming a network the VM's host lacks, an edit or removal of a card that is
-// on no network, or a removal whose card's backing omits its network (the device of that key is removed). It makes them itself in the reconfigure task, after the simulator makes the other changes. Adding
-// a card on a network the host lacks is refused with InvalidDeviceBacking.
+// on no network, or a removal whose card's backing omits its network (vCenter removes the card of that key). It
+// makes them itself in the reconfigure task, after the simulator makes the other changes. Adding a card on a
+// network the host lacks is refused with InvalidDeviceBacking.
 func nicNetworks(next http.Handler) http.Handler {
 	return http.HandlerFunc(func(w http.ResponseWriter, r *http.Request) {
 		body, _ := ioutil.ReadAll(r.Body)
@@ -129,25 +130,21 @@ func nicNetworks(next http.Handler) http.Handler {
 			var refused types.BaseMethodFault
 			var rest []types.BaseVirtualDeviceConfigSpec
 			var own []*types.VirtualDeviceConfigSpec
-			keyed := false
 			for i, change := range req.Spec.DeviceChange {
 				spec := change.GetVirtualDeviceConfigSpec()
-				if d := devices.FindByKey(spec.Device.GetVirtualDevice().Key); d != nil && spec.Operation == types.VirtualDeviceConfigSpecOperationRemove {
-					// vCenter removes the device of that key, whatever backing the spec sends with it.
-					spec.Device, keyed = d, true
-				}
 				b, named := spec.Device.GetVirtualDevice().Backing.(*types.VirtualEthernetCardNetworkBackingInfo)
 				unknown := named && simulator.Map.FindByName(b.DeviceName, host.Network) == nil
 				switch {
 				case spec.Operation == types.VirtualDeviceConfigSpecOperationAdd && unknown:
 					refused = &types.InvalidDeviceBacking{InvalidDeviceSpec: types.InvalidDeviceSpec{DeviceIndex: int32(i)}}
-				case spec.Operation != types.VirtualDeviceConfigSpecOperationAdd && (unknown || onNoNetwork(devices.FindByKey(spec.Device.GetVirtualDevice().Key))):
+				case spec.Operation != types.VirtualDeviceConfigSpecOperationAdd && (unknown || onNoNetwork(devices.FindByKey(spec.Device.GetVirtualDevice().Key))),
+					spec.Operation == types.VirtualDeviceConfigSpecOperationRemove && onNoNetwork(spec.Device):
 					own = append(own, spec)
 				default:
 					rest = append(rest, change)
 				}
 			}
-			if pass = refused == nil && own == nil && !keyed; pass {
+			if pass = refused == nil && own == nil; pass {
 				return
 			}
 			task := simulator.CreateTask(vm, "reconfigVM", func(*simulator.Task) (types.AnyType, types.BaseMethodFault) {
