@@ -96,6 +96,15 @@ namespace VISDKWrapper
             return m_soapWrapper.FindProfileForVirtualDisk(vcUuid, vmMorefValue, diskKey);
         }
 
+        /// <summary>
+        /// Called after the library changes a VM's policies; only the REST backend caches them.
+        /// </summary>
+        public void ClearCachedProfiles()
+        {
+            if (m_restWrapper != null)
+                m_restWrapper.ClearCachedProfiles();
+        }
+
         public string FindProfileByName(string profileName)
         {
             if (m_restWrapper != null)

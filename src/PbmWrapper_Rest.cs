@@ -95,6 +95,15 @@ namespace VISDKWrapper
             return true;
         }
 
+        /// <summary>
+        /// Drops the cached response, so the next lookup reads the policies a reconfigure has set.
+        /// </summary>
+        public void ClearCachedProfiles()
+        {
+            lock (m_cacheLock)
+                m_cachedVMStorageProfileMoref = "";
+        }
+
         public string FindProfileByName(string profileName)
         {
             VCenterStoragePoliciesList_Resp respObj;

@@ -113,6 +113,7 @@ namespace VISDKWrapper
 
             // All disk edits go in one reconfigure task, so they succeed or fail together.
             ManagedObjectReference taskMoref = _connection.Service.ReconfigVM_Task(vmMoref, vmConfigSpec);
+            GetPBMWrapper().ClearCachedProfiles();
             if (null == taskMoref)
                 return false;
 
@@ -186,6 +187,7 @@ namespace VISDKWrapper
             vmConfigSpec.vmProfile = new VirtualMachineProfileSpec[] { vmEmptyProfileSpec };
 
             ManagedObjectReference taskMoref = _connection.Service.ReconfigVM_Task(vmMoref, vmConfigSpec);
+            GetPBMWrapper().ClearCachedProfiles();
             if (null == taskMoref)
             {
                 logger.error("Cannot configure VM[{0}], Err:[Invalid taskMoref]", vmName);
@@ -274,6 +276,7 @@ namespace VISDKWrapper
             vmConfigSpec.deviceChange = result.ToArray();
             
             ManagedObjectReference taskMoref = _connection.Service.ReconfigVM_Task(vmMoref, vmConfigSpec);
+            GetPBMWrapper().ClearCachedProfiles();
             if (null == taskMoref)
             {
                 logger.error("Cannot configure VM[{0}], Err:[Invalid taskMoref]", vmName);

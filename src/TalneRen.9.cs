@@ -914,6 +914,7 @@ namespace VISDKWrapper
                 currentTry++;
 
                 Vim25Api.ManagedObjectReference task = _connection.Service.ReconfigVM_Task(vmMoref, vmConfigSpec);
+                this.GetPBMWrapper().ClearCachedProfiles();
                 if (task == null)
                 {
                     this.logger.error("Failed to start ReconfigureVM task to attach storage policy [{0}] to VM [{1}]", vmStoragePolicyName, vmName);

@@ -66,10 +66,8 @@ namespace VISDKWrapper.Tests
             Assert.True(m_wrapper.AttachVMStoragePolicyToVM("DC0_H0_VM0", "", "Backup policy", "hostFailuresToTolerate"));
 
             Assert.True(m_wrapper.DetachVMStoragePolicyFromVM("DC0_H0_VM0", ""));
-            // A new session: the REST back end keeps the last VM's policies for the session's lookups.
-            TalneRen later = m_vc.Connect();
-            Assert.False(later.GetVMStoragePolicyForVMDisk(vm.moRef, disk.nDeviceKey, out id, out name));
-            Assert.False(later.GetVMStoragePolicyForVM(vm.moRef, out id, out name));
+            Assert.False(m_wrapper.GetVMStoragePolicyForVMDisk(vm.moRef, disk.nDeviceKey, out id, out name));
+            Assert.False(m_wrapper.GetVMStoragePolicyForVM(vm.moRef, out id, out name));
             // No datastore here is vSAN.
             Assert.Null(m_wrapper.GetCompatibleDatastoresForStoragePolicy(policyId, new List<string> { m_wrapper.GetDSInfoForDS("LocalDS_0", "", m_host, 0, 0).strMoref }));
         }
