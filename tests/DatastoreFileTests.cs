@@ -7,10 +7,13 @@ using Xunit;
 
 namespace VISDKWrapper.Tests
 {
-    /// <summary>The stand-in with its standalone host named after the stand-in's address, so that it reaches it.</summary>
+    /// <summary>
+    /// The stand-in with its standalone host named after the stand-in's address, so that it reaches it; an empty
+    /// storage array (a new empty file) lets the hosts mount NFS exports.
+    /// </summary>
     public class HostByAddressStandIn : StandIn
     {
-        public HostByAddressStandIn() : base("-hostip") { }
+        public HostByAddressStandIn() : base("-hostip", "-storage", Path.GetTempFileName()) { }
 
         public string HostName { get { return new Uri(Url).Host; } }
     }
@@ -127,6 +130,22 @@ namespace VISDKWrapper.Tests
             Assert.Equal(0, m_wrapper.DownloadDatastoreFileFromHost(host, "h.txt", "hostdir", "NoSuchDS", back));
             Assert.Equal(0, m_wrapper.DownloadDatastoreFileFromHost("NoSuchHost", "h.txt", "hostdir", DS, back));
             Assert.False(m_wrapper.CheckDownloadFromHostPrivilege("NoSuchHost"));
+        }
+
+        [Fact]
+        public void AFileGoesToAndFromADatastoreWhoseNameNeedsEncoding()
+        {
+            string host = m_vc.HostName, ds = "enc ds #1";
+            string export = Directory.CreateDirectory(Path.Combine(m_dir, "export")).FullName;
+            Assert.True(m_wrapper.CreateNASDatastore(host, ds, host, export, false));
+            string local = LocalFile("enc.txt", "on a datastore whose name needs encoding " + Guid.NewGuid());
+            string back = Path.Combine(m_dir, "enc-back.txt");
+            Assert.Equal(1, m_wrapper.UploadDatastoreFile("v.txt", "enc", ds, DC, local));
+            Assert.Equal(1, m_wrapper.DownloadDatastoreFile("v.txt", "enc", ds, DC, back));
+            Assert.Equal(File.ReadAllBytes(local), File.ReadAllBytes(back));
+            Assert.Equal(1, m_wrapper.UploadDatastoreFileToHost(host, "h.txt", "enc", ds, local));
+            Assert.Equal(1, m_wrapper.DownloadDatastoreFileFromHost(host, "h.txt", "enc", ds, back));
+            Assert.Equal(File.ReadAllBytes(local), File.ReadAllBytes(back));
         }
 
         private static string BundleText(string file)

@@ -70,11 +70,7 @@ func hostFiles(next http.Handler) http.Handler {
 			next.ServeHTTP(w, r)
 			return
 		}
-		name := r.Host
-		if h, _, err := net.SplitHostPort(r.Host); err == nil {
-			name = h
-		}
-		host, _ := simulator.Map.FindByName(name, hostRefs()).(*simulator.HostSystem)
+		host, name := addressedHost(r)
 		if host == nil {
 			w.WriteHeader(http.StatusNotFound)
 			return
@@ -96,6 +92,16 @@ func hostFiles(next http.Handler) http.Handler {
 		r.URL.RawQuery = query.Encode()
 		next.ServeHTTP(w, r)
 	})
+}
+
+// addressedHost is the host named in the request's address, and that name.
+func addressedHost(r *http.Request) (*simulator.HostSystem, string) {
+	name := r.Host
+	if h, _, err := net.SplitHostPort(r.Host); err == nil {
+		name = h
+	}
+	host, _ := simulator.Map.FindByName(name, hostRefs()).(*simulator.HostSystem)
+	return host, name
 }
 
 func hostRefs() []types.ManagedObjectReference {
