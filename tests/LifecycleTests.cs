@@ -122,6 +122,7 @@ namespace VISDKWrapper.Tests
         public void CloneMakesANewVM()
         {
             SVMInfoLib vm = Info("DC0_H0_VM0", "", S_VM_PROP.VM_PROP_VM_DISK_LIST | S_VM_PROP.VM_PROP_VM_NW_LIST);
+            string[] files = vm.diskList.Select(d => d.strFileName).ToArray();
             vm.strName = "clone";
             vm.hostName = "DC0_C0_H1";
             vm.numOfCPU = 2;
@@ -133,7 +134,17 @@ namespace VISDKWrapper.Tests
             Assert.Equal(new[] { "clone", "DC0_C0_H1" }, new[] { clone.strName, clone.hostName });
             Assert.Equal(new long[] { 2, 256 }, new[] { clone.numOfCPU, clone.memorySizeInMB });
             Assert.NotEqual(Info("DC0_H0_VM0").strUuid, clone.strUuid);
+            Assert.Equal(files, Info("DC0_H0_VM0", "", S_VM_PROP.VM_PROP_VM_DISK_LIST).diskList.Select(d => d.strFileName));
             Assert.Equal(0, m_wrapper.CloneAndReConfigVM_Task(ref vm, "NoSuchVM", "", out task));
+
+            // A clone onto a name the folder already has fails and leaves one VM of that name.
+            vm.strName = "DC0_H0_VM1";
+            bool complete, failed;
+            Assert.True(m_wrapper.CloneAndReConfigVM_Task(ref vm, "DC0_H0_VM0", "", out task) == 1, m_wrapper.GetLastErrorString());
+            Assert.True(m_wrapper.WaitForTask(task, 30, out complete, out failed));
+            Assert.True(complete && failed);
+            m_wrapper.RefreshHostInfoList(S_VM_PROP.VM_PROP_HOST_VM_LIST, 0);
+            Assert.Single(m_wrapper.GetHostInfoList(S_VM_PROP.VM_PROP_HOST_VM_LIST, 0).SelectMany(h => h.vmInfoList), v => v.strName == "DC0_H0_VM1");
 
             Assert.NotNull(m_wrapper.GetCustomizationSpec());
         }

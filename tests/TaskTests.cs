@@ -132,6 +132,8 @@ namespace VISDKWrapper.Tests
             ManagedObjectReference vm = Find(wrapper, "DC0/vm/DC0_H0_VM1");
             VirtualMachineCloneSpec spec = new VirtualMachineCloneSpec();
             spec.location = new VirtualMachineRelocateSpec();
+            spec.location.host = Find(wrapper, "DC0/host/DC0_C0/DC0_C0_H1");
+            spec.location.pool = Find(wrapper, "DC0/host/DC0_C0/Resources");
             string task = wrapper._connection.Service.CloneVM_Task(vm, (ManagedObjectReference)wrapper._GetPropFromMoref(vm, "parent"), "TaskTestsClone", spec).Value;
             bool complete, failed;
             int progress;
@@ -143,6 +145,7 @@ namespace VISDKWrapper.Tests
             Assert.True(wrapper.CheckNewVMTaskProgress(task, out complete, out failed, out progress, out guid));
             ManagedObjectReference clone = Find(wrapper, "DC0/vm/TaskTestsClone");
             Assert.Equal((string)wrapper._GetPropFromMoref(clone, "config.instanceUuid"), guid);
+            Assert.Equal(spec.location.host.Value, HostOf(wrapper, "TaskTestsClone"));
             wrapper.SetUseInstanceUuid(false);
             Assert.True(wrapper.CheckNewVMTaskProgress(task, out complete, out failed, out progress, out guid));
             Assert.Equal((string)wrapper._GetPropFromMoref(clone, "config.uuid"), guid);
