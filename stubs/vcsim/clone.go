@@ -4,55 +4,41 @@ package main
 // clone spec's location names; the simulator's CloneVM_Task copies the source's hardware and host and ignores
 // them. vCenter leaves the source's devices as they were; the simulator clears the file names of the source's own
 // disks and gives those device objects to the clone. vCenter fails a clone onto a name that the target folder
-// already has with DuplicateName; the simulator makes a second VM of the name. This handler answers the clone with
+// already has with DuplicateName; the simulator makes a second VM of the name. CloneVM_Task is answered with
 // a task of its own, which checks the name, lets the simulator clone from copies of the source's devices and then
 // applies the spec's hardware and host to the clone, with or without -task-time. The simulator cannot clone a card
 // on no network (it panics): the clone gets copies of the source's such cards after it.
 
 import (
 	"bytes"
-	"io/ioutil"
-	"net/http"
 
 	"github.com/vmware/govmomi/object"
 	"github.com/vmware/govmomi/simulator"
 	"github.com/vmware/govmomi/vim25/methods"
 	"github.com/vmware/govmomi/vim25/mo"
+	"github.com/vmware/govmomi/vim25/soap"
 	"github.com/vmware/govmomi/vim25/types"
 	"github.com/vmware/govmomi/vim25/xml"
 )
 
 func init() {
-	handlers = append(handlers, cloneHardware)
+	extraMethods["CloneVM_Task"] = cloneVMTask
 }
 
-func cloneHardware(next http.Handler) http.Handler {
-	return http.HandlerFunc(func(w http.ResponseWriter, r *http.Request) {
-		req, ok := (*types.CloneVM_Task)(nil), false
-		if r.Method == http.MethodPost && r.URL.Path == "/sdk" {
-			body, _ := ioutil.ReadAll(r.Body)
-			r.Body = ioutil.NopCloser(bytes.NewReader(body))
-			if method, err := simulator.UnmarshalBody(types.TypeFunc(), body); err == nil {
-				req, ok = method.Body.(*types.CloneVM_Task)
-			}
-		}
-		var src *simulator.VirtualMachine
-		var folder *simulator.Folder
-		if ok {
-			src, _ = simulator.Map.Get(req.This).(*simulator.VirtualMachine)
-			folder, _ = simulator.Map.Get(req.Folder).(*simulator.Folder)
-		}
-		if src == nil || folder == nil {
-			next.ServeHTTP(w, r)
-			return
-		}
-		simulator.Map.WithLock(src, func() {
-			task := simulator.CreateTask(src, "cloneVm", func(*simulator.Task) (types.AnyType, types.BaseMethodFault) {
-				return cloneVM(src, folder, req)
-			})
-			writeResponse(w, &methods.CloneVM_TaskBody{Res: &types.CloneVM_TaskResponse{Returnval: task.Run()}})
-		})
+func cloneVMTask(req interface{}) soap.HasFault {
+	r := req.(*types.CloneVM_Task)
+	src, ok := simulator.Map.Get(r.This).(*simulator.VirtualMachine)
+	if !ok {
+		return fault("", &types.ManagedObjectNotFound{Obj: r.This})
+	}
+	folder, ok := simulator.Map.Get(r.Folder).(*simulator.Folder)
+	if !ok {
+		return fault("", &types.ManagedObjectNotFound{Obj: r.Folder})
+	}
+	task := simulator.CreateTask(src, "cloneVm", func(*simulator.Task) (types.AnyType, types.BaseMethodFault) {
+		return cloneVM(src, folder, r)
 	})
+	return &methods.CloneVM_TaskBody{Res: &types.CloneVM_TaskResponse{Returnval: task.Run()}}
 }
 
 // cloneVM clones src, which is locked, into folder as req asks.
