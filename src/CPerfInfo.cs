@@ -363,6 +363,8 @@ namespace VISDKWrapper
                 qspecArray[0].endTimeSpecified = true;
                 qspecArray[0].startTime = startTime;
                 qspecArray[0].startTimeSpecified = true;
+                qspecArray[0].intervalId = interval;
+                qspecArray[0].intervalIdSpecified = true;
             } else {
                 qspecArray[0].intervalId = m_nRefreshRate;
                 qspecArray[0].intervalIdSpecified = true;
@@ -402,6 +404,7 @@ namespace VISDKWrapper
             {
                 m_logger.error("Exception quering performance data for {0} - {1}", 
                         entityName, ex.ToString());
+                return false;
             }
            
             return true;
