@@ -77,15 +77,17 @@ namespace VISDKWrapper
             lock (m_cacheLock)
             {
                 // The fetch stays inside the lock so the cached moref and response always change
-                // together. A failed GET sets the response field through out but leaves the old
-                // moref, so a retry for the same VM fetches again.
+                // together. A failed GET leaves both the old moref and the old response, so a
+                // retry for the same VM fetches again.
                 if (m_cachedVMStorageProfileMoref != vmMorefValue)
                 {
                     string restUrl = string.Format("/rest/vcenter/vm/{0}/storage/policy", vmMorefValue);
                     // This method fails only when the GET fails. A successful response for another
                     // VM replaces the single cache entry.
-                    if (!m_connection.RestGet<VCenterVMStoragePolicy_Resp>(restUrl, out m_cachedVMStorageProfileResp))
+                    VCenterVMStoragePolicy_Resp fetchedResp;
+                    if (!m_connection.RestGet<VCenterVMStoragePolicy_Resp>(restUrl, out fetchedResp))
                         return false;
+                    m_cachedVMStorageProfileResp = fetchedResp;
                     m_cachedVMStorageProfileMoref = vmMorefValue;
                 }
 
