@@ -467,6 +467,8 @@ namespace VISDKWrapper
                 aPerfQuerySpec[0].endTimeSpecified = true;
                 aPerfQuerySpec[0].startTime = startDate;
                 aPerfQuerySpec[0].startTimeSpecified = true;
+                aPerfQuerySpec[0].intervalId = interval;
+                aPerfQuerySpec[0].intervalIdSpecified = true;
             }
             else
             {
@@ -508,6 +510,7 @@ namespace VISDKWrapper
             catch (Exception exc)
             {
                 m_logger.error("Exception quering performance data for {0} - {1}", entityName, exc.ToString());
+                return false;
             }
 
             //means some success
