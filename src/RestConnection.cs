@@ -26,7 +26,8 @@ namespace VISDKWrapper
         // Destructor for cleaning up Rest Client
         ~RestConnection()
         {
-            Disconnect();
+            if (m_client != null)
+                Disconnect();
         }
 
         public bool Connect(string baseUrl, string userName, string password)
@@ -76,6 +77,11 @@ namespace VISDKWrapper
             {
                 RestRequest request = new RestRequest(uri);
                 var response = m_client.Get(request);
+                if ((int)response.StatusCode < 200 || (int)response.StatusCode > 299)
+                {
+                    m_logger.error("GET request for {0} failed - {1} {2}", uri, response.StatusCode, response.Content);
+                    return false;
+                }
                 resp = response.Content;
                 return true;
             }
@@ -93,6 +99,11 @@ namespace VISDKWrapper
             {
                 RestRequest request = new RestRequest(uri);
                 var response = m_client.Get(request);
+                if ((int)response.StatusCode < 200 || (int)response.StatusCode > 299)
+                {
+                    m_logger.error("GET request for {0} failed - {1} {2}", uri, response.StatusCode, response.Content);
+                    return false;
+                }
                 resp = m_parser.Deserialize<T>(response.Content);
                 return true;
             }
@@ -111,6 +122,11 @@ namespace VISDKWrapper
                 request.AddJsonBody(req);
                 var response = m_client.Put(request);
                 m_logger.debug("PUT response for {0} = {1}", uri, response.StatusCode.ToString());
+                if ((int)response.StatusCode < 200 || (int)response.StatusCode > 299)
+                {
+                    m_logger.error("PUT request for {0} failed - {1} {2}", uri, response.StatusCode, response.Content);
+                    return false;
+                }
                 return true;
             }
             catch (Exception e)
