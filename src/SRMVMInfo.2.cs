@@ -15,7 +15,7 @@ namespace VISDKWrapper
             public string fileName;
         };
 
-        private static VMUtils vmUtils;
+        private VMUtils vmUtils;
 
         /* VM file type */
         public const int VM_FILE_TYPE_DISK = 1;
@@ -35,7 +35,7 @@ namespace VISDKWrapper
 
         /// <summary>
         /// The helper is rebuilt so that waiting on tasks uses the new connection. vmUtils is
-        /// static, so the change reaches every instance.
+        /// per instance, so the change reaches this instance only.
         /// </summary>
         public void setConnection(SvcConnection _bConnection)
         {
