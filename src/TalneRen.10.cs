@@ -410,8 +410,9 @@ namespace VISDKWrapper
             if (string.IsNullOrEmpty(tagName) && string.IsNullOrEmpty(tagId))
                 return null;
             List<ManagedObjectReference> morefList;
-            // m_vmTags is used without InitVMTagsForPersistance here, so it must already have been
-            // created by an earlier tag call.
+            // m_vmTags is created on first use by InitVMTagsForPersistance.
+            if (!InitVMTagsForPersistance())
+                return null;
             if (!m_vmTags.GetVMInfoListForTag(tagName, tagId, out morefList))
                 return null;
             return GetVMInfoListForMorefList(morefList, nBasicPropFlags, nExPropFlags);
@@ -421,6 +422,8 @@ namespace VISDKWrapper
             if (string.IsNullOrEmpty(categoryName) && string.IsNullOrEmpty(catgeoryId))
                 return null;
             List<ManagedObjectReference> morefList;
+            if (!InitVMTagsForPersistance())
+                return null;
             if (!m_vmTags.GetVMInfoListForCategory(categoryName, catgeoryId, out morefList))
                 return null;
             return GetVMInfoListForMorefList(morefList, nBasicPropFlags, nExPropFlags);
@@ -675,7 +678,7 @@ namespace VISDKWrapper
                 OvfParseDescriptorResult descriptorResult = _connection.Service.ParseDescriptor(ovfManager, ovfDescriptor, descriptorParams);
                 vm.strName = descriptorResult.defaultEntityName;
                 // networkCards stays unset when the descriptor lists no networks.
-                if (descriptorResult.network.Length > 0)
+                if (descriptorResult.network?.Length > 0)
                 {
                     vm.networkCards = new List<SVMNetworkCardLib>();
                     foreach (OvfNetworkInfo network in descriptorResult.network)
@@ -685,7 +688,7 @@ namespace VISDKWrapper
                         vm.networkCards.Add(networkCard);
                     }
                 }
-                foreach(VAppPropertyInfo property in descriptorResult.property)
+                foreach(VAppPropertyInfo property in descriptorResult.property ?? new VAppPropertyInfo[0])
                 {
                     propertyKeys.Add(property.id);
                 }
@@ -727,7 +730,7 @@ namespace VISDKWrapper
                 }
                 else
                 {
-                    logger.error("only [{0}] of [{1}] networks were supplied", vm.networkCards.Count, parsedVM.networkCards.Count);
+                    logger.error("only [{0}] of [{1}] networks were supplied", vm.networkCards.Count, parsedVM.networkCards?.Count ?? 0);
                 }
             }
             List<string> invalidProperties = new List<string>();
