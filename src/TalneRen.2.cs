@@ -456,7 +456,7 @@ namespace VISDKWrapper
                     VirtualMachineSnapshotInfo snapInfo =
                         (VirtualMachineSnapshotInfo)vmUtils._GetPropFromMoref(vmMoref, "snapshot");
 
-                    snapMoRef = vmUtils.GetRecentSnapshotMoref(snapInfo.rootSnapshotList);
+                    snapMoRef = (snapInfo != null) ? vmUtils.GetRecentSnapshotMoref(snapInfo.rootSnapshotList) : null;
 
                     if (snapMoRef != null)
                     {
@@ -806,7 +806,6 @@ namespace VISDKWrapper
                 {
                     sHostInfo.version = hostListSummary.config.product.version;
                     sHostInfo.fullVersion = hostListSummary.config.product.fullName;
-                    sHostInfo.processorSockets = hostListSummary.hardware.numCpuPkgs;
                     HostHardwareSummary hardware = hostListSummary.hardware;
                     if (hardware != null)
                     {
