@@ -616,7 +616,7 @@ namespace VISDKWrapper
                 foreach (var taskMoref in recentTasks)
                 {
                     Vim25Api.TaskInfo taskInfo = vmUtils.GetTaskInfo(taskMoref);
-                    if (taskInfo == null || string.IsNullOrEmpty(taskInfo.name))
+                    if (taskInfo == null)
                         continue;
                     // Only running tasks count. Queued, succeeded and failed relocations are
                     // ignored.
