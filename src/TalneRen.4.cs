@@ -201,13 +201,14 @@ namespace VISDKWrapper
             return isSuccess;
         }
         /// <summary>
-        /// Unmounts every datastore in the context from the named host. Only the last datastore's
-        /// result is kept in isSuccess, so an earlier failure can be hidden by a later success.
+        /// Unmounts every datastore in the context from the named host. A failure on any datastore
+        /// makes the result 0, even when a later datastore unmounts successfully.
         /// </summary>
         public int UnMountSnap(SnapRestoreCtxLib snapRestoreCtx, string strLoalVMGUID)
         {
             int isSuccess = 0;
             string strFnName = "UnMountSnap";
+            string strUnmountError = null;
             logger.DebugLvl(strFnName, 2, "Start >>");
             try
             {
@@ -220,6 +221,12 @@ namespace VISDKWrapper
                     foreach (SDatastoreInfoLib dsInfo in snapRestoreCtx.datastores)
                     {
                         isSuccess = datastore.UnMountSnap(hostMoref, dsInfo, strLoalVMGUID, primaryDeviceMount);
+                        if (isSuccess == 0 && strUnmountError == null)
+                            strUnmountError = datastore.GetLastErrorString() ?? "";
+                    }
+                    if (strUnmountError != null)
+                    {
+                        isSuccess = 0;
                     }
                 }
             }
@@ -231,7 +238,7 @@ namespace VISDKWrapper
             logger.Debug(strFnName, "End >>\n\n");
             if (isSuccess == 0)
             {
-                lastErrorString = datastore.GetLastErrorString();
+                lastErrorString = strUnmountError ?? datastore.GetLastErrorString();
             }
             return isSuccess;
         }
@@ -244,6 +251,7 @@ namespace VISDKWrapper
         {
             int isSuccess = 0;
             string strFnName = "MountSnap";
+            string strNFSMountError = null;
             try
             {
                 logger.DebugLvl(strFnName, 2, "Start >>");
@@ -272,6 +280,8 @@ namespace VISDKWrapper
                     if (snapRestoreCtx.datastores[i].strDataStoreType.StartsWith("nfs", StringComparison.OrdinalIgnoreCase))
                     {
                         isSuccess = datastore.MountSnap(hostMoref, snapRestoreCtx.datastores[i]);
+                        if (isSuccess == 0 && strNFSMountError == null)
+                            strNFSMountError = datastore.GetLastErrorString() ?? "";
                         // The counter goes up whether or not the mount worked, so it counts NFS
                         // datastores, not successful mounts. With zero datastores 0 == 0 also
                         // counts as "only NFS" and the method returns 0.
@@ -297,11 +307,17 @@ namespace VISDKWrapper
                 }
 
                 // Versions are compared as integers such as 400 for 4.x. The resignature call
-                // takes the whole list by ref and may update the context's datastores.
+                // takes the non-NFS list by ref and its entries are copied back into the context's datastores.
                 if (nEsxVersion >= 400)
                 {
                     //perform resignature on all LUNs at once for ESXi4.x and above servers
-                    isSuccess = datastore.signatureVolume(hostMoref, ref snapRestoreCtx.datastores, snapRestoreCtx.bResignatureVol);
+                    isSuccess = datastore.signatureVolume(hostMoref, ref nonNFSDataStores, snapRestoreCtx.bResignatureVol);
+                    int j = 0;
+                    for (int i = 0; i < snapRestoreCtx.datastores.Count && j < nonNFSDataStores.Count; i++)
+                    {
+                        if (!snapRestoreCtx.datastores[i].strDataStoreType.StartsWith("nfs", StringComparison.OrdinalIgnoreCase))
+                            snapRestoreCtx.datastores[i] = nonNFSDataStores[j++];
+                    }
                 }
                 else
                 {
@@ -317,6 +333,10 @@ namespace VISDKWrapper
                         isSuccess = datastore.MountSnap(hostMoref, snapRestoreCtx.datastores[i]);
                     }
                 }
+                if (strNFSMountError != null)
+                {
+                    isSuccess = 0;
+                }
             }
             catch (Exception ex)
             {
@@ -327,7 +347,7 @@ namespace VISDKWrapper
 
             if (isSuccess == 0)
             {
-                lastErrorString = datastore.GetLastErrorString();
+                lastErrorString = strNFSMountError ?? datastore.GetLastErrorString();
             }
             logger.Debug(strFnName, "End >>\n\n");
             return isSuccess;
