@@ -384,7 +384,7 @@ namespace VISDKWrapper
                     bool bReconfigVMRet = vmOperation.ReconfigVM(vmMoref, newBiosUuid, oldGuid, null);
                     if (bReconfigVMRet == false)
                     {
-                        vmUtils._mconnection.Service.UnregisterVM(vmMoref);
+                        logger.Debug(methodName, "Failed to reconfigure UUIDs for VM {0}", strVMName);
                         return 0;
                     }
                 }
@@ -835,7 +835,7 @@ namespace VISDKWrapper
             }
             catch (Exception e)
             {
-                logger.error(methodName, "Exception - {0}", e.ToString());
+                logger.Error(methodName, "Exception - {0}", e.ToString());
             }
             logger.DebugLvl(methodName, 2, "End<<");
         }
