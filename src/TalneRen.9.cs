@@ -390,7 +390,7 @@ namespace VISDKWrapper
             Vim25Api.ClusterIoFilterInfo[] list = _connection.Service.QueryIoFilterInfo(_connection.ServiceContent.ioFilterManager, clusterMoRef);
             // Names are compared case-insensitively. The first match decides the result, and any
             // later filters are not examined.
-            foreach (Vim25Api.ClusterIoFilterInfo filter in list)
+            foreach (Vim25Api.ClusterIoFilterInfo filter in list ?? new Vim25Api.ClusterIoFilterInfo[0])
             {
                 try
                 {
