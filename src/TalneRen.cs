@@ -868,9 +868,9 @@ namespace VISDKWrapper
 			catch (Exception ex)
 			{
 				logger.Debug(logheader, "{0}", ex.ToString());
-	    		// The result is 0 on both success and exception. Only an unreadable compute
-	    		// resource list gives -1.
-	    		return nRet;
+	    		// The result is 0 on success. An exception or an unreadable compute resource
+	    		// list gives -1.
+	    		return -1;
 			}
 			
 			FixDuplicateVMGuids(ref _clusterArr);
