@@ -243,7 +243,13 @@ namespace VISDKWrapper
             // An empty tree is fetched again on every call, so a server with no hosts is queried
             // on each browse.
             if( m_hostsRoot.children == null || m_hostsRoot.children.Count == 0 )
-                PopulateHostsTree();
+            {
+                if (!PopulateHostsTree())
+                {
+                    children = null;
+                    return false;
+                }
+            }
 
             if (LocateInventoryTreeNode(m_hostsRoot, path, BrowseNode, ref new_parent))
             {
@@ -265,7 +271,13 @@ namespace VISDKWrapper
             // The VM tree is rebuilt only when empty, so later changes on the server are not shown
             // until another view clears it.
             if (m_vmsRoot.children == null || m_vmsRoot.children.Count == 0)
-                PopulateVMsTree();
+            {
+                if (!PopulateVMsTree())
+                {
+                    children = null;
+                    return false;
+                }
+            }
 
             if (LocateInventoryTreeNode(m_vmsRoot, path, BrowseNode, ref new_parent))
             {
@@ -285,7 +297,13 @@ namespace VISDKWrapper
             SInventoryInfoLib new_parent = new SInventoryInfoLib();
 
             if (m_datastoresRoot.children == null || m_datastoresRoot.children.Count == 0)
-                PopulateDatastoresTree();
+            {
+                if (!PopulateDatastoresTree())
+                {
+                    children = null;
+                    return false;
+                }
+            }
 
             if (LocateInventoryTreeNode(m_datastoresRoot, path, BrowseNode, ref new_parent))
             {
@@ -529,7 +547,7 @@ namespace VISDKWrapper
 
                 //
                 // Create Property Spec
-                PropertySpec[] propSpecAry = new PropertySpec[2];
+                PropertySpec[] propSpecAry = new PropertySpec[3];
                 propSpecAry[0] = new PropertySpec();
                 propSpecAry[0].all = false;
                 propSpecAry[0].allSpecified = true;
@@ -540,6 +558,11 @@ namespace VISDKWrapper
                 propSpecAry[1].allSpecified = true;
                 propSpecAry[1].pathSet = resourcePoolProperties;
                 propSpecAry[1].type = "VirtualMachine";
+                propSpecAry[2] = new PropertySpec();
+                propSpecAry[2].all = false;
+                propSpecAry[2].allSpecified = true;
+                propSpecAry[2].pathSet = new String[] { "runtime" };
+                propSpecAry[2].type = "HostSystem";
 
                 TraversalSpec trvSpec = new TraversalSpec();
                 trvSpec.name = "traverseEntities";
@@ -730,9 +753,10 @@ namespace VISDKWrapper
         {
             List<ObjectContent> extra = null;
             int prevExtraCount = 0;
+            Dictionary<ObjectContent, HashSet<ManagedObjectReference>> placedParents = new Dictionary<ObjectContent, HashSet<ManagedObjectReference>>();
 
             // Runs repeated passes because the server returns objects in no set order, so a child
-            // can arrive before the node it hangs under. Anything that found no parent in the tree
+            // can arrive before the node it hangs under. Anything with a parent not yet in the tree
             // is retried on the next pass. The loop stops when nothing is left over, or when a
             // pass leaves as many leftovers as the one before. For example, 5 leftovers followed
             // by 5 again means no progress, so those objects are dropped.
@@ -841,7 +865,7 @@ namespace VISDKWrapper
                     if (parents.Count == 0)
                         continue;
 
-                    Boolean found = false;
+                    Boolean found = true;
 
                     // Filter out some view items for certain cases
                     if (guid == null || guid.Length == 0)
@@ -863,6 +887,9 @@ namespace VISDKWrapper
 
                     foreach (ManagedObjectReference parent in parents)
                     {
+                        HashSet<ManagedObjectReference> placed;
+                        if (placedParents.TryGetValue(oc, out placed) && placed.Contains(parent))
+                            continue;
                         SInventoryInfoLib child = new SInventoryInfoLib();
                         child.strName = name;
                         child.strGUID = guid;
@@ -881,8 +908,15 @@ namespace VISDKWrapper
 
                         if (this.AddToInventoryTree(ref root, child, parent, strParentPath, usePathAsGuid))
                         {
-                            found = true;
+                            if (placed == null)
+                            {
+                                placed = new HashSet<ManagedObjectReference>();
+                                placedParents[oc] = placed;
+                            }
+                            placed.Add(parent);
                         }
+                        else
+                            found = false;
                     }
 
                     if (!found)
@@ -1559,7 +1593,7 @@ namespace VISDKWrapper
                 // Turns a wildcard name into a pattern anchored only at the start. For example,
                 // "web*" becomes "^web.*?", which matches "web01". With no end anchor, "web" also
                 // matches "webserver".
-                String matchName = String.Format("^{0}", strInventoryName.Replace("*", ".*?"));
+                String matchName = String.Format("^{0}", Regex.Escape(strInventoryName).Replace("\\*", ".*?"));
                 Regex regex = new Regex(matchName);
                 objectList = new List<ManagedObjectReference>();
 
