@@ -183,7 +183,7 @@ namespace VISDKWrapper
                 List<int> idektlist = new List<int>();
                 VirtualDevice ideController = null;
 
-                for (int i = 0; i < defaultDevice.Length; i++)
+                for (int i = 0; defaultDevice != null && i < defaultDevice.Length; i++)
                 {
                     if (defaultDevice[i].GetType().Name.Equals("VirtualIDEController"))
                     {
@@ -674,13 +674,15 @@ namespace VISDKWrapper
                         if (scsiController.busNumber < scsibusPresent.Length)
                             scsibusPresent[scsiController.busNumber] = true;
 
-                        // The existing controller with the lowest bus is kept as the object that
-                        // gets added. Its type is reused for the new controller, and the bus, key
-                        // and sharing are set again below.
+                        // The type of the existing controller with the lowest bus is reused for
+                        // the new controller, and the bus, key and sharing are set below.
                         if (freeController == null || freeController.busNumber > scsiController.busNumber)
                             freeController = scsiController;
                     }
                 }
+
+                if (freeController != null)
+                    freeController = (VirtualSCSIController)Activator.CreateInstance(freeController.GetType());
 
                 if (freeController == null)
                 {
