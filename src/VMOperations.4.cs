@@ -310,7 +310,7 @@ namespace VISDKWrapper
                     // releases the ISO file while the CD drive stays in the VM.
                     diskSpec[0].operation = VirtualDeviceConfigSpecOperation.edit;
                     // need to switch the backingType to client device
-                    VirtualCdromAtapiBackingInfo cdBacking = new VirtualCdromAtapiBackingInfo();
+                    VirtualCdromRemoteAtapiBackingInfo cdBacking = new VirtualCdromRemoteAtapiBackingInfo();
                     cdBacking.deviceName = "";
                     // This changes the backing on the device object taken from the fetched config,
                     // so that config object no longer matches what the server holds.

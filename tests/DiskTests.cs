@@ -114,7 +114,7 @@ namespace VISDKWrapper.Tests
             Assert.IsType<VirtualCdromIsoBackingInfo>(Devices(VM).OfType<VirtualCdrom>().First().backing);
 
             Assert.True(m_ti.RemoveISOFromVM(VM, "", iso, false));
-            Assert.IsType<VirtualCdromAtapiBackingInfo>(Devices(VM).OfType<VirtualCdrom>().First().backing);
+            Assert.IsType<VirtualCdromRemoteAtapiBackingInfo>(Devices(VM).OfType<VirtualCdrom>().First().backing);
         }
 
         [Fact]

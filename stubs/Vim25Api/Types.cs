@@ -1595,6 +1595,7 @@ namespace Vim25Api
 
     public class VirtualDeviceRemoteDeviceBackingInfo : VirtualDeviceBackingInfo
     {
+        public string deviceName;
     }
 
     public class VirtualDeviceURIBackingInfo : VirtualDeviceBackingInfo
