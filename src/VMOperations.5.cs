@@ -412,11 +412,11 @@ namespace VISDKWrapper
             ManagedObjectReference vmFolder;
             bool standalone;
             vmMoref = null;
-            // The result is ignored, so a failed lookup still reaches the overload below with
-            // whatever out values came back.
+            // A failed lookup stops here, so the overload below is only reached with a compute
+            // resource, a pool and a folder.
             if (!FindCreateVirtualMachineObjects(hostName, strResourcePool, strVMFolder, out hostMoref, out hostChildMoref, out resPool, out vmFolder, out standalone))
             {
-
+                return VixConstants.VIX_FALSE;
             }
             return RegisterVM(hostMoref, VMXName, strVMName, resPool, vmFolder, out vmMoref);
 
