@@ -110,9 +110,9 @@ namespace VISDKWrapper
                             newNetworkBacking.deviceName = "";
                             device.backing = newNetworkBacking;
                         }
-                        // The check is on the name only. A card given just a networkId is still
-                        // forced to disconnected here, even after a successful connect.
-                        if (String.IsNullOrEmpty(newConfig.networkName) || !retVal)
+                        // A card given neither a network name nor an id, or whose connect call
+                        // failed, is forced to disconnected here.
+                        if ((String.IsNullOrEmpty(newConfig.networkName) && String.IsNullOrEmpty(newConfig.networkId)) || !retVal)
                         {
                             // Failed to connect to new network for whatever reason
                             device.connectable.startConnected = false;
