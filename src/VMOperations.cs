@@ -868,7 +868,7 @@ namespace VISDKWrapper
             
             if (!vmUtils.GetVMConfig(vmInfo.moRef, ref vmConfig)  || vmConfig == null)
             {
-                logger.Error(m_funcname, "Unable to get VM configuration for VM MoRef [{0}]", vmInfo.moRef.ToString());
+                logger.Error(m_funcname, "Unable to get VM configuration for VM MoRef [{0}]", vmInfo.moRef == null ? "" : vmInfo.moRef.ToString());
                 return false;
             }
 
