@@ -105,8 +105,7 @@ namespace VISDKWrapper
         {
             taggedObjList = null;
             string categoryOrCategoryName = GetTaggedObjListScript(category.name, tag.name);
-            GetTaggedObjList(categoryOrCategoryName,out taggedObjList);
-            return true;
+            return GetTaggedObjList(categoryOrCategoryName,out taggedObjList);
         }
 
         internal bool GetTaggedObjList(string script, out List<Vim25Api.ManagedObjectReference> taggedObjList)
@@ -191,6 +190,7 @@ namespace VISDKWrapper
         internal override bool AttachTagsToVM(string vmMoref, List<SInventoryInfoLib> tagsList)
         {
             const string MOCALLED = "AttachTagsToVM";
+            bool allAttached = true;
             foreach (var tag in tagsList)
             {
                 // Entries without a name or GUID are skipped. A failure on one tag is logged and
@@ -203,9 +203,10 @@ namespace VISDKWrapper
                 if (!AttachTagToVM(vmMoref, tag))
                 {
                     m_logger.Error(MOCALLED, "Could not attach {0} tag to {1} vm", tag.strName, vmMoref);
+                    allAttached = false;
                 }              
             }            
-            return false;
+            return allAttached;
         }
 
         private bool AttachTagToVM(string vmMoref, SInventoryInfoLib tag)
