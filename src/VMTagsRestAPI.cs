@@ -479,7 +479,7 @@ namespace VISDKWrapper
             }
             else if (!ExtractTagIdList(category, tag, out tagIdList))
             {
-                m_logger.Error(methodName, "Could not process category id [{0}] name [{1}] & tag id [{2}] name [{3}] to fetch VM list", category.id, category.name, tag.id, tag.name);
+                m_logger.Error(methodName, "Could not process category id [{0}] name [{1}] & tag id [{2}] name [{3}] to fetch VM list", category.id, category.name, tag?.id, tag?.name);
                 return false;
             }
 
@@ -1129,6 +1129,7 @@ namespace VISDKWrapper
             catch (Exception ex)
             {
                 m_logger.Error(methodName, "Failed to process tag name {0} {1}", TagName, ex.Message);
+                return false;
             }
             finally
             {
@@ -1175,7 +1176,7 @@ namespace VISDKWrapper
         /// </summary>
         private Func<T, bool> GetFilterFunction<T>(string expression)
         {
-            if (expression.StartsWith("*") && expression.EndsWith("*")) return x => x.ToString().ToUpper().Contains(expression.Substring(1, expression.Length - 2).ToUpper());
+            if (expression.Length > 1 && expression.StartsWith("*") && expression.EndsWith("*")) return x => x.ToString().ToUpper().Contains(expression.Substring(1, expression.Length - 2).ToUpper());
             // Passing true and a null culture makes this comparison case-insensitive under the
             // current culture.
             if (expression.StartsWith("*")) return x => x.ToString().EndsWith(expression.Substring(1, expression.Length - 1), true, null);
