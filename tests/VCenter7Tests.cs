@@ -63,6 +63,9 @@ namespace VISDKWrapper.Tests
             string id, name;
             Assert.True(m_wrapper.GetVMStoragePolicies("DC0_H0_VM0", "", out name, out id, ref disks));
             Assert.Equal(new[] { policyId, "Backup policy", policyId }, new[] { id, name, disks[0].vmStoragePolicyId });
+            Assert.False(m_wrapper.GetVMStoragePolicyForVM(new Vim25Api.ManagedObjectReference { type = "VirtualMachine", Value = "vm-999" }, out id, out name));
+            Assert.True(m_wrapper.GetVMStoragePolicyForVM(vm.moRef, out id, out name));
+            Assert.Equal(policyId, id);
             Assert.True(m_wrapper.AttachVMStoragePolicyToVM("DC0_H0_VM0", "", "Backup policy", "hostFailuresToTolerate"));
 
             Assert.True(m_wrapper.DetachVMStoragePolicyFromVM("DC0_H0_VM0", ""));
