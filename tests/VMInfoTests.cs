@@ -73,10 +73,11 @@ namespace VISDKWrapper.Tests
         {
             TalneRen vc = m_vc.Connect();
             string snapshot = "";
-            Assert.Equal(0, vc.GetVMInfoForVMSnapshot("DC0_H0_VM1", "", S_VM_PROP.VM_PROP_ALL, 0, ref snapshot).bIsSnapPresent ? 1 : 0);
+            SVMInfoLib info = vc.GetVMInfoForVMSnapshot("DC0_H0_VM1", "", S_VM_PROP.VM_PROP_ALL, 0, ref snapshot);
+            Assert.False(info.bIsSnapPresent);
+            Assert.Equal(new[] { "DC0_H0_VM1", "" }, new[] { info.strName, snapshot });
             string task = "";
             Assert.Equal(1, vc.CreateBackupSnapshot("DC0_H0_VM1", "", false, false, ref task));
-            SVMInfoLib info = new SVMInfoLib();
             for (int i = 0; i < 50 && !info.bIsSnapPresent; i++, System.Threading.Thread.Sleep(100))
                 info = vc.GetVMInfoForVMSnapshot("DC0_H0_VM1", "", S_VM_PROP.VM_PROP_VM_HOST_INFO | S_VM_PROP.VM_PROP_VM_CFG_FILE, 0, ref snapshot);
             Assert.True(info.bIsSnapPresent);
