@@ -104,6 +104,14 @@ namespace VISDKWrapper.Tests
             other.strDataStoreName = "NoSuchDS";
             Assert.False(m_wrapper.StartOVFImport(descriptor, ref other, out lease, out uploads, new List<SVMOptionValueLib>()));
             Assert.Contains("NoSuchDS", m_wrapper.GetLastErrorString());
+
+            // A descriptor with no networks and no properties.
+            string bare = string.Join("\n", descriptor.Split('\n').Where(l => !l.Contains("source net") && !l.Contains("<ProductSection>")));
+            SVMInfoLib plain = new SVMInfoLib { strName = "imported4", hostName = "DC0_H0", strDataStoreName = DS };
+            plain.networkCards = new List<SVMNetworkCardLib> { new SVMNetworkCardLib { networkName = "VM Network" } };
+            Assert.True(m_wrapper.StartOVFImport(bare, ref plain, out lease, out uploads, new List<SVMOptionValueLib>()), m_wrapper.GetLastErrorString());
+            Assert.Equal("imported4", plain.strName);
+            Assert.Equal("disk.vmdk", uploads[0].key);
         }
 
         [Fact]
