@@ -7,10 +7,12 @@ using Xunit;
 
 namespace VISDKWrapper.Tests
 {
-    /// <summary>The stand-in with a vApp in the first host's pool.</summary>
+    /// <summary>The stand-in with a vApp in the first host's pool and an NSX opaque network.</summary>
     public class VAppStandIn : StandIn
     {
-        public VAppStandIn() : base("-vapp", "vApp0")
+        public const string OpaqueNetworkId = "nsx-ls-0";
+
+        public VAppStandIn() : base("-vapp", "vApp0", "-opaque", OpaqueNetworkId)
         {
         }
     }
@@ -205,6 +207,10 @@ namespace VISDKWrapper.Tests
             Assert.Equal("", Info(name, "", S_VM_PROP.VM_PROP_VM_NW_LIST).networkCards.Single().networkName);
             Assert.True(m_wrapper.ReconfigureVMNetworks("DC0_H0_VM1", "", new List<SVMNetworkCardLib> { new SVMNetworkCardLib { networkName = "DC0_DVPG0", isConnected = true } }, true));
             Assert.StartsWith("DC0_DVPG0", Info("DC0_H0_VM1", "", S_VM_PROP.VM_PROP_VM_NW_LIST).networkCards.Single().networkName);
+            Assert.True(m_wrapper.ReconfigureVMNetworks("DC0_H0_VM1", "", new List<SVMNetworkCardLib> { new SVMNetworkCardLib { networkName = "", networkId = VAppStandIn.OpaqueNetworkId, isConnected = true } }, true), m_wrapper.GetLastErrorString());
+            Assert.Equal(VAppStandIn.OpaqueNetworkId, Info("DC0_H0_VM1", "", S_VM_PROP.VM_PROP_VM_NW_LIST).networkCards.Single().networkId);
+            VirtualDeviceConnectInfo connectable = ((VirtualMachineConfigInfo)Prop("DC0_H0_VM1", "config")).hardware.device.OfType<VirtualEthernetCard>().Single().connectable;
+            Assert.True(connectable.connected && connectable.startConnected);
 
             string disk = vm.diskList.First(d => d.nCDRomDevice == 0).strFileName;
             Assert.True(m_wrapper.ReconfigureVMBootOptions(name, "", new List<string> { disk }, true, false, false), m_wrapper.GetLastErrorString());
