@@ -203,8 +203,13 @@ namespace VISDKWrapper.Tests
             Assert.Equal(1, wrapper.CreateVM("gxvm", Host, "gx_GX_BACKUP", "", "", ref guid));
             Assert.Equal(1, wrapper.AddDiskToVM("gxvm", guid, "[gx_GX_BACKUP] gxvm/gx.vmdk", 1024, true, false, false, false, false));
             Assert.Equal(1, wrapper.AddDiskToVM("gxvm", guid, "[LocalDS_0] gxvm.vmdk", 1024, true, false, false, false, false));
+            string export = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "export-" + Guid.NewGuid())).FullName;
+            Assert.True(wrapper.CreateNASDatastore(Host, "gxNfs", "127.0.0.18", export, false));
+            ctx.datastores.Add(new SDatastoreInfoLib { strDataStoreName = "gxNfs", strDataStoreType = "NFS" });
 
             Assert.Equal(0, wrapper.UnMountSnap(ctx, ""));
+            Assert.NotEmpty(wrapper.GetLastErrorString());
+            Assert.False(wrapper.IsDatastoreConnected("gxNfs", Host));
             SVMInfoLib vm = wrapper.GetVMInfoForVM("gxvm", guid, "", Disks, 0);
             Assert.Equal(new[] { "[LocalDS_0] gxvm.vmdk" }, vm.diskList.FindAll(d => d.nCDRomDevice == 0).ConvertAll(d => d.strFileName));
             Assert.True(wrapper.GetDSInfoForDS("gx_GX_BACKUP", "", Host, 0, 0).accessible);
