@@ -139,7 +139,11 @@ namespace VISDKWrapper.Tests
             Assert.Equal(0, wrapper.MountSnap(ctx));
 
             ctx.bResignatureVol = true;
+            SSCSILUNInfoLib share = new SSCSILUNInfoLib { strUUID = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "export-" + Guid.NewGuid())).FullName };
+            share.TargetAdapter.strRemoteHost = "127.0.0.18";
+            ctx.datastores.Insert(0, new SDatastoreInfoLib { strDataStoreName = "restoreNfs", strDataStoreType = "NFS", extentsInfoList = new List<SSCSILUNInfoLib> { share } });
             Assert.Equal(1, wrapper.MountSnap(ctx));
+            Assert.True(wrapper.IsDatastoreConnected("restoreNfs", Host));
             SDatastoreInfoLib mounted = wrapper.GetDSInfoForDS("restore_GX_BACKUP", "", Host, 0, 0);
             Assert.True(mounted.accessible);
             Assert.NotEqual(original, mounted.strDataStoreUUID);
