@@ -132,6 +132,8 @@ namespace VISDKWrapper.Tests
         [Fact]
         public void TheInventoryTreeAndBrowsingReachEveryLevel()
         {
+            ManagedObjectReference maintained = Host("DC0_C0_H0");
+            m_vc._connection.Service.EnterMaintenanceMode_Task(maintained, 0);
             Assert.Equal(1, m_vc.RefreshInventoryInfoList(0, 0));
             SInventoryInfoLib dc = m_vc.GetInventoryInfoList(0, 0).Single();
             Assert.Equal(new object[] { "DC0", EInventoryTypeLib.Datacenter }, new object[] { dc.strName, dc.type });
@@ -145,8 +147,11 @@ namespace VISDKWrapper.Tests
             Assert.Equal(new[] { "DC0_C0:Cluster", "DC0_H0:Host" }, Names(clusters));
             browsedDC.children = clusters.Where(c => c.strName == "DC0_C0").ToList();
             browse.children = new List<SInventoryInfoLib> { browsedDC };
+            List<SInventoryInfoLib> clusterChildren = m_vc.BrowseInventory("\\Hosts\\DC0\\DC0_C0", browse, 0, 0);
+            m_vc._connection.Service.ExitMaintenanceMode_Task(maintained, 0);
             Assert.Equal(new[] { "DC0_C0_APP0:VApp", "DC0_C0_H0:Host", "DC0_C0_H1:Host", "DC0_C0_H2:Host", "DC0_C0_RP0_VM0:VM", "DC0_C0_RP0_VM1:VM" },
-                Names(m_vc.BrowseInventory("\\Hosts\\DC0\\DC0_C0", browse, 0, 0)));
+                Names(clusterChildren));
+            Assert.Equal(new[] { "DC0_C0_H0" }, clusterChildren.Where(c => (c.flags & (int)EInventoryInfoFlags.InMaintenanceMode) != 0).Select(c => c.strName));
 
             browse.strName = "VMs";
             browse.children = m_vc.BrowseInventory("\\VMs", new SInventoryInfoLib(), 0, 0);

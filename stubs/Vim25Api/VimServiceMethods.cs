@@ -1335,5 +1335,21 @@ namespace Vim25Api
             return (ManagedObjectReference[])results[0];
         }
 
+        [SoapDocumentMethod("urn:vim25/6.5", RequestNamespace = "urn:vim25", ResponseNamespace = "urn:vim25", Use = System.Web.Services.Description.SoapBindingUse.Literal, ParameterStyle = SoapParameterStyle.Wrapped)]
+        [return: XmlElement("returnval")]
+        public ManagedObjectReference EnterMaintenanceMode_Task(ManagedObjectReference _this, int timeout)
+        {
+            object[] results = Invoke("EnterMaintenanceMode_Task", new object[] { _this, timeout });
+            return (ManagedObjectReference)results[0];
+        }
+
+        [SoapDocumentMethod("urn:vim25/6.5", RequestNamespace = "urn:vim25", ResponseNamespace = "urn:vim25", Use = System.Web.Services.Description.SoapBindingUse.Literal, ParameterStyle = SoapParameterStyle.Wrapped)]
+        [return: XmlElement("returnval")]
+        public ManagedObjectReference ExitMaintenanceMode_Task(ManagedObjectReference _this, int timeout)
+        {
+            object[] results = Invoke("ExitMaintenanceMode_Task", new object[] { _this, timeout });
+            return (ManagedObjectReference)results[0];
+        }
+
     }
 }
