@@ -179,6 +179,7 @@ namespace VISDKWrapper.Tests
             Assert.Equal(AllVMs.Take(3), Names(m_vc.BrowseInventoryByName("DC0_C0", EInventoryTypeLib.Cluster, Summary, 0)));
             Assert.Equal(new[] { "DC0_H0_VM0", "DC0_H0_VM1" }, Names(m_vc.BrowseInventoryByName("DC0_H0", EInventoryTypeLib.Host, Summary, 0)));
             Assert.Empty(m_vc.BrowseInventoryByName("DC9", EInventoryTypeLib.Datacenter, Summary, 0));
+            Assert.Empty(m_vc.BrowseInventoryByName("DC0.H0", EInventoryTypeLib.Host, Summary, 0));
 
             SInventoryInfoLib obj = m_vc.GetInventoryObjectByMoref(cluster, EInventoryTypeLib.Cluster, 0, 0);
             Assert.Equal(new object[] { "DC0_C0", EInventoryTypeLib.Cluster }, new object[] { obj.strName, obj.type });
