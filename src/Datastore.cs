@@ -85,7 +85,6 @@ namespace VISDKWrapper
                 for (int hstAdpter = 0; hstAdpter < adapter.Length; hstAdpter++)
                 {
                     hostAdapter = adapter[hstAdpter].adapter;
-                    //for Bug-208593 Further fix :
                     if(!(hostAdapter.Contains("InternetScsiHba") || hostAdapter.Contains("FibreChannelHba") || hostAdapter.Contains("FibreChannelOverEthernetHba")))
                     {
                         logger.DebugLvl(methodName, 10, "Skipping HBA:[{0}]",hostAdapter.ToString());
@@ -264,7 +263,7 @@ namespace VISDKWrapper
                     string hostName = (string)vmUtils._GetPropFromMoref(hostmoref, "name");
                     DynamicProperty[] hostFileSystemBrowserdynamicProperties = vmUtils.getDynamicProarray(dsmoref, "info");
 
-                    // Handles NFS datastores. Bug#65317
+                    // Handles NFS datastores.
                     if (hostFileSystemBrowserdynamicProperties == null || hostFileSystemBrowserdynamicProperties.Length == 0)
                     {
                         logger.Error(methodName, "Datastore [{0}] info is not available on host [{1}]", dsmoref.Value.ToString(), hostName);
@@ -303,7 +302,7 @@ namespace VISDKWrapper
                                         extentsList.Add(strExtent);
                                         sscsiLunInfoLibList.Add(sscsiLunInfoLib);
                                         logger.Debug(methodName, "Extent info found with host [{0}] for lun [{1}]", hostName, scsiLuns[k].canonicalName.ToString());
-                                        break;//for bug 32540
+                                        break;
                                     }
                                 }
                             }
@@ -646,7 +645,7 @@ namespace VISDKWrapper
                         }
                         List<string> extentsList = new List<string>();
                         //Known Limitation: using first host we get may not always get
-                        //proper info. CSI-2205
+                        //proper info.
                         dsLuns = GetLUNSAssociatedWithDS(hostMoref,dsMoref, extentsList);
                     }
                     foreach (SSCSILUNInfoLib luns in dsLuns)
@@ -713,7 +712,7 @@ namespace VISDKWrapper
                     }
                     else
                     {
-                        // Bug 19396, Is Data Store INACCESSIBLE
+                        // Is Data Store INACCESSIBLE
                         logger.Debug(methodName, "datastore renamed successfully");
                         DatastoreSummary datastoreSummary = (DatastoreSummary)vmUtils._GetPropFromMoref(dsmorefToMount, "summary");   
                         // A rename can succeed on a datastore the host cannot reach, so
@@ -855,7 +854,7 @@ namespace VISDKWrapper
                         status = vmOperation.RemoveDatastore(hostMoref, dsmorefToRemove);
                         System.Threading.Thread.Sleep(3000);
 
-                        // vCenter control Refresh being messed up. Bug#65303 Fix
+                        // vCenter control Refresh being messed up.
                         if (CheckDatastoreExists(dsmorefToRemove))
                         {
                             logger.Debug(methodName, "Datastore still exists.  Checking mounted hosts.");
@@ -974,7 +973,7 @@ namespace VISDKWrapper
                 // lets the LUN detach still happen.
                 if(dsSummary.accessible)
                 {
-                    // Bug 28621 fix - we should only unmount datastore
+                    // We should only unmount datastore
                     // if datastore is accessible. There can be cases where Datastore might be
                     // permanently inaccessible. In those cases we can move forward to detaching LUN
                     logger.Debug(methodName, "Unmounting the VMFS volume");
@@ -989,7 +988,6 @@ namespace VISDKWrapper
                     if (dsHostMounts[i].key.Value.Equals(hostMoref.Value))
                     {
                         HostMountInfo hostMountInfo = dsHostMounts[i].mountInfo;
-                        //Bug#120372 CL 232915 related change start
                         logger.Debug(methodName, "hostMountInfo accessible:[{0}] mountstatus:[{1}]", hostMountInfo.accessible.ToString(), hostMountInfo.mounted.ToString());
 
                         // Detach runs only after the host reports the volume as neither accessible
@@ -1011,7 +1009,7 @@ namespace VISDKWrapper
                                     {
                                         if (extent[j].diskName.Equals(scsiLuns[k].canonicalName))
                                         {
-                                            // Bug 28621 fix - we should only unmount/detach datastore
+                                            // We should only unmount/detach datastore
                                             // which is confirmed to be mounted on the host
                                             if (!scsiLuns[k].operationalState[0].Equals("off"))
                                             {
@@ -1022,7 +1020,7 @@ namespace VISDKWrapper
                                                 // Clears the host's stored state for the detached
                                                 // device, so that a later snapshot on the same
                                                 // device is not remembered as detached.
-                                                _mconnection.Service.DeleteScsiLunState(morefstorageSystem, scsiLuns[k].canonicalName);  //CSI-4543
+                                                _mconnection.Service.DeleteScsiLunState(morefstorageSystem, scsiLuns[k].canonicalName);
                                                 // Fixed pause after detach before the next extent is
                                                 // handled.
                                                 System.Threading.Thread.Sleep(3000);
@@ -1035,7 +1033,6 @@ namespace VISDKWrapper
                                 }
                              }
                         }
-                        //Bug#120372 CL 232915 related change end
                     }
                 }
                 logger.Debug(methodName, "Successfully Detached all the required LUNs");
@@ -1252,7 +1249,6 @@ namespace VISDKWrapper
                 if (null != datastoreSummary)
                 {
                     FillDSInfoFromDSSummary(datastoreSummary, ref dsinfo);
-                    //Bug#122190 start
                         int checkHostMountState = 0;
                         CVPIWrapper cvpiwrapper = new CVPIWrapper();
                         // When this registry value is nonzero and a host is given, a datastore
@@ -1276,7 +1272,6 @@ namespace VISDKWrapper
                                 }
                             }
                         }
-                        //Bug#122190 end
                     DynamicProperty[] dynamicPropertiesds = vmUtils.getDynamicProarray(dsMoref, "info");
                     if (dynamicPropertiesds[0].val is VmfsDatastoreInfo)
                     {
@@ -1680,7 +1675,7 @@ namespace VISDKWrapper
                                     else
                                         lastErrorString = String.Format("Error mounting the hardware snapshot. Possible reasons include: 1) Snapshot is not resolvable 2) Partial extent list was found. 3) Volume is not resolvable."); 
 
-                                    // Bugid-170947: Error mounting the snapshot LUNs because there are multiple copies present.
+                                    // Error mounting the snapshot LUNs because there are multiple copies present.
                                     // The ESXi5 has detected a VMFS volume present on the array snapshot of the original VMFS volume. 
                                     // The ESXi5 host has mounted the original VMFS volume, and will not mount the newly detected VMFS volume to avoid conflict. 
                                     // A VMFS datastore name conflict will also be present. You will need to go into the vCenter and rename the mounted datastore to gain access to its contents.
@@ -1792,13 +1787,11 @@ namespace VISDKWrapper
                             }
                             logger.Debug(methodName, "New VMFS Volume found with name:[{0}]", hostUnVmfs.vmfs.name.ToString());
 
-                            // Bug#124327 Start
                             if (string.IsNullOrEmpty(hostUnVmfs.vmfs.name))
                             {
                                 logger.Debug(methodName, "Datastore name not found in VMFS volume. Failed to MountSnap");
                                 return (int)TalneRen.CVStatus.CV_FAIL;
                             }
-                            // Bug#124327 End
                             int tries = 3;
                             do
                             {
@@ -1948,7 +1941,6 @@ namespace VISDKWrapper
             }
             foreach (SDatastoreInfoLib datastore in datastores)
             {
-                //Bug# 121224 Start
                 ManagedObjectReference dsMoref = vmUtils.GetDatastoreMoref(datastore.strDataStoreName, "",hostMoref);
                 if (dsMoref == null)
                 {
@@ -1956,7 +1948,6 @@ namespace VISDKWrapper
                     break;
                 }
                 allDatastoresFound = true;
-                //Bug# 121224 End
             }
 
             if (!allDatastoresFound)

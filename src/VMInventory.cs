@@ -968,7 +968,7 @@ namespace VISDKWrapper
                     }
                 }
 
-                // 7514543 - vCD children may not be named aftwer old vc moref names, try locateing any branch folder
+                // vCD children may not be named aftwer old vc moref names, try locateing any branch folder
                 if (dcBranch == null)
                 {
                     String branchProp = "";
