@@ -167,22 +167,22 @@ namespace VISDKWrapper
                 }
             }
 
-            // Despite its name, fBad stays true when every counter was found. It becomes false
+            // allCountersFound stays true when every counter was found. It becomes false
             // when at least one is missing.
-            bool fBad = true;
+            bool allCountersFound = true;
             foreach(SPerfCounterInfo info in m_perfCounterInfoArr)
             {
                 if (info.m_nCounterIdServer == -1)
                 {
                     m_logger.Error(strFunctionName, "Counter [{0}] was not found [{1}] [{2}]",
                                                         info.m_nCounterIdInternal, info.m_strGroupInfo, info.m_strNameInfo);
-                    fBad = false;
+                    allCountersFound = false;
                 }
             }
 
             // Missing counters only trigger a dump of the server's full counter list for
             // diagnosis. The method still returns 1, so Init succeeds regardless.
-            if (!fBad)
+            if (!allCountersFound)
             {
                 for (int i = 0; i < perfCounterInfoArr.Length; i++)
                     m_logger.Debug(strFunctionName, "{0} {1}.{2}  [{3}:{4}] - {5}", perfCounterInfoArr[i].key,
