@@ -1304,14 +1304,14 @@ namespace VISDKWrapper
                 }
                 else if (vmMorefs.Count == 0)
                 {
-                    // The name says skip, but the search below runs when the flag is true. It
+                    // The search below runs when the flag is true. It
                     // defaults to true and the registry value "searchInventoryForVMGuid" can turn
                     // it off. The scan walks every datacenter and can be slow on large
                     // inventories.
-                    bool bSkipFullSearch = true;
+                    bool bSearchInventory = true;
                     CVVSWrapperLibManaged.CVPIWrapper reg = new CVVSWrapperLibManaged.CVPIWrapper();
-                    reg.getRegistryValue("searchInventoryForVMGuid", ref bSkipFullSearch);
-                    if (bSkipFullSearch)
+                    reg.getRegistryValue("searchInventoryForVMGuid", ref bSearchInventory);
+                    if (bSearchInventory)
                     {
                         if (strVMGUID.Length > 0)
                             logger.DebugLvl(strMethodName, 10, "Did not find VM with Guid {0} using FindAllByUuid, searching inventory", strVMGUID);
