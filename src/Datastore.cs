@@ -682,7 +682,7 @@ namespace VISDKWrapper
                 if (dsMountInfo.strDataStoreType.StartsWith("NFS",true,null))
                 {
                     logger.Debug(methodName, "Request for NFS datastore creation");
-                    status=(int)vmOperation.CreateNASDatastore(hostMoref, dsMountInfo,dsMountInfo.strDataStoreType);
+                    status=vmOperation.CreateNASDatastore(hostMoref, dsMountInfo,dsMountInfo.strDataStoreType);
                     if (status == (int)TalneRen.CVStatus.CV_FAIL)
                         lastErrorString = vmOperation.GetLastErrorString();
                 }
@@ -704,7 +704,7 @@ namespace VISDKWrapper
                         }
                     }
                     logger.Debug(methodName, "re-naming the datastore:{0}",dsMountInfo.strDataStoreName.ToString());
-                    status = (int)vmOperation.RenameDatastore(dsmorefToMount, dsMountInfo.strDataStoreName);
+                    status = vmOperation.RenameDatastore(dsmorefToMount, dsMountInfo.strDataStoreName);
                     if ((int)TalneRen.CVStatus.CV_FAIL == status)
                     {
                         logger.Debug(methodName, "RenameDatastore_Task Failed");

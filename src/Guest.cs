@@ -87,7 +87,7 @@ namespace VISDKWrapper
                     // The difference is cast to ulong, so a disk that reports more free space than
                     // capacity wraps to a huge value instead of going negative.
                     ulong size = (ulong)(diskInfo.capacity - diskInfo.freeSpace);
-                    guestSize += (ulong)size;
+                    guestSize += size;
                 }
 
                 return true;
@@ -606,7 +606,7 @@ namespace VISDKWrapper
                             }
                             else
                             {
-                                m_logger.Debug(strFunction, "Failed to get Host for VM : [{0}]", ((Object)vmMoref).ToString());
+                                m_logger.Debug(strFunction, "Failed to get Host for VM : [{0}]", vmMoref.ToString());
                             }
                         }
 

@@ -782,7 +782,7 @@ namespace VISDKWrapper
                     Boolean isFTSecondary = false;
 
                     // for Folders and ResourcePools, the MOR is all we need
-                    if ((String)oc.obj.type != "VirtualMachine")
+                    if (oc.obj.type != "VirtualMachine")
                         guid = oc.obj.Value.ToString();
 
                     // some entities store the name and/or guid in the properties
@@ -794,11 +794,11 @@ namespace VISDKWrapper
                             // Hosts and compute resources are keyed by name rather than moref, so
                             // the same host matches whether the tree came from a vCenter or a
                             // direct host connection.
-                            if ((String)oc.obj.type == "ComputeResource" || (String)oc.obj.type == "HostSystem")
+                            if (oc.obj.type == "ComputeResource" || oc.obj.type == "HostSystem")
                                 guid = prop.val.ToString(); // for ComputeResource/HostSystem use name for moref (could use UUID.. tbd)
 
                             // for hosts, remove the .domain (in case the inventory view is built off of vc connection vs esx connection)
-                            if ((string)oc.obj.type == "ComputeResource")
+                            if (oc.obj.type == "ComputeResource")
                             {
                                 // Drops any trailing dots from the compute resource name and guid.
                                 // For example, "esx01." becomes "esx01", so it matches the host
@@ -807,7 +807,7 @@ namespace VISDKWrapper
                                 guid = guid.TrimEnd(new char[] { '.' });
                             }
                         }
-                        else if ((String)oc.obj.type == "VirtualMachine" && prop.name == "summary")
+                        else if (oc.obj.type == "VirtualMachine" && prop.name == "summary")
                         {
                             VirtualMachineSummary vms = (VirtualMachineSummary)prop.val;
                             if (vms != null)
@@ -825,13 +825,13 @@ namespace VISDKWrapper
                             if (vms.config.ftInfo != null && vms.config.ftInfo.role == (int)EFaultToleranceRole.Secondary)
                                 isFTSecondary = true;
                         }
-                        else if ((String)oc.obj.type == "HostSystem" && prop.name == "runtime")
+                        else if (oc.obj.type == "HostSystem" && prop.name == "runtime")
                         {
                             HostRuntimeInfo hrt = (HostRuntimeInfo)prop.val;
                             if (hrt.inMaintenanceMode)
                                 flags |= (int)EInventoryInfoFlags.InMaintenanceMode;
                         }
-                        else if( (String)oc.obj.type == "VirtualMachine" && virtualMachineParentProps != null )
+                        else if( oc.obj.type == "VirtualMachine" && virtualMachineParentProps != null )
                         {
                             foreach (String virtualMachineParentProp in virtualMachineParentProps)
                             {

@@ -27,7 +27,7 @@ namespace VISDKWrapper
                     return 0;
                 }
 
-                ManagedObjectReference mo_datastoremoref = (ManagedObjectReference)vmUtils.GetDatastoreMoref(strDSName, "", mo_hostmoref);
+                ManagedObjectReference mo_datastoremoref = vmUtils.GetDatastoreMoref(strDSName, "", mo_hostmoref);
                 if (mo_datastoremoref == null)
                 {
                     logger.error("unable to find datastore {0}", strDSName);
@@ -87,9 +87,9 @@ namespace VISDKWrapper
                 // value is sent as an integer.
                 optionsValue.key = "LVM.EnableResignature";
                 if (bFlag)
-                    optionsValue.value = (object)1;
+                    optionsValue.value = 1;
                 else
-                    optionsValue.value = (object)0;
+                    optionsValue.value = 0;
                 
                 optArr[0] = optionsValue;
 
@@ -321,7 +321,7 @@ namespace VISDKWrapper
                     mo_datastoremoref = vmUtils.GetDatastoreMorefFromDatacenter(mo_datacentermoref, strDataStoreName);
                 }
                 else
-                    mo_datastoremoref = (ManagedObjectReference)vmUtils.GetDatastoreMoref(strDataStoreName, "", null);
+                    mo_datastoremoref = vmUtils.GetDatastoreMoref(strDataStoreName, "", null);
 
                 if (mo_datastoremoref == null)
                 {
