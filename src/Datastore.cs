@@ -128,7 +128,7 @@ namespace VISDKWrapper
             catch (Exception err)
             {
                 string strErr = "GetAllManagedObjects failed! " + err.GetType().ToString() + err.ToString();
-                logger.Debug(methodName, "Error:", strErr.ToString()); 
+                logger.Debug(methodName, "Error:", strErr); 
                 lastErrorString = err.Message;
             }
             return isTargetFound;
@@ -178,7 +178,7 @@ namespace VISDKWrapper
                                         IscsiAddressPort = hostInternetScsiHbaStaticTarget[tgt].address;
                                         IscsiAddressPort += ":";
                                         IscsiAddressPort += hostInternetScsiHbaStaticTarget[tgt].port.ToString();
-                                        logger.Debug(methodName, "IscsiAddressPort:{0}", IscsiAddressPort.ToString());
+                                        logger.Debug(methodName, "IscsiAddressPort:{0}", IscsiAddressPort);
                                         adapterInfo.strRemoteHost = IscsiAddressPort;
                                         adapterInfo.strRemotePath = IscsiAddressPort;
                                     }
@@ -235,7 +235,7 @@ namespace VISDKWrapper
             catch (Exception err)
             {
                 string strErr = "GetAllManagedObjects failed! " + err.GetType().ToString() + err.ToString();
-                logger.Debug(methodName, "Error:", strErr.ToString());
+                logger.Debug(methodName, "Error:", strErr);
                 lastErrorString = err.Message;
                 return false;
             }
@@ -594,7 +594,7 @@ namespace VISDKWrapper
             catch (Exception err)
             {
                 string strErr = "GetAdapterList failed! " + err.GetType().ToString() + err.ToString();
-                logger.Debug(methodName, "{0}", strErr.ToString());
+                logger.Debug(methodName, "{0}", strErr);
                 lastErrorString = err.Message;
             }
             return adapterInfoList;
@@ -660,7 +660,7 @@ namespace VISDKWrapper
             catch (Exception err)
             {
                 string strErr = "getDatastoreMorefUsingSerialNo failed with error:" + err.GetType().ToString() + err.ToString();
-                logger.Debug(methodName, "{0}", strErr.ToString());
+                logger.Debug(methodName, "{0}", strErr);
                 lastErrorString = err.Message;
             }
             return null;
@@ -734,7 +734,7 @@ namespace VISDKWrapper
             catch (Exception err)
             {
                 string strErr = "MountSnap failed with error:" + err.GetType().ToString() + err.ToString();
-                logger.Debug(methodName, "{0}", strErr.ToString());
+                logger.Debug(methodName, "{0}", strErr);
                 lastErrorString = err.Message;
             }
             return status;
@@ -933,7 +933,7 @@ namespace VISDKWrapper
             catch (Exception err)
             {
                 string strErr = "UnMountSnap failed with error:" + err.GetType().ToString() + err.ToString();
-                logger.Debug(methodName, "{0}", strErr.ToString());
+                logger.Debug(methodName, "{0}", strErr);
                 lastErrorString = err.Message;
                 status = (int)TalneRen.CVStatus.CV_FAIL;
             }
@@ -1041,7 +1041,7 @@ namespace VISDKWrapper
             catch (Exception err)
             {
                 string strErr = "UnMountSnap failed with error:" + err.GetType().ToString() + err.ToString();
-                logger.Debug(methodName, "{0}", strErr.ToString());
+                logger.Debug(methodName, "{0}", strErr);
                 lastErrorString = err.Message;
                 status = (int)TalneRen.CVStatus.CV_FAIL;
             }
@@ -1552,7 +1552,7 @@ namespace VISDKWrapper
             catch (Exception err)
             {
                 string strErr = "GetDeviceList Failed with error:" + err.GetType().ToString() + err.ToString();
-                logger.Debug(methodName, "{0}" , strErr.ToString());
+                logger.Debug(methodName, "{0}" , strErr);
                 lastErrorString = err.Message;
                 return sscsiLunInfoLibs;
             }
@@ -1868,7 +1868,7 @@ namespace VISDKWrapper
             catch (Exception err)
             {
                 string strErr = "signatureVolume Failed with error:" + err.GetType().ToString() + err.ToString();
-                logger.Debug(methodName, "{0}", strErr.ToString());
+                logger.Debug(methodName, "{0}", strErr);
                 lastErrorString = err.Message;
                 status = (int)TalneRen.CVStatus.CV_FAIL;
             }
@@ -2040,7 +2040,7 @@ namespace VISDKWrapper
             else
             {
                 lastErrorString = string.Format("Host VMFS volume count is zero.Please check whether snap got exposed correctly to ESX server");
-                logger.Debug(methodName, "{0}", lastErrorString.ToString());
+                logger.Debug(methodName, "{0}", lastErrorString);
                 int setUnmounted = (int)TalneRen.CVStatus.CV_FAIL;
                 for (int iVmfs = 0; iVmfs < datastores.Count; iVmfs++)
                 {
@@ -2170,7 +2170,7 @@ namespace VISDKWrapper
             catch (Exception err)
             {
                 string strErr = "Mount VMFS Volume Failed with error:" + err.GetType().ToString() + err.ToString();
-                logger.Debug(methodName, "{0}", strErr.ToString());
+                logger.Debug(methodName, "{0}", strErr);
                 lastErrorString = err.Message;
                 status = (int)TalneRen.CVStatus.CV_FAIL;
             }
@@ -2394,7 +2394,7 @@ namespace VISDKWrapper
             catch (Exception err)
             {
                 strErr = "GetAllManagedObjectForDSForHost failed! " + err.GetType().ToString() + err.ToString();
-                logger.Debug(methodName, "Error:", strErr.ToString());
+                logger.Debug(methodName, "Error:", strErr);
             }
 
             return (int)TalneRen.CVStatus.CV_OK;

@@ -65,7 +65,7 @@ namespace VISDKWrapper
             catch (Exception e)
             {
                 string strE = ("SearchDatastore_Task Failed" + e.GetType().ToString() + e.ToString());
-                logger.Debug(strLogCat, "getDatastoreBrowseResult:{0}", strE.ToString());
+                logger.Debug(strLogCat, "getDatastoreBrowseResult:{0}", strE);
                 return false;
             }
         }

@@ -233,7 +233,7 @@ namespace VISDKWrapper
             catch (Exception ex)
             {
                 string strError = "UnMountSnap Failed with error:" + ex.GetType() + ex.ToString();
-                logger.Debug(strFnName, "{0}", strError.ToString());
+                logger.Debug(strFnName, "{0}", strError);
             }
             logger.Debug(strFnName, "End >>\n\n");
             if (isSuccess == 0)
@@ -341,7 +341,7 @@ namespace VISDKWrapper
             catch (Exception ex)
             {
                 string strError = "MountSnap Failed" + ex.GetType() + ex.ToString();
-                logger.Debug(strFnName, "{0}", strError.ToString());
+                logger.Debug(strFnName, "{0}", strError);
                 isSuccess = 0;
             }
 
@@ -431,7 +431,7 @@ namespace VISDKWrapper
             catch (Exception ex)
             {
                 string strError = "RefreshHostAdapter Failed with error" + ex.GetType() + ex.ToString();
-                logger.Debug(strFnName, "{0}", strError.ToString());
+                logger.Debug(strFnName, "{0}", strError);
                 lastErrorString = vmOperation.GetLastErrorString();
             }
             if (isSuccess == 0)
@@ -539,7 +539,7 @@ namespace VISDKWrapper
             catch (Exception ex)
             {
                 string strError = "RescanHostAssociatedwithDS Failed with error" + ex.GetType() + ex.ToString();
-                logger.Debug(strFnName, "{0}", strError.ToString());
+                logger.Debug(strFnName, "{0}", strError);
                 lastErrorString = vmOperation.GetLastErrorString();
                 return 0;
             }

@@ -488,7 +488,7 @@ namespace VISDKWrapper
             catch (Exception e)
             {
                 string error = "MarkAsTemplate failed!" + e.GetType().ToString() + e.ToString();
-                logger.Debug(methodName, "{0}", error.ToString());
+                logger.Debug(methodName, "{0}", error);
             }
 
             return ret;

@@ -56,7 +56,7 @@ namespace VISDKWrapper
                 catch (Exception e)
                 {
                     string err = e.GetType() + e.ToString() + e.Message + e.Data;
-                    logger.Error(FUNC, "Exception occurred for VM..Exception [{0}], skipping", err.ToString());
+                    logger.Error(FUNC, "Exception occurred for VM..Exception [{0}], skipping", err);
                     // Any exception aborts the whole enumeration with FAILURE, even though the log
                     // text says "skipping". Entries already added to vmInfoList stay in it.
                     return VimConstants_All.FAILURE;
@@ -104,7 +104,7 @@ namespace VISDKWrapper
             catch (Exception e)
             {
                 string err = e.GetType() + e.ToString();
-                logger.Debug("RefreshHostInfoList", "Failed [{0}]", err.ToString());
+                logger.Debug("RefreshHostInfoList", "Failed [{0}]", err);
                 return -1;
             }
             // Duplicate GUIDs are resolved only after every host and its VMs are collected. This
@@ -163,7 +163,7 @@ namespace VISDKWrapper
             strInventoryName = "/" + strInventoryName;
             strInventoryName += "/";
             strInventoryName += strHostName;
-            logger.DebugLvl(FUNC, 2, "Resource Pool Path[{0}]", strInventoryName.ToString());
+            logger.DebugLvl(FUNC, 2, "Resource Pool Path[{0}]", strInventoryName);
             strResourcePoolPath = strInventoryName;
 
             // now get the folder path
@@ -177,7 +177,7 @@ namespace VISDKWrapper
             strFolderPath = strFolderPath + strCurrObjectName;
             strFolderPath = strFolderPath + "/";
             strFolderPath = strFolderPath + strVMFolderName;
-            logger.DebugLvl(FUNC, 2, "VM Folder Path[{0}]", strFolderPath.ToString());
+            logger.DebugLvl(FUNC, 2, "VM Folder Path[{0}]", strFolderPath);
 
             return VimConstants_All.SUCCESS;
         }

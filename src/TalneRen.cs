@@ -254,7 +254,7 @@ namespace VISDKWrapper
 			catch (Exception ex)
 			{
 				String msg = "Disconnect failed "+ ex.GetType() + ex.ToString();
-				logger.Debug("Disconnect", "Failed!! [{0}]",msg.ToString());
+				logger.Debug("Disconnect", "Failed!! [{0}]",msg);
 	    		return 0;
 			}
 			return 1;
@@ -662,7 +662,7 @@ namespace VISDKWrapper
 						catch(Exception ex)
 						{
 							String msg1 =  ex.GetType()+ex.ToString();
-							logger.Debug(logheader, "Failed!! [{0}]",msg1.ToString());
+							logger.Debug(logheader, "Failed!! [{0}]",msg1);
 						}
 					} 
 				}
@@ -670,7 +670,7 @@ namespace VISDKWrapper
 			catch (Exception ex)
 			{
 				String msg =  ex.GetType()+ex.ToString();
-				logger.Debug(logheader, "Failed!! [{0}]",msg.ToString());
+				logger.Debug(logheader, "Failed!! [{0}]",msg);
 	    		nRet = -1;
 			}
 		
@@ -935,7 +935,7 @@ namespace VISDKWrapper
 			catch (Exception ex)
 			{
 				String msg = "RefreshResourcePoolList Failed! "+ex.GetType() + ex.ToString();
-				logger.Debug(logheader, "{0}", msg.ToString());
+				logger.Debug(logheader, "{0}", msg);
 	    		return nRet;
 			}
 			

@@ -529,7 +529,7 @@ namespace VISDKWrapper {
                     missingObj = missingObj + "(resourcePool) ";
                 if (vmFolderMoref == null)
                     missingObj = missingObj + "(vmFolder) ";
-                logger.Error(methodName, "{0}", missingObj.ToString());
+                logger.Error(methodName, "{0}", missingObj);
                 m_lastErrorString = string.Format("Required object {0} could not be found", missingObj);
                 return false;
             }

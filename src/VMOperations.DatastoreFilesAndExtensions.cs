@@ -64,7 +64,7 @@ namespace VISDKWrapper
             {
                 returnStatus = 0;
                 var message = "RenameDatastore Failed with error:" + e.GetType() + e.ToString();
-                logger.Debug(sMethod, "{0}", message.ToString());
+                logger.Debug(sMethod, "{0}", message);
             }
 
             return returnStatus;
@@ -100,7 +100,7 @@ namespace VISDKWrapper
             catch (Exception e)
             {
                 var message = "EnableResigature Failed with error:" + e.GetType() + e.ToString();
-                logger.Debug(sMethod, "{0}", message.ToString());
+                logger.Debug(sMethod, "{0}", message);
             }
 
             return returnStatus;

@@ -427,7 +427,7 @@ namespace VISDKWrapper
             catch (Exception e)
             {
                 string trace1 = "CloneAndReConfigVM_Task failed!" + e.GetType().ToString() + e.ToString(); 
-                logger.Debug(m_funcname, "{0}", trace1.ToString());
+                logger.Debug(m_funcname, "{0}", trace1);
             }
             return false;
         }
@@ -549,7 +549,7 @@ namespace VISDKWrapper
             catch (Exception e)
             {
                 string trace1 = "CloneVM_Task failed!" + e.GetType().ToString() + e.ToString();
-                logger.Debug(m_funcname, "{0}", trace1.ToString());
+                logger.Debug(m_funcname, "{0}", trace1);
             }
             return false;
         }
@@ -699,7 +699,7 @@ namespace VISDKWrapper
             {
                 string trace1 = "ShutdownGuest failed!" + e.GetType().ToString() + e.ToString();
                 m_lastErrorString = e.ToString(); 
-                logger.Debug(m_funcname, "{0}", trace1.ToString());
+                logger.Debug(m_funcname, "{0}", trace1);
             }
 
             return false;
@@ -895,7 +895,7 @@ namespace VISDKWrapper
             catch (Exception e)
             {
                 string trace1 = "ReconfigVM_Task failed!" + e.GetType().ToString() + e.ToString();
-                logger.Debug(m_funcname, "{0}", trace1.ToString());
+                logger.Debug(m_funcname, "{0}", trace1);
                 return false;
             }
             return false;

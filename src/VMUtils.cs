@@ -4163,7 +4163,7 @@ namespace VISDKWrapper
             catch (Exception e)
             {
                 var strErrMsg = strMethodName + " failed!" + e.GetType()?.ToString() + e.ToString();
-                logger.Debug(strMethodName, "{0}", strErrMsg.ToString());
+                logger.Debug(strMethodName, "{0}", strErrMsg);
                 rc = 1;
             }
             return rc;
