@@ -343,8 +343,7 @@ namespace VISDKWrapper
             Vim25Api.ObjectContent[] retval = GetObjectProperties(null, MOR, new string[] { pName });
 
             Vim25Api.ObjectContent obj = retval[0];
-            Vim25Api.DynamicProperty[] objx2 = obj.propSet;
-            return objx2;
+            return obj.propSet;
         }
 
         /// <summary>
