@@ -824,7 +824,7 @@ namespace VISDKWrapper
                 }
                 dsInfo.extentsInfoList = new List<SSCSILUNInfoLib>();
                 dsInfo.extentsList = new List<string>();
-                if ((nBasicPropFlags & 4294967296UL) != 0)
+                if ((nBasicPropFlags & VMInfoPropFlags.S_VM_PROP.VM_PROP_DS_EXTENT_LIST) != 0)
                 {
                     dsInfo.extentsInfoList = datastore.GetLUNSAssociatedWithDS(hostMoref, dsMoref, dsInfo.extentsList);
                     if (dsInfo.extentsInfoList != null && dsInfo.extentsInfoList.Count > 0)
@@ -866,7 +866,7 @@ namespace VISDKWrapper
                     }
                 }
                 dsInfo.vmInfoList = new List<SVMInfoLib>();
-                if ((nBasicPropFlags & 17179869184UL) != 0)
+                if ((nBasicPropFlags & VMInfoPropFlags.S_VM_PROP.VM_PROP_DS_VM_LIST) != 0)
                 {
                     // FillDSInfoVMInfoList calls back into this wrapper through vmWrapper, so this
                     // link has to be set before the call.

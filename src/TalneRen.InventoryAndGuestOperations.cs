@@ -304,7 +304,7 @@ namespace VISDKWrapper
 
             // Bit 0x2000 is cleared only for the check that decides whether the extra per-VM fetch
             // is needed. The full flags are still passed to _FillAdditionalVMInfo.
-            ulong maskFlags = nBasicPropFlags & (~(ulong)0x2000);
+            ulong maskFlags = nBasicPropFlags & (~VMInfoPropFlags.S_VM_PROP.VM_PROP_VM_ATTRIBUTES);
             if (CheckFullVMBasicPropFlags(maskFlags))
             {
                 logger.Debug(MdbName, "Getting Additional VMInfo for {0} VMs", browseList.Count);
@@ -332,7 +332,7 @@ namespace VISDKWrapper
 
             // Same mask as in BrowseInventoryByMoref: bit 0x2000 alone does not trigger the extra
             // fetch.
-            ulong maskFlags = nBasicPropFlags & (~(ulong)0x2000);
+            ulong maskFlags = nBasicPropFlags & (~VMInfoPropFlags.S_VM_PROP.VM_PROP_VM_ATTRIBUTES);
             if (CheckFullVMBasicPropFlags(maskFlags))
             {
                 logger.Debug(MdbName, "Getting Additional VMInfo for {0} VMs", browseList.Count);

@@ -867,7 +867,7 @@ namespace VISDKWrapper
 
                 sHostInfo.datastoreList = new List<SDatastoreInfoLib>();
                 // Datastores are collected only when bit 0x2000000 of nBasicPropFlags is set.
-                if ((nBasicPropFlags & 0x2000000UL) != 0)
+                if ((nBasicPropFlags & VMInfoPropFlags.S_VM_PROP.VM_PROP_HOST_DS_LIST) != 0)
                 {
                     datastore.FillDSInfoList(ref sHostInfo.datastoreList, hostMoref, nBasicPropFlags, nExPropFlags);
                 }

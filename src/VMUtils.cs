@@ -673,7 +673,7 @@ namespace VISDKWrapper
                 filter.propSet[0].type = "VirtualMachine";
                 // Bit 0x2000 of the basic property flags adds the custom attribute definitions and
                 // values to what is fetched.
-                if ((nBasicPropFlags & 8192UL) != 0)
+                if ((nBasicPropFlags & VMInfoPropFlags.S_VM_PROP.VM_PROP_VM_ATTRIBUTES) != 0)
                     filter.propSet[0].pathSet = new string[] { "summary", "availableField", "customValue" };
                 else
                     filter.propSet[0].pathSet = new string[] { "summary" };
@@ -718,7 +718,7 @@ namespace VISDKWrapper
                 filter.propSet = new Vim25Api.PropertySpec[] { new Vim25Api.PropertySpec() };
                 filter.propSet[0].allSpecified = false;
                 filter.propSet[0].type = "VirtualMachine";
-                if ((nBasicPropFlags & 8192UL) != 0)
+                if ((nBasicPropFlags & VMInfoPropFlags.S_VM_PROP.VM_PROP_VM_ATTRIBUTES) != 0)
                     filter.propSet[0].pathSet = new string[] { "summary", "availableField", "customValue" };
                 else
                     filter.propSet[0].pathSet = new string[] { "summary" };
@@ -4779,7 +4779,7 @@ namespace VISDKWrapper
                             }
                         }
 
-                        if (vmInfo.strName.Length > 0 && (!vmInfo.strName.Contains("_GX_BACKUP") || ((nBasicPropFlags & 0x8000000000000000UL) != 0)))
+                        if (vmInfo.strName.Length > 0 && (!vmInfo.strName.Contains("_GX_BACKUP") || ((nBasicPropFlags & VMInfoPropFlags.S_VM_PROP.VM_PROP_INCLUDE_GX_BACKUP) != 0)))
                         {
                             vmInfoList.Add(vmInfo);
                         }
