@@ -621,7 +621,7 @@ namespace VISDKWrapper
             {
                 string strErr = "";
                 ObjectContent[] objContent = new ObjectContent[1];
-                if (0 == GetAllManagedObjectForDSForHost(ref strErr, hostMoref, ref objContent))
+                if ((int)TalneRen.CVStatus.CV_FAIL == GetAllManagedObjectForDSForHost(ref strErr, hostMoref, ref objContent))
                 {
                     strErr = "GetAllManagedObjectForDs failed for ! ";
                     return dsMoref;
