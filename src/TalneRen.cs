@@ -254,7 +254,7 @@ namespace VISDKWrapper
 			catch (Exception ex)
 			{
 				String msg = "Disconnect failed "+ ex.GetType() + ex.ToString();
-				logger.Debug("Disconnect", "Failed!! [{0}]",msg.ToString());
+				logger.Debug("Disconnect", "Failed!! [{0}]",msg);
 	    		return 0;
 			}
 			return 1;
@@ -662,7 +662,7 @@ namespace VISDKWrapper
 						catch(Exception ex)
 						{
 							String msg1 =  ex.GetType()+ex.ToString();
-							logger.Debug(logheader, "Failed!! [{0}]",msg1.ToString());
+							logger.Debug(logheader, "Failed!! [{0}]",msg1);
 						}
 					} 
 				}
@@ -670,7 +670,7 @@ namespace VISDKWrapper
 			catch (Exception ex)
 			{
 				String msg =  ex.GetType()+ex.ToString();
-				logger.Debug(logheader, "Failed!! [{0}]",msg.ToString());
+				logger.Debug(logheader, "Failed!! [{0}]",msg);
 	    		nRet = -1;
 			}
 		
@@ -868,9 +868,9 @@ namespace VISDKWrapper
 			catch (Exception ex)
 			{
 				logger.Debug(logheader, "{0}", ex.ToString());
-	    		// The result is 0 on both success and exception. Only an unreadable compute
-	    		// resource list gives -1.
-	    		return nRet;
+	    		// The result is 0 on success. An exception or an unreadable compute resource
+	    		// list gives -1.
+	    		return -1;
 			}
 			
 			FixDuplicateVMGuids(ref _clusterArr);
@@ -935,7 +935,7 @@ namespace VISDKWrapper
 			catch (Exception ex)
 			{
 				String msg = "RefreshResourcePoolList Failed! "+ex.GetType() + ex.ToString();
-				logger.Debug(logheader, "{0}", msg.ToString());
+				logger.Debug(logheader, "{0}", msg);
 	    		return nRet;
 			}
 			

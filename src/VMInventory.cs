@@ -243,7 +243,13 @@ namespace VISDKWrapper
             // An empty tree is fetched again on every call, so a server with no hosts is queried
             // on each browse.
             if( m_hostsRoot.children == null || m_hostsRoot.children.Count == 0 )
-                PopulateHostsTree();
+            {
+                if (!PopulateHostsTree())
+                {
+                    children = null;
+                    return false;
+                }
+            }
 
             if (LocateInventoryTreeNode(m_hostsRoot, path, BrowseNode, ref new_parent))
             {
@@ -265,7 +271,13 @@ namespace VISDKWrapper
             // The VM tree is rebuilt only when empty, so later changes on the server are not shown
             // until another view clears it.
             if (m_vmsRoot.children == null || m_vmsRoot.children.Count == 0)
-                PopulateVMsTree();
+            {
+                if (!PopulateVMsTree())
+                {
+                    children = null;
+                    return false;
+                }
+            }
 
             if (LocateInventoryTreeNode(m_vmsRoot, path, BrowseNode, ref new_parent))
             {
@@ -285,7 +297,13 @@ namespace VISDKWrapper
             SInventoryInfoLib new_parent = new SInventoryInfoLib();
 
             if (m_datastoresRoot.children == null || m_datastoresRoot.children.Count == 0)
-                PopulateDatastoresTree();
+            {
+                if (!PopulateDatastoresTree())
+                {
+                    children = null;
+                    return false;
+                }
+            }
 
             if (LocateInventoryTreeNode(m_datastoresRoot, path, BrowseNode, ref new_parent))
             {
@@ -529,7 +547,7 @@ namespace VISDKWrapper
 
                 //
                 // Create Property Spec
-                PropertySpec[] propSpecAry = new PropertySpec[2];
+                PropertySpec[] propSpecAry = new PropertySpec[3];
                 propSpecAry[0] = new PropertySpec();
                 propSpecAry[0].all = false;
                 propSpecAry[0].allSpecified = true;
@@ -540,6 +558,11 @@ namespace VISDKWrapper
                 propSpecAry[1].allSpecified = true;
                 propSpecAry[1].pathSet = resourcePoolProperties;
                 propSpecAry[1].type = "VirtualMachine";
+                propSpecAry[2] = new PropertySpec();
+                propSpecAry[2].all = false;
+                propSpecAry[2].allSpecified = true;
+                propSpecAry[2].pathSet = new String[] { "runtime" };
+                propSpecAry[2].type = "HostSystem";
 
                 TraversalSpec trvSpec = new TraversalSpec();
                 trvSpec.name = "traverseEntities";
@@ -730,9 +753,10 @@ namespace VISDKWrapper
         {
             List<ObjectContent> extra = null;
             int prevExtraCount = 0;
+            Dictionary<ObjectContent, HashSet<ManagedObjectReference>> placedParents = new Dictionary<ObjectContent, HashSet<ManagedObjectReference>>();
 
             // Runs repeated passes because the server returns objects in no set order, so a child
-            // can arrive before the node it hangs under. Anything that found no parent in the tree
+            // can arrive before the node it hangs under. Anything with a parent not yet in the tree
             // is retried on the next pass. The loop stops when nothing is left over, or when a
             // pass leaves as many leftovers as the one before. For example, 5 leftovers followed
             // by 5 again means no progress, so those objects are dropped.
@@ -758,7 +782,7 @@ namespace VISDKWrapper
                     Boolean isFTSecondary = false;
 
                     // for Folders and ResourcePools, the MOR is all we need
-                    if ((String)oc.obj.type != "VirtualMachine")
+                    if (oc.obj.type != "VirtualMachine")
                         guid = oc.obj.Value.ToString();
 
                     // some entities store the name and/or guid in the properties
@@ -770,11 +794,11 @@ namespace VISDKWrapper
                             // Hosts and compute resources are keyed by name rather than moref, so
                             // the same host matches whether the tree came from a vCenter or a
                             // direct host connection.
-                            if ((String)oc.obj.type == "ComputeResource" || (String)oc.obj.type == "HostSystem")
+                            if (oc.obj.type == "ComputeResource" || oc.obj.type == "HostSystem")
                                 guid = prop.val.ToString(); // for ComputeResource/HostSystem use name for moref (could use UUID.. tbd)
 
                             // for hosts, remove the .domain (in case the inventory view is built off of vc connection vs esx connection)
-                            if ((string)oc.obj.type == "ComputeResource")
+                            if (oc.obj.type == "ComputeResource")
                             {
                                 // Drops any trailing dots from the compute resource name and guid.
                                 // For example, "esx01." becomes "esx01", so it matches the host
@@ -783,7 +807,7 @@ namespace VISDKWrapper
                                 guid = guid.TrimEnd(new char[] { '.' });
                             }
                         }
-                        else if ((String)oc.obj.type == "VirtualMachine" && prop.name == "summary")
+                        else if (oc.obj.type == "VirtualMachine" && prop.name == "summary")
                         {
                             VirtualMachineSummary vms = (VirtualMachineSummary)prop.val;
                             if (vms != null)
@@ -801,13 +825,13 @@ namespace VISDKWrapper
                             if (vms.config.ftInfo != null && vms.config.ftInfo.role == (int)EFaultToleranceRole.Secondary)
                                 isFTSecondary = true;
                         }
-                        else if ((String)oc.obj.type == "HostSystem" && prop.name == "runtime")
+                        else if (oc.obj.type == "HostSystem" && prop.name == "runtime")
                         {
                             HostRuntimeInfo hrt = (HostRuntimeInfo)prop.val;
                             if (hrt.inMaintenanceMode)
                                 flags |= (int)EInventoryInfoFlags.InMaintenanceMode;
                         }
-                        else if( (String)oc.obj.type == "VirtualMachine" && virtualMachineParentProps != null )
+                        else if( oc.obj.type == "VirtualMachine" && virtualMachineParentProps != null )
                         {
                             foreach (String virtualMachineParentProp in virtualMachineParentProps)
                             {
@@ -841,7 +865,7 @@ namespace VISDKWrapper
                     if (parents.Count == 0)
                         continue;
 
-                    Boolean found = false;
+                    Boolean found = true;
 
                     // Filter out some view items for certain cases
                     if (guid == null || guid.Length == 0)
@@ -863,6 +887,9 @@ namespace VISDKWrapper
 
                     foreach (ManagedObjectReference parent in parents)
                     {
+                        HashSet<ManagedObjectReference> placed;
+                        if (placedParents.TryGetValue(oc, out placed) && placed.Contains(parent))
+                            continue;
                         SInventoryInfoLib child = new SInventoryInfoLib();
                         child.strName = name;
                         child.strGUID = guid;
@@ -881,8 +908,15 @@ namespace VISDKWrapper
 
                         if (this.AddToInventoryTree(ref root, child, parent, strParentPath, usePathAsGuid))
                         {
-                            found = true;
+                            if (placed == null)
+                            {
+                                placed = new HashSet<ManagedObjectReference>();
+                                placedParents[oc] = placed;
+                            }
+                            placed.Add(parent);
                         }
+                        else
+                            found = false;
                     }
 
                     if (!found)
@@ -934,7 +968,7 @@ namespace VISDKWrapper
                     }
                 }
 
-                // 7514543 - vCD children may not be named aftwer old vc moref names, try locateing any branch folder
+                // vCD children may not be named aftwer old vc moref names, try locateing any branch folder
                 if (dcBranch == null)
                 {
                     String branchProp = "";
@@ -1559,7 +1593,7 @@ namespace VISDKWrapper
                 // Turns a wildcard name into a pattern anchored only at the start. For example,
                 // "web*" becomes "^web.*?", which matches "web01". With no end anchor, "web" also
                 // matches "webserver".
-                String matchName = String.Format("^{0}", strInventoryName.Replace("*", ".*?"));
+                String matchName = String.Format("^{0}", Regex.Escape(strInventoryName).Replace("\\*", ".*?"));
                 Regex regex = new Regex(matchName);
                 objectList = new List<ManagedObjectReference>();
 

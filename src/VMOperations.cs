@@ -427,7 +427,7 @@ namespace VISDKWrapper
             catch (Exception e)
             {
                 string trace1 = "CloneAndReConfigVM_Task failed!" + e.GetType().ToString() + e.ToString(); 
-                logger.Debug(m_funcname, "{0}", trace1.ToString());
+                logger.Debug(m_funcname, "{0}", trace1);
             }
             return false;
         }
@@ -549,7 +549,7 @@ namespace VISDKWrapper
             catch (Exception e)
             {
                 string trace1 = "CloneVM_Task failed!" + e.GetType().ToString() + e.ToString();
-                logger.Debug(m_funcname, "{0}", trace1.ToString());
+                logger.Debug(m_funcname, "{0}", trace1);
             }
             return false;
         }
@@ -699,7 +699,7 @@ namespace VISDKWrapper
             {
                 string trace1 = "ShutdownGuest failed!" + e.GetType().ToString() + e.ToString();
                 m_lastErrorString = e.ToString(); 
-                logger.Debug(m_funcname, "{0}", trace1.ToString());
+                logger.Debug(m_funcname, "{0}", trace1);
             }
 
             return false;
@@ -868,7 +868,7 @@ namespace VISDKWrapper
             
             if (!vmUtils.GetVMConfig(vmInfo.moRef, ref vmConfig)  || vmConfig == null)
             {
-                logger.Error(m_funcname, "Unable to get VM configuration for VM MoRef [{0}]", vmInfo.moRef.ToString());
+                logger.Error(m_funcname, "Unable to get VM configuration for VM MoRef [{0}]", vmInfo.moRef == null ? "" : vmInfo.moRef.ToString());
                 return false;
             }
 
@@ -895,7 +895,7 @@ namespace VISDKWrapper
             catch (Exception e)
             {
                 string trace1 = "ReconfigVM_Task failed!" + e.GetType().ToString() + e.ToString();
-                logger.Debug(m_funcname, "{0}", trace1.ToString());
+                logger.Debug(m_funcname, "{0}", trace1);
                 return false;
             }
             return false;

@@ -343,8 +343,7 @@ namespace VISDKWrapper
             Vim25Api.ObjectContent[] retval = GetObjectProperties(null, MOR, new string[] { pName });
 
             Vim25Api.ObjectContent obj = retval[0];
-            Vim25Api.DynamicProperty[] objx2 = obj.propSet;
-            return objx2;
+            return obj.propSet;
         }
 
         /// <summary>
@@ -674,7 +673,7 @@ namespace VISDKWrapper
                 filter.propSet[0].type = "VirtualMachine";
                 // Bit 0x2000 of the basic property flags adds the custom attribute definitions and
                 // values to what is fetched.
-                if ((nBasicPropFlags & 8192UL) != 0)
+                if ((nBasicPropFlags & VMInfoPropFlags.S_VM_PROP.VM_PROP_VM_ATTRIBUTES) != 0)
                     filter.propSet[0].pathSet = new string[] { "summary", "availableField", "customValue" };
                 else
                     filter.propSet[0].pathSet = new string[] { "summary" };
@@ -719,7 +718,7 @@ namespace VISDKWrapper
                 filter.propSet = new Vim25Api.PropertySpec[] { new Vim25Api.PropertySpec() };
                 filter.propSet[0].allSpecified = false;
                 filter.propSet[0].type = "VirtualMachine";
-                if ((nBasicPropFlags & 8192UL) != 0)
+                if ((nBasicPropFlags & VMInfoPropFlags.S_VM_PROP.VM_PROP_VM_ATTRIBUTES) != 0)
                     filter.propSet[0].pathSet = new string[] { "summary", "availableField", "customValue" };
                 else
                     filter.propSet[0].pathSet = new string[] { "summary" };
@@ -1304,14 +1303,14 @@ namespace VISDKWrapper
                 }
                 else if (vmMorefs.Count == 0)
                 {
-                    // The name says skip, but the search below runs when the flag is true. It
+                    // The search below runs when the flag is true. It
                     // defaults to true and the registry value "searchInventoryForVMGuid" can turn
                     // it off. The scan walks every datacenter and can be slow on large
                     // inventories.
-                    bool bSkipFullSearch = true;
+                    bool bSearchInventory = true;
                     CVVSWrapperLibManaged.CVPIWrapper reg = new CVVSWrapperLibManaged.CVPIWrapper();
-                    reg.getRegistryValue("searchInventoryForVMGuid", ref bSkipFullSearch);
-                    if (bSkipFullSearch)
+                    reg.getRegistryValue("searchInventoryForVMGuid", ref bSearchInventory);
+                    if (bSearchInventory)
                     {
                         if (strVMGUID.Length > 0)
                             logger.DebugLvl(strMethodName, 10, "Did not find VM with Guid {0} using FindAllByUuid, searching inventory", strVMGUID);
@@ -4163,7 +4162,7 @@ namespace VISDKWrapper
             catch (Exception e)
             {
                 var strErrMsg = strMethodName + " failed!" + e.GetType()?.ToString() + e.ToString();
-                logger.Debug(strMethodName, "{0}", strErrMsg.ToString());
+                logger.Debug(strMethodName, "{0}", strErrMsg);
                 rc = 1;
             }
             return rc;
@@ -4780,7 +4779,7 @@ namespace VISDKWrapper
                             }
                         }
 
-                        if (vmInfo.strName.Length > 0 && (!vmInfo.strName.Contains("_GX_BACKUP") || ((nBasicPropFlags & 0x8000000000000000UL) != 0)))
+                        if (vmInfo.strName.Length > 0 && (!vmInfo.strName.Contains("_GX_BACKUP") || ((nBasicPropFlags & VMInfoPropFlags.S_VM_PROP.VM_PROP_INCLUDE_GX_BACKUP) != 0)))
                         {
                             vmInfoList.Add(vmInfo);
                         }

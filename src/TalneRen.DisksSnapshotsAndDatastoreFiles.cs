@@ -201,13 +201,14 @@ namespace VISDKWrapper
             return isSuccess;
         }
         /// <summary>
-        /// Unmounts every datastore in the context from the named host. Only the last datastore's
-        /// result is kept in isSuccess, so an earlier failure can be hidden by a later success.
+        /// Unmounts every datastore in the context from the named host. A failure on any datastore
+        /// makes the result 0, even when a later datastore unmounts successfully.
         /// </summary>
         public int UnMountSnap(SnapRestoreCtxLib snapRestoreCtx, string strLoalVMGUID)
         {
             int isSuccess = 0;
             string strFnName = "UnMountSnap";
+            string strUnmountError = null;
             logger.DebugLvl(strFnName, 2, "Start >>");
             try
             {
@@ -220,18 +221,24 @@ namespace VISDKWrapper
                     foreach (SDatastoreInfoLib dsInfo in snapRestoreCtx.datastores)
                     {
                         isSuccess = datastore.UnMountSnap(hostMoref, dsInfo, strLoalVMGUID, primaryDeviceMount);
+                        if (isSuccess == 0 && strUnmountError == null)
+                            strUnmountError = datastore.GetLastErrorString() ?? "";
+                    }
+                    if (strUnmountError != null)
+                    {
+                        isSuccess = 0;
                     }
                 }
             }
             catch (Exception ex)
             {
                 string strError = "UnMountSnap Failed with error:" + ex.GetType() + ex.ToString();
-                logger.Debug(strFnName, "{0}", strError.ToString());
+                logger.Debug(strFnName, "{0}", strError);
             }
             logger.Debug(strFnName, "End >>\n\n");
             if (isSuccess == 0)
             {
-                lastErrorString = datastore.GetLastErrorString();
+                lastErrorString = strUnmountError ?? datastore.GetLastErrorString();
             }
             return isSuccess;
         }
@@ -244,6 +251,7 @@ namespace VISDKWrapper
         {
             int isSuccess = 0;
             string strFnName = "MountSnap";
+            string strNFSMountError = null;
             try
             {
                 logger.DebugLvl(strFnName, 2, "Start >>");
@@ -272,6 +280,8 @@ namespace VISDKWrapper
                     if (snapRestoreCtx.datastores[i].strDataStoreType.StartsWith("nfs", StringComparison.OrdinalIgnoreCase))
                     {
                         isSuccess = datastore.MountSnap(hostMoref, snapRestoreCtx.datastores[i]);
+                        if (isSuccess == 0 && strNFSMountError == null)
+                            strNFSMountError = datastore.GetLastErrorString() ?? "";
                         // The counter goes up whether or not the mount worked, so it counts NFS
                         // datastores, not successful mounts. With zero datastores 0 == 0 also
                         // counts as "only NFS" and the method returns 0.
@@ -297,11 +307,17 @@ namespace VISDKWrapper
                 }
 
                 // Versions are compared as integers such as 400 for 4.x. The resignature call
-                // takes the whole list by ref and may update the context's datastores.
+                // takes the non-NFS list by ref and its entries are copied back into the context's datastores.
                 if (nEsxVersion >= 400)
                 {
                     //perform resignature on all LUNs at once for ESXi4.x and above servers
-                    isSuccess = datastore.signatureVolume(hostMoref, ref snapRestoreCtx.datastores, snapRestoreCtx.bResignatureVol);
+                    isSuccess = datastore.signatureVolume(hostMoref, ref nonNFSDataStores, snapRestoreCtx.bResignatureVol);
+                    int j = 0;
+                    for (int i = 0; i < snapRestoreCtx.datastores.Count && j < nonNFSDataStores.Count; i++)
+                    {
+                        if (!snapRestoreCtx.datastores[i].strDataStoreType.StartsWith("nfs", StringComparison.OrdinalIgnoreCase))
+                            snapRestoreCtx.datastores[i] = nonNFSDataStores[j++];
+                    }
                 }
                 else
                 {
@@ -317,17 +333,21 @@ namespace VISDKWrapper
                         isSuccess = datastore.MountSnap(hostMoref, snapRestoreCtx.datastores[i]);
                     }
                 }
+                if (strNFSMountError != null)
+                {
+                    isSuccess = 0;
+                }
             }
             catch (Exception ex)
             {
                 string strError = "MountSnap Failed" + ex.GetType() + ex.ToString();
-                logger.Debug(strFnName, "{0}", strError.ToString());
+                logger.Debug(strFnName, "{0}", strError);
                 isSuccess = 0;
             }
 
             if (isSuccess == 0)
             {
-                lastErrorString = datastore.GetLastErrorString();
+                lastErrorString = strNFSMountError ?? datastore.GetLastErrorString();
             }
             logger.Debug(strFnName, "End >>\n\n");
             return isSuccess;
@@ -411,7 +431,7 @@ namespace VISDKWrapper
             catch (Exception ex)
             {
                 string strError = "RefreshHostAdapter Failed with error" + ex.GetType() + ex.ToString();
-                logger.Debug(strFnName, "{0}", strError.ToString());
+                logger.Debug(strFnName, "{0}", strError);
                 lastErrorString = vmOperation.GetLastErrorString();
             }
             if (isSuccess == 0)
@@ -519,7 +539,7 @@ namespace VISDKWrapper
             catch (Exception ex)
             {
                 string strError = "RescanHostAssociatedwithDS Failed with error" + ex.GetType() + ex.ToString();
-                logger.Debug(strFnName, "{0}", strError.ToString());
+                logger.Debug(strFnName, "{0}", strError);
                 lastErrorString = vmOperation.GetLastErrorString();
                 return 0;
             }
@@ -804,7 +824,7 @@ namespace VISDKWrapper
                 }
                 dsInfo.extentsInfoList = new List<SSCSILUNInfoLib>();
                 dsInfo.extentsList = new List<string>();
-                if ((nBasicPropFlags & 4294967296UL) != 0)
+                if ((nBasicPropFlags & VMInfoPropFlags.S_VM_PROP.VM_PROP_DS_EXTENT_LIST) != 0)
                 {
                     dsInfo.extentsInfoList = datastore.GetLUNSAssociatedWithDS(hostMoref, dsMoref, dsInfo.extentsList);
                     if (dsInfo.extentsInfoList != null && dsInfo.extentsInfoList.Count > 0)
@@ -846,7 +866,7 @@ namespace VISDKWrapper
                     }
                 }
                 dsInfo.vmInfoList = new List<SVMInfoLib>();
-                if ((nBasicPropFlags & 17179869184UL) != 0)
+                if ((nBasicPropFlags & VMInfoPropFlags.S_VM_PROP.VM_PROP_DS_VM_LIST) != 0)
                 {
                     // FillDSInfoVMInfoList calls back into this wrapper through vmWrapper, so this
                     // link has to be set before the call.
