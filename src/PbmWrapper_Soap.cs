@@ -66,6 +66,8 @@ namespace VISDKWrapper
             catch (Exception ex)
             {
                 m_logger.error("Exception - {0}", ex.ToString());
+                // Dropped so that a retry with the same cookie builds the client again.
+                m_service = null;
                 return false;
             }
         }
@@ -255,7 +257,8 @@ namespace VISDKWrapper
 
         /// <summary>
         /// Calls RetrieveContent once per profile id, so the cost grows with the number of
-        /// policies. Returns the first exact, case-sensitive name match.
+        /// policies. Returns the first exact, case-sensitive name match, "" when none matches and
+        /// null when the query fails.
         /// </summary>
         public string FindProfileByName(string profileName)
         {
@@ -263,9 +266,8 @@ namespace VISDKWrapper
             {
                 PbmProfileId[] profileIds = m_service.PbmQueryProfile(m_serviceContent.profileManager, StorageResource(), null);
 
-                // A null array from the query throws here. The catch logs it and returns an empty
-                // string.
-                foreach (PbmProfileId pbmProfileId in profileIds)
+                // A null array from the query means no profiles, so nothing matches.
+                foreach (PbmProfileId pbmProfileId in profileIds ?? new PbmProfileId[0])
                 {
                     PbmProfileId[] pbmId = new PbmProfileId[1];
                     pbmId[0] = pbmProfileId;
@@ -280,6 +282,9 @@ namespace VISDKWrapper
             catch (Exception ex)
             {
                 m_logger.error("exception - {0}", ex.ToString());
+                // A failed query is not the same as a missing profile: DeleteProfile must not
+                // report it as deleted.
+                return null;
             }
 
             return "";
@@ -378,6 +383,8 @@ namespace VISDKWrapper
             try
             {
                 string  strPbmProfileId = FindProfileByName(profileName);
+                if (strPbmProfileId == null)
+                    return false;
                 if (string.IsNullOrEmpty(strPbmProfileId))
                 {
                     m_logger.error("Couldn't find profile:{0}, Returning success", profileName);
