@@ -686,9 +686,16 @@ namespace VISDKWrapper {
                     if (DiskManagerLeaseInfo.lease != null)
                     {
                         logger.Debug(strApiName, "Releasing the Disk lease:[{0}] for Disk Path:[{1}]", DiskManagerLeaseInfo.lease.Value.ToString(), strDiskPath);
-                        // Releasing the lease can itself throw from inside the finally block, and
-                        // nothing here catches that.
-                        _connection.Service.ReleaseLease(DiskManagerLeaseInfo.lease);
+                        // A failed release is only logged, so the renew timer below is still
+                        // stopped and the result is kept.
+                        try
+                        {
+                            _connection.Service.ReleaseLease(DiskManagerLeaseInfo.lease);
+                        }
+                        catch (Exception ex)
+                        {
+                            logger.Error(strApiName, "Exception - {0}", ex.ToString());
+                        }
                     }
                 }
                 if (DiskManagerMoref != null)
