@@ -525,7 +525,7 @@ namespace VISDKWrapper
 
         /// <summary>
         /// Uploads localFile into the guest. It first requests an upload URL, creating the parent
-        /// folder and retrying if the guest rejects the path. It then PUTs the file, and for a
+        /// folder and retrying once if the guest rejects the path. It then PUTs the file, and for a
         /// single-level POSIX target it moves the file into place afterwards.
         /// </summary>
         public bool CopyFileToGuest(Vim25Api.ManagedObjectReference vmMoref, string strVMName, string inLocalFile, string guestFile,
@@ -562,10 +562,11 @@ namespace VISDKWrapper
 
                 string pathUrl = "";
                 bool createFolder = false;
+                bool folderCreated = false;
 
                 // The loop repeats only when an InvalidArgumentFault led to a successful
-                // CreateGuestFolder. If the folder already existed, that call still returns true
-                // and the loop runs again, with no retry limit.
+                // CreateGuestFolder, and only once: a second InvalidArgumentFault fails the call,
+                // also when the folder already existed.
                 do
                 {
                     createFolder = false;
@@ -634,9 +635,10 @@ namespace VISDKWrapper
                                 string folder = guestFile.Substring(0, guestFile.LastIndexOf(c));
                                 if (!string.IsNullOrEmpty(folder))
                                 {
-                                    if (CreateGuestFolder(vmMoref, folder, guestUser, guestPassword))
+                                    if (!folderCreated && CreateGuestFolder(vmMoref, folder, guestUser, guestPassword))
                                     {
                                         createFolder = true;
+                                        folderCreated = true;
                                     }
                                 }
                             }
@@ -751,12 +753,11 @@ namespace VISDKWrapper
                 {
                     Vim25Api.GuestPosixFileAttributes posixFileAttrs = new Vim25Api.GuestPosixFileAttributes();
                     fileAttributes = posixFileAttrs;
-                    // POSIX ownership is always sent together with the mode. Leaving unixUserId
-                    // and unixGroupId at 0 therefore sets owner and group to 0, not unchanged.
+                    // Owner and group are sent only when given; 0 leaves them unchanged.
                     posixFileAttrs.ownerId = attributes.unixUserId;
-                    posixFileAttrs.ownerIdSpecified = true;
+                    posixFileAttrs.ownerIdSpecified = attributes.unixUserId != 0;
                     posixFileAttrs.groupId = attributes.unixGroupId;
-                    posixFileAttrs.groupIdSpecified = true;
+                    posixFileAttrs.groupIdSpecified = attributes.unixGroupId != 0;
                     posixFileAttrs.permissions = attributes.unixMode;
                     posixFileAttrs.permissionsSpecified = true;
                 }

@@ -96,6 +96,10 @@ namespace VISDKWrapper.Tests
             Assert.True(m_wrapper.CopyFileToGuest(VM, "", local, "/copy/in/data.bin", User, Password, false), m_wrapper.GetLastErrorString());
             Assert.Equal(bytes, File.ReadAllBytes(m_vc.Guest(VM, "/copy/in/data.bin")));
             Assert.False(m_wrapper.CopyFileToGuest(VM, "", local, "/copy/in/data.bin", User, Password, false));
+            // Below a file: InvalidArgument although that "folder" exists; one retry, then the fault, no hang.
+            var below = System.Threading.Tasks.Task.Run(() => m_wrapper.CopyFileToGuest(VM, "", local, "/copy/in/data.bin/x", User, Password, false));
+            Assert.True(below.Wait(20000) && !below.Result);
+            Assert.Contains("not valid", m_wrapper.GetLastErrorString());
 
             Assert.True(m_wrapper.CopyFileFromGuest(VM, "", back, "/copy/in/data.bin", User, Password), m_wrapper.GetLastErrorString());
             Assert.Equal(bytes, File.ReadAllBytes(back));
@@ -107,6 +111,8 @@ namespace VISDKWrapper.Tests
         {
             Directory.CreateDirectory(m_vc.Guest(VM, "/attr"));
             File.WriteAllText(m_vc.Guest(VM, "/attr/file"), "x");
+            // Owner and group are not given, so they stay.
+            System.Diagnostics.Process.Start("chown", "1234:1234 " + m_vc.Guest(VM, "/attr/file")).WaitForExit();
             DateTime modified = new DateTime(2020, 5, 6, 7, 8, 9, DateTimeKind.Utc);
             SGuestFileLib attributes = new SGuestFileLib { modifiedTime = modified, unixMode = 384 }; // 0600
             Assert.True(m_wrapper.ChangeGuestFileAttributes(VM, "", "/attr/file", User, Password, attributes), m_wrapper.GetLastErrorString());
@@ -115,7 +121,7 @@ namespace VISDKWrapper.Tests
             Assert.True(m_wrapper.BrowseGuest(VM, "", "/attr", User, Password, out files));
             Assert.Equal(modified, files.Single().modifiedTime.ToUniversalTime());
             int exitCode;
-            Assert.True(m_wrapper.ExecuteProcessInGuest(VM, "", User, Password, "test", "\"$(stat -c %a file)\" = 600", "/attr", 30, out exitCode));
+            Assert.True(m_wrapper.ExecuteProcessInGuest(VM, "", User, Password, "test", "\"$(stat -c %a:%u:%g file)\" = 600:1234:1234", "/attr", 30, out exitCode));
             Assert.Equal(0, exitCode);
             Assert.False(m_wrapper.ChangeGuestFileAttributes(VM, "", "/attr/none", User, Password, attributes));
         }
