@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Specialized;
+using System.Linq;
 using CVllibMgd;
 using Vim25Api;
 using CVVSWrapperLibManaged;
@@ -609,6 +610,9 @@ namespace VISDKWrapper
 
             try
             {
+                // Each call sets pemb. The first PerfEntityMetric is kept and the series of the later
+                // ones are appended to it; a result of another type replaces pemb.
+                PerfEntityMetric combined = null;
                 foreach (var condition in cond)
                 {
                     var counter       = condition.Key;
@@ -618,6 +622,13 @@ namespace VISDKWrapper
                     var perfCounter = GetPerformanceCounter (vmMoref, strVMName, counter, nDays, ref nConditionVal, ref pemb);
                     if (perfCounter != 1)
                         return perfCounter;
+                    var metric = pemb as PerfEntityMetric;
+                    if (combined != null && metric != null) {
+                        combined.value = (combined.value ?? new PerfMetricSeries[0]).Concat(metric.value ?? new PerfMetricSeries[0]).ToArray();
+                        pemb = combined;
+                    }
+                    else
+                        combined = metric;
                 }
 
                 return 1;

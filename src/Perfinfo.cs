@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Collections.Specialized;
+using System.Linq;
 using System.Web;
 using Vim25Api;
 using CVVSWrapperLibManaged;
@@ -758,8 +759,9 @@ namespace VISDKWrapper
 
             try
             {
-                // Each call overwrites pemb, so only the last condition's data is returned to the
-                // caller.
+                // Each call sets pemb. The first PerfEntityMetric is kept and the series of the later
+                // ones are appended to it; a result of another type replaces pemb.
+                PerfEntityMetric combined = null;
                 foreach (KeyValuePair<wEAlarmCondition, Tuple<int, int>> pair in cond)
                 {
                     int nValue = pair.Value.Item2;
@@ -769,6 +771,14 @@ namespace VISDKWrapper
                     {
                         return nResult; 
                     }
+                    PerfEntityMetric metric = pemb as PerfEntityMetric;
+                    if (combined != null && metric != null)
+                    {
+                        combined.value = (combined.value ?? new PerfMetricSeries[0]).Concat(metric.value ?? new PerfMetricSeries[0]).ToArray();
+                        pemb = combined;
+                    }
+                    else
+                        combined = metric;
                 }
 
                 return 1;

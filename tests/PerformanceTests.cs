@@ -79,6 +79,11 @@ namespace VISDKWrapper.Tests
                 Assert.Equal(1, m_vc.Disconnect());
                 Assert.Equal(1, m_vc.Connect(m_standIn.Url, m_standIn.User, m_standIn.Password));
             }
+            PerfEntityMetricBase both = null;
+            var cpuAndMem = Condition(wEAlarmCondition.ALARM_CONDN_CPU, 0);
+            cpuAndMem.Add(wEAlarmCondition.ALARM_CONDN_MEM, Tuple.Create(1, 0));
+            Assert.Equal(1, m_vc.GetPerformanceCounters(m_vm, VM, cpuAndMem, ref both));
+            Assert.Equal(2, ((PerfEntityMetric)both).value.Select(s => s.id.counterId).Distinct().Count());
             PerfEntityMetricBase none = null;
             Assert.Equal(-1, m_vc.GetPerformanceCounters(m_vm, VM, Condition((wEAlarmCondition)99, 0), ref none));
         }
