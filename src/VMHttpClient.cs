@@ -87,10 +87,10 @@ namespace VISDKWrapper
             int hostStart = 0;
             int hostEnd = 0;
 
-            hostStart = url.IndexOf("https://");
+            hostStart = url.IndexOf("://");
             if (hostStart >= 0)
             {
-                hostStart += "https://".Length;
+                hostStart += "://".Length;
             }
             else
             {
@@ -98,6 +98,8 @@ namespace VISDKWrapper
             }
 
             hostEnd = url.IndexOf("/", hostStart);
+            if (hostEnd < 0)
+                hostEnd = url.Length;
 
             m_host = url.Substring(hostStart, hostEnd - hostStart);
 
