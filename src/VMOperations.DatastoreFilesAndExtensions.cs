@@ -377,8 +377,8 @@ namespace VISDKWrapper
                 {
                     return 1;
                 }
-                // Only the first search result is examined. Once that result has any files, the
-                // status ends up as 1 whether or not the name matched.
+                // Only the first search result is examined. The status is 1 only when one of its
+                // files has exactly the requested name.
                 if (searchResult[0].file != null)
                 {
                     foreach (var info in searchResult[0].file)
@@ -389,7 +389,6 @@ namespace VISDKWrapper
                             break;
                         }
                     }
-                    retStatus = 1;
                 }
             }
 
