@@ -713,10 +713,9 @@ namespace VISDKWrapper
                             datastorePath += "/";
                     }
 
-                    // The snapshot folder is created only if the file check cannot find it, and
-                    // failing to create it stops the reconfiguration. A path ending in "/" passes
-                    // an empty file name to that check.
-                    if (!(CheckDatastoreFile(mo_hostmoref, datastorePath)))
+                    // The snapshot folder is created only if the folder check (an empty file
+                    // name) cannot find it, and failing to create it stops the reconfiguration.
+                    if (CheckDatastoreFile("", datastorePath, strDataStoreName, "", true) != 1)
                         if (CreateDataStoreFolder(datastorePath, mo_datacentermoref) == 0)
                             return false;
 

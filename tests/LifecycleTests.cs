@@ -289,7 +289,8 @@ namespace VISDKWrapper.Tests
         public void SetVMSnapshotLocationPointsTheSnapshotsElsewhere()
         {
             string guid = Create("snapdir");
-            Assert.True(m_wrapper.SetVMSnapshotLocation("snapdir", guid, "LocalDS_0", "snaps", false), m_wrapper.GetLastErrorString());
+            for (int i = 0; i < 2; i++)
+                Assert.True(m_wrapper.SetVMSnapshotLocation("snapdir", guid, "LocalDS_0", "snaps", false), m_wrapper.GetLastErrorString());
             Assert.Equal("[LocalDS_0] snaps/", Prop("snapdir", "config.files.snapshotDirectory"));
             List<SVMOptionValueLib> values = new List<SVMOptionValueLib>();
             Assert.True(m_wrapper.GetConfigValues("snapdir", guid, ref values));

@@ -3,7 +3,8 @@ package main
 // Snapshot and disk work the simulator lacks, as vCenter does it: a snapshot removed without consolidating,
 // or while another VM has one of the VM's disk files attached (locked), leaves runtime.consolidationNeeded
 // set; ConsolidateVMDisks_Task clears it once no disk is locked. HostDatastoreBrowser.DeleteFile deletes a
-// datastore file (a disk with its extent).
+// datastore file (a disk with its extent). FileManager.MakeDirectory fails with FileAlreadyExists on a folder
+// that exists also when createParentDirectories is set (the simulator's MkdirAll accepts an existing one).
 
 import (
 	"bytes"
@@ -23,6 +24,7 @@ func init() {
 	handlers = append(handlers, removeSnapshot)
 	extraMethods["ConsolidateVMDisks_Task"] = consolidateVMDisks
 	extraMethods["DeleteFile"] = deleteFile
+	extraMethods["MakeDirectory"] = makeDirectory
 }
 
 func setConsolidationNeeded(vm *simulator.VirtualMachine, needed bool) {
@@ -133,4 +135,19 @@ func deleteFile(req interface{}) soap.HasFault {
 	}
 	_ = os.Remove(file)
 	return &methods.DeleteFileBody{Res: &types.DeleteFileResponse{}}
+}
+
+func makeDirectory(req interface{}) soap.HasFault {
+	r := *req.(*types.MakeDirectory)
+	fm := simulator.Map.Get(r.This).(*simulator.FileManager)
+	parents := r.CreateParentDirectories
+	r.CreateParentDirectories = nil
+	res := fm.MakeDirectory(&r)
+	if f := res.Fault(); f != nil && parents != nil && *parents {
+		if _, exists := f.VimFault().(*types.FileAlreadyExists); !exists {
+			r.CreateParentDirectories = parents
+			return fm.MakeDirectory(&r)
+		}
+	}
+	return res
 }
