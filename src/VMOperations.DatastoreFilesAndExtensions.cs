@@ -921,9 +921,8 @@ namespace VISDKWrapper
                 retryCounter++;
 
                 var waitArray = tasks.ToArray();
-                // WaitHandle.WaitAll accepts at most 64 handles and, called with an empty array,
-                // throws; either exception escapes this method uncaught.
-                if (System.Threading.WaitHandle.WaitAll(waitArray, _mconnection.ReadServiceTimeout(), true))
+                // Each handle is waited on in turn, so any number of them, none included, is fine.
+                if (waitArray.All(h => h.WaitOne(_mconnection.ReadServiceTimeout(), true)))
                     waitComplete = true;
                 else
                     logger.DebugLvl(methodName, 2, "timeout while waiting for all rescans to complete");
