@@ -872,9 +872,9 @@ namespace VISDKWrapper
         if (nBasicPropFlags != 0)
         {
           ManagedObjectReference[] hostMorefArr =
-              (ManagedObjectReference[])_GetPropFromMoref(clusterMoRef, "host");
+              (ManagedObjectReference[])_GetPropFromMoref(clusterMoRef, "host") ?? new ManagedObjectReference[0];
           // VMs and host details are gathered per host in the cluster, each guarded by its own
-          // flag.
+          // flag; a cluster without hosts gives empty lists.
           foreach (ManagedObjectReference hostMoRef in hostMorefArr)
           {
             if ((nBasicPropFlags & (UInt64)EVMInfoBasicPropFlagsLib.eVMInfoBasic_VMMoRef) != 0)
