@@ -57,9 +57,8 @@ namespace VISDKWrapper
                 {
                     string err = e.GetType() + e.ToString() + e.Message + e.Data;
                     logger.Error(FUNC, "Exception occurred for VM..Exception [{0}], skipping", err);
-                    // Any exception aborts the whole enumeration with FAILURE, even though the log
-                    // text says "skipping". Entries already added to vmInfoList stay in it.
-                    return VimConstants_All.FAILURE;
+                    // A VM whose info cannot be read is left out; the remaining VMs are still listed.
+                    continue;
                 }
             }
 
@@ -510,8 +509,8 @@ namespace VISDKWrapper
             {
                 logger.Error(FUNC, "Exception in _GetVMInfoFromVMSnapshotMoref - {0}", e.ToString());
                 string errStr = "_GetVMInfoFromVMSnapshotMoref failed! " + e.GetType() + e.ToString() + e.Data + e.Message;
-                // Every failure is rethrown as FormatException carrying the full text. Callers
-                // such as FillVMInfoList_Full catch it and stop.
+                // Every failure is rethrown as FormatException carrying the full text, for the
+                // caller to catch.
                 throw new FormatException(errStr);
             }
             return vmInfo;
