@@ -34,18 +34,7 @@ func rdmOf(d types.BaseVirtualDevice) (*types.VirtualDisk, *types.VirtualDiskRaw
 
 func rawDiskMappings(next http.Handler) http.Handler {
 	return http.HandlerFunc(func(w http.ResponseWriter, r *http.Request) {
-		body, _ := ioutil.ReadAll(r.Body)
-		r.Body = ioutil.NopCloser(bytes.NewReader(body))
-		var req *types.ReconfigVM_Task
-		if bytes.Contains(body, []byte("ReconfigVM_Task")) {
-			if method, err := simulator.UnmarshalBody(types.TypeFunc(), body); err == nil {
-				req, _ = method.Body.(*types.ReconfigVM_Task)
-			}
-		}
-		var vm *simulator.VirtualMachine
-		if req != nil {
-			vm, _ = simulator.Map.Get(req.This).(*simulator.VirtualMachine)
-		}
+		req, vm := reconfigRequest(r)
 		rdms := 0
 		if vm != nil {
 			for _, d := range append(append([]types.BaseVirtualDevice{}, vm.Config.Hardware.Device...), devicesOf(req.Spec)...) {
@@ -62,6 +51,24 @@ func rawDiskMappings(next http.Handler) http.Handler {
 		simulator.Map.WithLock(vm, func() { res = reconfigureRdm(vm, req) })
 		writeResponse(w, res)
 	})
+}
+
+// reconfigRequest reads a ReconfigVM_Task request and its VM, and leaves the body to be read again; both are nil
+// for another request.
+func reconfigRequest(r *http.Request) (*types.ReconfigVM_Task, *simulator.VirtualMachine) {
+	body, _ := ioutil.ReadAll(r.Body)
+	r.Body = ioutil.NopCloser(bytes.NewReader(body))
+	var req *types.ReconfigVM_Task
+	if bytes.Contains(body, []byte("ReconfigVM_Task")) {
+		if method, err := simulator.UnmarshalBody(types.TypeFunc(), body); err == nil {
+			req, _ = method.Body.(*types.ReconfigVM_Task)
+		}
+	}
+	var vm *simulator.VirtualMachine
+	if req != nil {
+		vm, _ = simulator.Map.Get(req.This).(*simulator.VirtualMachine)
+	}
+	return req, vm
 }
 
 func devicesOf(spec types.VirtualMachineConfigSpec) (list []types.BaseVirtualDevice) {
