@@ -3588,13 +3588,18 @@ namespace VISDKWrapper
         /// <summary>
         /// Picks a free unit number on the controller and records it as used. IDE uses 0 or 1.
         /// Other types take the first gap in the sorted list, or the next number after the highest.
-        /// Example: used {0,1,3} gives 2; used {0,1,2} gives 3. Returns false when the controller
-        /// is full.
+        /// Example: used {0,1,3} gives 2; used {0,1,2} gives 3. On SCSI, unit 7 is the controller's
+        /// own and is never given: used {0..6} gives 8. Returns false when the controller is full.
         /// </summary>
         private bool AllocateUnitNumber(ref SDiskControllerLib controller, out int unitNumber)
         {
             int maxDeviceCount = GetMaxDeviceCount(controller.strControllerType, controller.strScsiControllerType);
             unitNumber = -1;
+            // Once a SCSI unit is in use, the controller's own unit 7 counts as used too, so
+            // neither the gap search nor the number after the highest can give it.
+            if (controller.strControllerType == "scsi" && controller.allocatedUnitNumberList.Count > 0 &&
+                !controller.allocatedUnitNumberList.Contains(7))
+                controller.allocatedUnitNumberList.Add(7);
             if (controller.allocatedUnitNumberList.Count < maxDeviceCount)
             {
                 controller.allocatedUnitNumberList.Sort();
@@ -3612,8 +3617,6 @@ namespace VISDKWrapper
                 }
                 else
                 {
-                    // No SCSI unit number is skipped here, even though unit 7 is usually reserved
-                    // for the SCSI controller itself. The gap search can return 7.
                     if (controller.allocatedUnitNumberList.Count == 0)
                     {
                         unitNumber = 0;
@@ -3866,15 +3869,14 @@ namespace VISDKWrapper
                 }
 
 
-                // Create a scsi controller if none was present and new disks are to be added
-                if (vmInfo.diskList.Count > 0 && oldVmInfo.scsiController.key == -1)
+                // Create a scsi controller if none was present (key 0) and new disks are to be added
+                if (vmInfo.diskList.Count > 0 && oldVmInfo.scsiController.key == 0)
                 {
                     logger.Debug(strMethodName, "Adding new SCSI Controller");
                     Vim25Api.VirtualDeviceConfigSpec scsiCntlr_ConfigSpec = new Vim25Api.VirtualDeviceConfigSpec();
                     Vim25Api.VirtualLsiLogicController virtualController = new Vim25Api.VirtualLsiLogicController();
-                    // A negative key marks a device created in this same spec. New disks referring
-                    // to it would use -44, but the allocation below reads controllers from the VM
-                    // as it is now, where this controller does not exist yet.
+                    // A negative key marks a device created in this same spec. New disks refer to
+                    // it by -44; the allocation below adds it to the controllers read from the VM.
                     virtualController.key = -44;
                     virtualController.sharedBus = Vim25Api.VirtualSCSISharing.noSharing;
                     scsiCntlr_ConfigSpec.operation = Vim25Api.VirtualDeviceConfigSpecOperation.add;
@@ -3886,6 +3888,9 @@ namespace VISDKWrapper
 
                 List<SDiskControllerLib> storageControllers = new List<SDiskControllerLib>();
                 GetVMDiskControllerList(vmInfo.moRef, ref storageControllers);
+                if (oldVmInfo.scsiController.key == -44)
+                    storageControllers.Add(new SDiskControllerLib { key = -44, strControllerType = "scsi",
+                        strScsiControllerType = "VirtualLsiLogicController", allocatedUnitNumberList = new List<int>() });
                 int cdRomCount = 0;
                 logger.Debug(strMethodName, "Adding [{0}] new disks", vmInfo.diskList.Count);
                 // Add new disks in Spec
@@ -3989,8 +3994,8 @@ namespace VISDKWrapper
                         else
                             diskfileBacking.thinProvisioned = false;
                         diskfileBacking.thinProvisionedSpecified = true;
-                        // New disks are placed only on SCSI controllers. A VM with no SCSI
-                        // controller on the host side skips every new disk.
+                        // New disks are placed only on SCSI controllers, the one created above
+                        // when the VM had none. A disk with no free SCSI unit is skipped.
                         if (!AllocateDiskControllerUnitNumber("scsi", ref storageControllers, out controllerKey, out unitNumber))
                         {
                             logger.Debug(strMethodName, "Couldn't reserve unit number to attach disk {0}", fileName);
@@ -4132,9 +4137,10 @@ namespace VISDKWrapper
                     vmChangeList.Add(newVmConfig);
                 }
 
-                // Surplus NICs are removed from the highest position down to the requested count.
+                // Surplus NICs are removed from the highest position down to the requested count,
+                // when a count is given (a negative one, such as -2, means not set).
                 // Example: 4 old and 2 requested removes positions 3 and 2.
-                if (vmInfo.numEthernetCards < oldVmInfo.numEthernetCards)
+                if (vmInfo.numEthernetCards >= 0 && vmInfo.numEthernetCards < oldVmInfo.numEthernetCards)
                 {
                     cIndex = oldVmInfo.networkCards.Count - 1;
                     for (; cIndex > vmInfo.numEthernetCards - 1; cIndex--)

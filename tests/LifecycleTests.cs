@@ -267,6 +267,25 @@ namespace VISDKWrapper.Tests
             Assert.True(m_wrapper.ReconfigVM(ref vm), m_wrapper.GetLastErrorString());
             SVMInfoLib back = Info("resized", guid);
             Assert.Equal(new long[] { 2, 256 }, new[] { back.numOfCPU, back.memorySizeInMB });
+
+            // A VM without SCSI controller, with a NIC: eight disks are added, the NIC count is not set (-2).
+            SVMInfoLib bare = Info("DC0_H0_VM0");
+            bare.strName = "bare";
+            bare.hostName = Host;
+            bare.strDataStoreName = "LocalDS_0";
+            bare.diskList = new List<SDiskLib>();
+            bare.diskControllerList = new List<SDiskControllerLib>();
+            bare.networkCards = new List<SVMNetworkCardLib> { new SVMNetworkCardLib { networkName = "VM Network", isConnected = true } };
+            bare.optionValues = new List<SVMOptionValueLib>();
+            Assert.True(m_wrapper.CreateVirtualMachine(bare, ref guid) == 1, m_wrapper.GetLastErrorString());
+            bare = Info("bare", guid, S_VM_PROP.VM_PROP_VM_DISK_LIST | S_VM_PROP.VM_PROP_VM_NW_LIST);
+            bare.numEthernetCards = -2;
+            bare.diskList.AddRange(Enumerable.Repeat(new SDiskLib { llMaxSizeInBytes = 1 << 20 }, 8));
+            Assert.True(m_wrapper.ReconfigVM(ref bare), m_wrapper.GetLastErrorString());
+            VirtualDevice[] devices = ((VirtualMachineConfigInfo)Prop("bare", "config")).hardware.device;
+            Assert.Equal(new[] { 0, 1, 2, 3, 4, 5, 6, 8 }, devices.OfType<VirtualDisk>().Select(d => d.unitNumber));
+            Assert.Single(devices.OfType<VirtualEthernetCard>());
+
             SVMInfoLib none = new SVMInfoLib { strName = "NoSuchVM", strUuid = Guid.NewGuid().ToString() };
             Assert.False(m_wrapper.ReconfigVM(ref none));
             Assert.Equal(0, m_wrapper.CustomizeVM(ref none, ""));
