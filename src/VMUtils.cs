@@ -4602,8 +4602,8 @@ namespace VISDKWrapper
             String strInputNetworkName = "";
             // Names built by GetNetworkForVM look like "PG (Switch)". The last " (" is cut off.
             // Example: "Prod (dvs1)" becomes "Prod". If what remains still has " (" without a
-            // closing ")", it is cut again.
-            if (strNetworkName.Contains(" ("))
+            // closing ")", it is cut again. A card given only an id may have no name.
+            if (strNetworkName != null && strNetworkName.Contains(" ("))
             {
                 strInputNetworkName = strNetworkName.Substring(0, strNetworkName.LastIndexOf(" ("));
                 if (strInputNetworkName.Contains(" (") && !strInputNetworkName.EndsWith(")"))
@@ -4652,9 +4652,10 @@ namespace VISDKWrapper
             if (!string.IsNullOrEmpty(strNetworkId))
             {
                 Vim25Api.ManagedObjectReference datacenterMoref = GetDatacenterMorefFromHostMoref(hostMoref);
-                // The result of the opaque lookup is not checked. On failure objectContentList is
-                // null, and the foreach throws NullReferenceException.
-                GetAllOpaqueNetworksForDatacenter(datacenterMoref, out objectContentList);
+                // When the opaque lookup fails (no datacenter, or no opaque networks), the search goes
+                // on with the port groups' logical switch uuids.
+                if (!GetAllOpaqueNetworksForDatacenter(datacenterMoref, out objectContentList))
+                    objectContentList = new Vim25Api.ObjectContent[0];
                 foreach (var objectContent in objectContentList)
                 {
                     if (objectContent.propSet != null)

@@ -207,7 +207,7 @@ namespace VISDKWrapper.Tests
             Assert.Equal("", Info(name, "", S_VM_PROP.VM_PROP_VM_NW_LIST).networkCards.Single().networkName);
             Assert.True(m_wrapper.ReconfigureVMNetworks("DC0_H0_VM1", "", new List<SVMNetworkCardLib> { new SVMNetworkCardLib { networkName = "DC0_DVPG0", isConnected = true } }, true));
             Assert.StartsWith("DC0_DVPG0", Info("DC0_H0_VM1", "", S_VM_PROP.VM_PROP_VM_NW_LIST).networkCards.Single().networkName);
-            Assert.True(m_wrapper.ReconfigureVMNetworks("DC0_H0_VM1", "", new List<SVMNetworkCardLib> { new SVMNetworkCardLib { networkName = "", networkId = VAppStandIn.OpaqueNetworkId, isConnected = true } }, true), m_wrapper.GetLastErrorString());
+            Assert.True(m_wrapper.ReconfigureVMNetworks("DC0_H0_VM1", "", new List<SVMNetworkCardLib> { new SVMNetworkCardLib { networkId = VAppStandIn.OpaqueNetworkId, isConnected = true } }, true), m_wrapper.GetLastErrorString());
             Assert.Equal(VAppStandIn.OpaqueNetworkId, Info("DC0_H0_VM1", "", S_VM_PROP.VM_PROP_VM_NW_LIST).networkCards.Single().networkId);
             VirtualDeviceConnectInfo connectable = ((VirtualMachineConfigInfo)Prop("DC0_H0_VM1", "config")).hardware.device.OfType<VirtualEthernetCard>().Single().connectable;
             Assert.True(connectable.connected && connectable.startConnected);
